@@ -1,5 +1,4 @@
 using Cyotek.Windows.Forms;
-using CysaFen.Shared.Models;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

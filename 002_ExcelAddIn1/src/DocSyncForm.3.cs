@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using Cyotek.Windows.Forms;
 using Docnet.Core;
-using Docnet.Core.Bitmaps;
 using Docnet.Core.Models;
 using Excel = Microsoft.Office.Interop.Excel;
 using Word = Microsoft.Office.Interop.Word;

@@ -5,8 +5,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using DocSync.Abstractions;
-using DocSync.Core;
 using Cyotek.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using Application = System.Windows.Forms.Application;

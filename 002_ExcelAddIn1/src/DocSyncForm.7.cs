@@ -1,7 +1,5 @@
 using Cyotek.Windows.Forms;
 using CysaFen.Core;
-using CysaFen.Core.Objects;
-using CysaFen.Core.Svg;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -19,7 +17,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 using WordDoc = Microsoft.Office.Interop.Word.Document;
 using WordDocument = Microsoft.Office.Interop.Word.Document;
 using WordApp = Microsoft.Office.Interop.Word.Application;
-using PdfRect = CysaFen.Core.Rect;
 using StringBuilder = System.Text.StringBuilder;
 
 

@@ -10,71 +10,9 @@ using System.Drawing.Drawing2D;
 using Excel = Microsoft.Office.Interop.Excel;
 using Cyotek.Windows.Forms;
 using CysaFen.Core;
-using CysaFen.Core.Models;
 
 namespace ExcelAddIn1
 {
-    public sealed class DocumentChangedEventArgs : EventArgs
-    {
-        public int SelectedIndex { get; set; }
-    }
-
-    public sealed class PageRequestedEventArgs : EventArgs
-    {
-        public int PageNumber { get; set; }
-    }
-
-    public sealed class SearchTextChangedEventArgs : EventArgs
-    {
-        public string SearchText { get; set; }
-    }
-
-    public sealed class SnipModeChangedEventArgs : EventArgs
-    {
-        public string SnipKey { get; }
-        public bool IsActive { get; }
-
-        public SnipModeChangedEventArgs(string snipKey, bool isActive)
-        {
-            SnipKey = snipKey;
-            IsActive = isActive;
-        }
-    }
-
-    public sealed class OcrRequestStateChangedEventArgs : EventArgs
-    {
-        public string SnipKey { get; }
-        public string Endpoint { get; }
-        public bool IsActive { get; }
-
-        public OcrRequestStateChangedEventArgs(string snipKey, string endpoint, bool isActive)
-        {
-            SnipKey = snipKey;
-            Endpoint = endpoint;
-            IsActive = isActive;
-        }
-    }
-
-    /// <summary>Raised after a completed drag on the viewer or on a continuous-scroll page strip (before backend OCR/appearance).</summary>
-    public sealed class ImageViewerSelectionEventArgs : EventArgs
-    {
-        public Rectangle SelectionRectangle { get; }
-        public string Endpoint { get; }
-        public bool Handled { get; set; }
-
-        public ImageViewerSelectionEventArgs(Rectangle selectionRectangle, string endpoint)
-        {
-            SelectionRectangle = selectionRectangle;
-            Endpoint = endpoint;
-        }
-    }
-
-    /// <summary>Raised from the document navigation "+" for the hosting workbook to run its import flow.</summary>
-    public sealed class ImageViewerAddDocumentEventArgs : EventArgs
-    {
-        public bool Handled { get; set; }
-    }
-
     /// <summary>
     /// Docked viewer that shows one document at a time. It switches between a single-page ImageBox
     /// and a document-wide continuous strip, forwards mouse and keys to the interaction controller,

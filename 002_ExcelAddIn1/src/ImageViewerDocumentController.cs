@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using CysaFen.Core.Workbook;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ExcelAddIn1
