@@ -242,11 +242,12 @@ namespace ResponsesApi
                 {
                     ["sheet_row_number"] = row.Key,
                     ["outcome"] = outcome,
-                    ["message"] = compared.Count == 0 ? "No labelled value on this row was found in the documents." : string.Join("; ", compared.Select(t =>
-                        t.Label + (SameValue(t.Current, t.Found.Value) ? " agrees (" + t.Found.Value + ")" : " differs: document " + t.Found.Value + ", sheet " + t.Current))) + ".",
+                    ["message"] = !row.Any(t => t.Found != null) ? "No labelled value on this row was found in the documents." : string.Join("; ", row.Where(t => t.Found != null).Select(t =>
+                        string.IsNullOrWhiteSpace(t.Current) ? t.Label + " = " + t.Found.Value
+                        : t.Label + (SameValue(t.Current, t.Found.Value) ? " agrees (" + t.Found.Value + ")" : " differs: document " + t.Found.Value + ", sheet " + t.Current))) + ".",
                     ["candidate_document"] = row.Select(t => t.Found?.Doc).FirstOrDefault(doc => doc != null),
                     ["difference"] = numeric == null ? null : (decimal?)Math.Round(Amount(numeric.Found.Value).Value - Amount(numeric.Current).Value, 4),
-                    ["confidence"] = compared.Count > 0 ? 0.9m : 0.3m
+                    ["confidence"] = row.Any(t => t.Found != null) ? 0.9m : 0.3m
                 });
             }
         }
@@ -301,15 +302,28 @@ namespace ResponsesApi
             string sheet = Str(selection?["worksheetName"]);
             List<JsonObject> rows = (selection?["rows"] as JsonArray)?.OfType<JsonObject>().ToList() ?? new List<JsonObject>();
             List<JsonObject> slots = (selection?["suggestedOutputSlots"] as JsonArray)?.OfType<JsonObject>().ToList() ?? new List<JsonObject>();
+            // Blank header cells ("Column N") get labels chosen from the text, written to the header row.
+            List<string> unnamed = rows.Take(1).SelectMany(Cells).Select(c => Str(c["header"])).Where(IsUnnamed).ToList();
+            List<string> chosen = unnamed.Count == 0 ? new List<string>() : ChooseLabels().Take(unnamed.Count).ToList();
+            for (int i = 0; i < chosen.Count; i++)
+            {
+                string address = Str(Cells(rows[0]).First(c => Str(c["header"]) == unnamed[i])["address"]) ?? string.Empty;
+                targets.Add(new Target { Label = chosen[i], Worksheet = sheet, HeaderLabel = true,
+                    Cell = Regex.Replace(address, @"\d+$", string.Empty) + ((Int(rows[0]["sheetRowNumber"]) ?? 2) - 1).ToString(CultureInfo.InvariantCulture) });
+            }
+
             foreach (JsonObject row in rows)
             {
-                List<JsonObject> cells = (row["cells"] as JsonArray)?.OfType<JsonObject>().ToList() ?? new List<JsonObject>();
-                JsonObject documentCell = cells.FirstOrDefault(c => DocumentHeaders.Contains((Str(c["header"]) ?? string.Empty).Trim(), StringComparer.OrdinalIgnoreCase));
-                targets.AddRange(cells.Where(c => c != documentCell && !Regex.IsMatch(Str(c["header"]) ?? "Column 1", @"^Column \d+$")).Select(c => new Target
+                JsonObject documentCell = Cells(row).FirstOrDefault(c => DocumentHeaders.Contains((Str(c["header"]) ?? string.Empty).Trim(), StringComparer.OrdinalIgnoreCase));
+                foreach (JsonObject cell in Cells(row).Where(c => c != documentCell))
                 {
-                    Label = Str(c["header"]), Worksheet = sheet, Cell = Str(c["address"]), Row = Int(row["sheetRowNumber"]) ?? 0,
-                    Current = Str(c["value"]), DocHint = Str(documentCell?["value"])
-                }));
+                    int index = unnamed.IndexOf(Str(cell["header"]));
+                    string label = !IsUnnamed(Str(cell["header"])) ? Str(cell["header"]) : index >= 0 && index < chosen.Count ? chosen[index] : null;
+                    if (label != null)
+                    {
+                        targets.Add(new Target { Label = label, Worksheet = sheet, Cell = Str(cell["address"]), Row = Int(row["sheetRowNumber"]) ?? 0, Current = Str(cell["value"]), DocHint = Str(documentCell?["value"]) });
+                    }
+                }
             }
 
             if (rows.Count == 0 && slots.Any(s => !string.IsNullOrWhiteSpace(Str(s["existingHeader"]))))
@@ -321,8 +335,8 @@ namespace ResponsesApi
             }
             else if (rows.Count == 0)
             {
-                // A single anchor cell: the labels in the text that the prompt names become a header row.
-                List<string> labels = LabelsNamedInInput().Take(slots.Count).ToList();
+                // A single anchor cell: labels chosen from the text become a header row.
+                List<string> labels = ChooseLabels().Take(slots.Count).ToList();
                 for (int i = 0; i < labels.Count; i++)
                 {
                     targets.Add(new Target { Label = labels[i], Worksheet = sheet, Cell = Str(slots[i]["headerCellAddress"]), HeaderLabel = true });
@@ -361,16 +375,29 @@ namespace ResponsesApi
             }
         }
 
-        /// <summary>Labels ("Word Word:") in the gathered text whose last one to three words the prompt names.</summary>
-        private IEnumerable<string> LabelsNamedInInput()
+        /// <summary>
+        /// Labels ("Word Word:") in the gathered text: those whose last one to three words the prompt
+        /// names, or, when it names none, each from its last capitalised word ("ACME Corp Invoice number:" gives "Invoice number").
+        /// </summary>
+        private List<string> ChooseLabels()
         {
-            string prompt = _input + "\n" + _instructions;
-            return Texts().SelectMany(p => Regex.Matches(p.Text, @"((?:[\p{L}\p{N}]+ ){0,2}[\p{L}][\p{L}\p{N}]*)\s*:").Cast<Match>())
-                .Select(m => m.Groups[1].Value.Split(' '))
-                .Select(words => Enumerable.Range(0, words.Length).Select(skip => string.Join(" ", words.Skip(skip)))
-                    .FirstOrDefault(label => Regex.IsMatch(prompt, @"(?<![\p{L}\p{N}])" + Regex.Escape(label) + @"(?![\p{L}\p{N}])", RegexOptions.IgnoreCase)))
-                .Where(label => label != null)
-                .Distinct(StringComparer.OrdinalIgnoreCase);
+            List<string[]> found = Texts().SelectMany(p => Regex.Matches(p.Text, @"((?:[\p{L}\p{N}]+ ){0,2}[\p{L}][\p{L}\p{N}]*)\s*:").Cast<Match>())
+                .Select(m => m.Groups[1].Value.Split(' ')).ToList();
+            List<string> named = found.Select(words => Enumerable.Range(0, words.Length).Select(skip => string.Join(" ", words.Skip(skip)))
+                    .FirstOrDefault(label => Regex.IsMatch(_input, @"(?<![\p{L}\p{N}])" + Regex.Escape(label) + @"(?![\p{L}\p{N}])", RegexOptions.IgnoreCase)))
+                .Where(label => label != null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            return named.Count > 0 ? named : found.Select(words => string.Join(" ", words.Skip(Math.Max(0, Array.FindLastIndex(words, w => char.IsUpper(w[0]))))))
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        }
+
+        private static IEnumerable<JsonObject> Cells(JsonObject row)
+        {
+            return (row["cells"] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>();
+        }
+
+        private static bool IsUnnamed(string header)
+        {
+            return header == null || Regex.IsMatch(header, @"^Column \d+$");
         }
 
         /// <summary>The value after "label:" (then after "label" alone) in the text, cut before the next label.</summary>
@@ -597,30 +624,22 @@ namespace ResponsesApi
 
         private sealed class PageText
         {
-            public string Doc { get; set; }
-            public string Name { get; set; }
-            public int Page { get; set; }
-            public string Text { get; set; }
+            public string Doc, Name, Text;
+            public int Page;
         }
 
         private sealed class Target
         {
-            public string Label { get; set; }
-            public string Worksheet { get; set; }
-            public string Cell { get; set; }
-            public int Row { get; set; }
-            public string Current { get; set; }
-            public string DocHint { get; set; }
-            public bool HeaderLabel { get; set; }
-            public Evidence Found { get; set; }
+            public string Label, Worksheet, Cell, Current, DocHint;
+            public int Row;
+            public bool HeaderLabel;
+            public Evidence Found;
         }
 
         private sealed class Evidence
         {
-            public string Value { get; set; }
-            public string Quote { get; set; }
-            public string Doc { get; set; }
-            public int Page { get; set; }
+            public string Value, Quote, Doc;
+            public int Page;
         }
     }
 }

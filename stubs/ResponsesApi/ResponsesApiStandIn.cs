@@ -75,15 +75,7 @@ namespace ResponsesApi
                 {
                     context = await listener.GetContextAsync().ConfigureAwait(false);
                 }
-                catch (Exception) when (!listener.IsListening)
-                {
-                    return;
-                }
-                catch (HttpListenerException)
-                {
-                    return;
-                }
-                catch (ObjectDisposedException)
+                catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || !listener.IsListening)
                 {
                     return;
                 }
