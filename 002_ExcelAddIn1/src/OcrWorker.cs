@@ -65,7 +65,8 @@ namespace ExcelAddIn1
         /// <summary>
         /// WaitNamedPipe returns false straight away when no server instance of the pipe exists
         /// yet, and after nTimeOut milliseconds when all instances are busy. The connect loop uses
-        /// it as a cheap probe before calling Connect.
+        /// it as a cheap probe before calling Connect. Mono on Unix has no kernel32 (the call throws
+        /// there), so the probe is skipped and Connect does the waiting on the pipe's Unix socket.
         /// </summary>
         [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
         private static extern bool WaitNamedPipe(string lpNamedPipeName, int nTimeOut);
@@ -607,7 +608,8 @@ namespace ExcelAddIn1
                         try
                         {
                             string fullPipeName = @"\\.\pipe\" + pipeName;
-                            bool pipeAvailable = await Task.Run(() => WaitNamedPipe(fullPipeName, 500)).ConfigureAwait(false);
+                            bool pipeAvailable = Environment.OSVersion.Platform == PlatformID.Unix
+                                || await Task.Run(() => WaitNamedPipe(fullPipeName, 500)).ConfigureAwait(false);
                             if (!pipeAvailable)
                             {
                                 await Task.Delay(200).ConfigureAwait(false);
@@ -741,7 +743,8 @@ namespace ExcelAddIn1
                         try
                         {
                             string fullPipeName = @"\\.\pipe\" + pipeName;
-                            bool pipeAvailable = await Task.Run(() => WaitNamedPipe(fullPipeName, 500)).ConfigureAwait(false);
+                            bool pipeAvailable = Environment.OSVersion.Platform == PlatformID.Unix
+                                || await Task.Run(() => WaitNamedPipe(fullPipeName, 500)).ConfigureAwait(false);
                             if (!pipeAvailable)
                             {
                                 await Task.Delay(200).ConfigureAwait(false);
