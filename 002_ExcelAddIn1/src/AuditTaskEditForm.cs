@@ -110,6 +110,30 @@ namespace ExcelAddIn1
         {
             base.OnHandleCreated(e);
             WindowIconHelper.TryApplyDarkTitleBar(Handle, _useDarkTheme);
+            if (_selectionApplication == null)
+            {
+                try
+                {
+                    _selectionApplication = _workbook.Application;
+                    _selectionApplication.SheetSelectionChange += Application_SheetSelectionChange;
+                }
+                catch
+                {
+                    _selectionApplication = null;
+                }
+            }
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            if (_selectionApplication != null)
+            {
+                try { _selectionApplication.SheetSelectionChange -= Application_SheetSelectionChange; }
+                catch { }
+                _selectionApplication = null;
+            }
+
+            base.OnFormClosed(e);
         }
 
         /// <summary>

@@ -3816,6 +3816,147 @@ namespace ExcelAddIn1
             return null;
         }
 
+        private void ThisAddIn_Startup(object sender, EventArgs e)
+        {
+            // The marshal control is created first: creating a control installs the WinForms
+            // synchronization context on this thread, and the tool host posts to both.
+            _toolHostMarshalControl = new WinForms.Control();
+            _toolHostMarshalControl.CreateControl();
+            _ = _toolHostMarshalControl.Handle;
+            _uiContext = SynchronizationContext.Current ?? new WinForms.WindowsFormsSynchronizationContext();
+
+            Application.SheetSelectionChange += Application_SheetSelectionChange;
+            Application.SheetChange += Application_SheetChange;
+            Application.WorkbookBeforeClose += Application_WorkbookBeforeClose;
+            Application.WorkbookDeactivate += Application_WorkbookDeactivate;
+            Application.WorkbookNewSheet += Application_WorkbookNewSheet;
+            Application.SheetBeforeDelete += Application_SheetBeforeDelete;
+            Application.WorkbookOpen += Application_WorkbookOpen;
+            Application.WorkbookActivate += Application_WorkbookActivate;
+            Application.WorkbookBeforeSave += Application_WorkbookBeforeSave;
+            Application.WorkbookAfterSave += Application_WorkbookAfterSave;
+
+            AddCellContextMenuControls();
+
+            // Finding (and, once per install, extracting) the OCR workers can take a while, so it
+            // runs off the UI thread; both helpers lock and throttle themselves.
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                EnsureEasyPipeWorkerRunning("startup");
+                EnsureDocumentInitPipeWorkerRunning("startup");
+            });
+            TryStartToolHost();
+
+            // A workbook opened before the add-in loaded raised its WorkbookOpen unseen.
+            try { EnsureActiveWorkbookViewerState(); }
+            catch (Exception ex) { CysaFenDebugLog.Log("Startup", "Active workbook state failed: " + ex.Message); }
+        }
+
+        private void ThisAddIn_Shutdown(object sender, EventArgs e)
+        {
+            _isShuttingDown = true;
+            TryStopToolHost();
+            OcrWorker.ShutdownAllInstances();
+            lock (_easyPipeWorkerSync)
+            {
+                WorkerProcessShutdown.TryKillProcessTree(_easyPipeWorkerProcess);
+                _easyPipeWorkerProcess = null;
+            }
+            lock (_documentInitPipeWorkerSync)
+            {
+                WorkerProcessShutdown.TryKillProcessTree(_documentInitPipeWorkerProcess);
+                _documentInitPipeWorkerProcess = null;
+            }
+            DisposeToolHostMarshalControl();
+            ClearReviewContextMenuControls();
+            try { if (goToHighlightBtn != null) { goToHighlightBtn.Delete(false); goToHighlightBtn = null; } } catch { }
+            try { if (removeCutBtn != null) { removeCutBtn.Delete(false); removeCutBtn = null; } } catch { }
+        }
+
+        /// <summary>
+        /// Adds the CysaFen commands to the cell right-click menu. They are temporary, so Excel drops
+        /// them when it closes. The review commands act on the cut linked to the selected cell.
+        /// </summary>
+        private void AddCellContextMenuControls()
+        {
+            try
+            {
+                OfficeCore.CommandBar cellMenu = Application.CommandBars["Cell"];
+
+                goToHighlightBtn = (OfficeCore.CommandBarButton)cellMenu.Controls.Add(
+                    OfficeCore.MsoControlType.msoControlButton, missing, missing, missing, true);
+                goToHighlightBtn.Caption = "Go to CysaFen highlight";
+                goToHighlightBtn.Tag = "CysaFen.GoToHighlight";
+                goToHighlightBtn.BeginGroup = true;
+                goToHighlightBtn.Click += GoToHighlightBtn_Click;
+
+                removeCutBtn = (OfficeCore.CommandBarButton)cellMenu.Controls.Add(
+                    OfficeCore.MsoControlType.msoControlButton, missing, missing, missing, true);
+                removeCutBtn.Caption = "Remove CysaFen cut";
+                removeCutBtn.Tag = "CysaFen.RemoveCut";
+                removeCutBtn.Click += RemoveCutBtn_Click;
+
+                reviewPopup = (OfficeCore.CommandBarPopup)cellMenu.Controls.Add(
+                    OfficeCore.MsoControlType.msoControlPopup, missing, missing, missing, true);
+                reviewPopup.Caption = "CysaFen review";
+                reviewPopup.Tag = "CysaFen.Review";
+
+                reviewStatusBtn = AddReviewMenuButton("Show review status", "CysaFen.Review.Status",
+                    snipId => MessageBox.Show(
+                        "Review status: " + SnipReviewStatus.DisplayLabel(ResolveReviewStatusForLink(GetSelectedCellLink())),
+                        "CysaFen review"));
+                reviewReadyBtn = AddReviewMenuButton("Ready for sign-off", "CysaFen.Review.Ready",
+                    snipId => ApplyCellReviewStatus(snipId, SnipReviewStatus.ReadyForSignOff, false));
+                reviewAcceptBtn = AddReviewMenuButton("Accept", "CysaFen.Review.Accept",
+                    snipId => ApplyCellReviewStatus(snipId, SnipReviewStatus.Accepted, false));
+                reviewDeclineBtn = AddReviewMenuButton("Decline...", "CysaFen.Review.Decline",
+                    snipId => ApplyCellReviewStatus(snipId, SnipReviewStatus.Declined, true));
+                reviewCommentBtn = AddReviewMenuButton("Add comment...", "CysaFen.Review.Comment",
+                    ApplyCellReviewComment);
+                reviewViewCommentsBtn = AddReviewMenuButton("View comments", "CysaFen.Review.ViewComments",
+                    ShowCellReviewComments);
+                reviewClearBtn = AddReviewMenuButton("Clear review status", "CysaFen.Review.Clear",
+                    snipId => ApplyCellReviewStatus(snipId, SnipReviewStatus.Open, false));
+            }
+            catch (Exception ex)
+            {
+                CysaFenDebugLog.Log("Startup", "Cell context menu could not be added: " + ex.Message);
+            }
+        }
+
+        private OfficeCore.CommandBarButton AddReviewMenuButton(string caption, string tag, Action<string> onSnip)
+        {
+            var button = (OfficeCore.CommandBarButton)reviewPopup.Controls.Add(
+                OfficeCore.MsoControlType.msoControlButton, missing, missing, missing, true);
+            button.Caption = caption;
+            button.Tag = tag;
+            button.Click += (OfficeCore.CommandBarButton ctrl, ref bool cancelDefault) =>
+            {
+                string snipId = GetSelectedCellLink()?.SnipId;
+                if (string.IsNullOrWhiteSpace(snipId))
+                {
+                    MessageBox.Show("The selected cell is not linked to a CysaFen cut.", "CysaFen review");
+                    return;
+                }
+                onSnip(snipId);
+            };
+            return button;
+        }
+
+        private CysaFenCellLink GetSelectedCellLink()
+        {
+            try
+            {
+                Range cell = (Application.Selection as Range)?.Cells[1, 1] as Range;
+                CysaFenCellLink link;
+                return cell != null && CysaFenCellLinkService.Instance.TryGetByCell(cell, out link) ? link : null;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
         #region VSTO generated code
 
         internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
