@@ -3821,7 +3821,6 @@ namespace ExcelAddIn1
             // The marshal control is created first: creating a control installs the WinForms
             // synchronization context on this thread, and the tool host posts to both.
             _toolHostMarshalControl = new WinForms.Control();
-            _toolHostMarshalControl.CreateControl();
             _ = _toolHostMarshalControl.Handle;
             _uiContext = SynchronizationContext.Current ?? new WinForms.WindowsFormsSynchronizationContext();
 
