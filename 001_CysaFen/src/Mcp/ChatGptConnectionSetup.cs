@@ -23,7 +23,7 @@ internal static class ChatGptConnectionSetup
                 Environment.GetEnvironmentVariable("CODEX_HOME"),
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
             var result = Configure(configurationPath, executable);
-            Console.WriteLine(JsonSerializer.Serialize(new { success = true, changed = result.Changed }));
+            Console.WriteLine(JsonSerializer.Serialize(new { ok = true, changed = result.Changed }));
             return 0;
         }
         catch (Exception exception)
@@ -37,7 +37,7 @@ internal static class ChatGptConnectionSetup
                 _ => "setup_failed"
             };
             Console.Error.WriteLine($"ChatGPT connection setup: {exception.GetType().Name}");
-            Console.WriteLine(JsonSerializer.Serialize(new { success = false, code }));
+            Console.WriteLine(JsonSerializer.Serialize(new { ok = false, code }));
             return 1;
         }
     }
@@ -153,7 +153,7 @@ internal static class ChatGptConnectionSetup
 
     private static string UpdateConfiguration(string text, string executable)
     {
-        var document = Toml.Parse(text, sourcePath: null, options: TomlParserOptions.None);
+        var document = Toml.Parse(text, sourcePath: null, options: TomlParserOptions.ParseAndValidate);
         if (document.HasErrors)
         {
             throw new InvalidDataException("ChatGPT settings could not be parsed.");
@@ -224,7 +224,7 @@ internal static class ChatGptConnectionSetup
         // The regenerated text is parsed again so a model that serializes into invalid TOML is
         // never written.
         var updated = Toml.FromModel(model);
-        if (Toml.Parse(updated, sourcePath: null, options: TomlParserOptions.None).HasErrors)
+        if (Toml.Parse(updated, sourcePath: null, options: TomlParserOptions.ParseAndValidate).HasErrors)
         {
             throw new InvalidDataException("Updated ChatGPT settings are invalid.");
         }
@@ -282,7 +282,7 @@ internal static class ChatGptConnectionSetup
                 var text = result.GetProperty("content")[0].GetProperty("text").GetString();
                 using var status = JsonDocument.Parse(text!);
                 if (!status.RootElement.GetProperty("ok").GetBoolean() ||
-                    status.RootElement.GetProperty("server").GetString() != "cysafen")
+                    status.RootElement.GetProperty("service").GetString() != "cysafen")
                 {
                     throw new InvalidOperationException("CysaFen health check failed.");
                 }

@@ -1,0 +1,17 @@
+using System.Text.Json;
+
+namespace CysaFen.Mcp;
+
+/// <summary>
+/// The JSON settings shared by receipts, stored proposals and the live bridge: camel-case names
+/// and compact output, as the add-in's tool host writes. Names already in snake case stay as they
+/// are.
+/// </summary>
+internal static class JsonDefaults
+{
+    public static JsonSerializerOptions Options { get; } = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        WriteIndented = false
+    };
+}
