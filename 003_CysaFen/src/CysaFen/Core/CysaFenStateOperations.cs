@@ -202,6 +202,8 @@ public static class CysaFenStateOperations
                 new XAttribute("noProgressPasses", 0),
                 new XAttribute("lastProgressVersion", 0),
                 new XElement(Ns + "runDocuments", task.DocumentPaths.Select(path => new XElement(Ns + "path", path))));
+            if (task.AllowFormulaCorrection) agentTask.SetAttributeValue("allowFormulaCorrection", "true");
+            if (task.AllowHumanAuthoredChanges) agentTask.SetAttributeValue("allowHumanAuthoredChanges", "true");
             run.Add(agentTask);
         }
 
