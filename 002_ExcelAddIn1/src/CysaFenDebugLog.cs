@@ -53,6 +53,20 @@ namespace ExcelAddIn1
             }
         }
 
+        /// <summary>
+        /// Logs an exception with the operation that failed, its type, message and stack trace.
+        /// </summary>
+        public static void LogException(string area, Exception exception, string operation = null)
+        {
+            if (exception == null)
+            {
+                return;
+            }
+
+            string prefix = string.IsNullOrWhiteSpace(operation) ? string.Empty : operation.Trim() + " failed: ";
+            Log(area, prefix + exception.GetType().Name + ": " + exception.Message + Environment.NewLine + exception.StackTrace);
+        }
+
         public static void LogTiming(string area, string operation, long elapsedMs, string details = null)
         {
             string normalizedOperation = string.IsNullOrWhiteSpace(operation) ? "operation" : operation.Trim();

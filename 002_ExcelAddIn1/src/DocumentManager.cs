@@ -21,7 +21,7 @@ using System.Diagnostics;
 
 namespace ExcelAddIn1
 {
-    public class DocumentManager
+    public partial class DocumentManager
     {
         /// <summary>
         /// A single process-wide gate, so only one Docnet rasterization runs at a time across all

@@ -578,7 +578,7 @@ namespace ExcelAddIn1
                 }
 
                 findSums.Label = LabelFindSums + " " + T("(running...)", "(läuft...)", "(loopt...)");
-                var result = await viewer.DocumentManager.FindSums(documents, options);
+                var result = await viewer.DocumentManager.FindSums(options.AllDocuments ? documents : new List<DocumentEntry> { doc }, options);
                 HighlightFindSumsResults(viewer, result);
 
                 if (result?.HasResults == true)
