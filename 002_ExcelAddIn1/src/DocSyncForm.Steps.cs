@@ -112,7 +112,16 @@ namespace ExcelAddIn1
             layout.Controls.Add(CreateFieldLabel("Sample range"), 0, layout.RowCount);
             _sampleRangeBox = new TextBox { Dock = DockStyle.Fill, Margin = new Padding(0, 3, 6, 3) };
             _sampleRangeBox.KeyDown += SampleRangeBox_KeyDown;
-            _sampleRangeBox.Leave += (s, e) => CommitTypedSampleRange(silent: true);
+            // Leaving the box commits only text the user typed; text set from the selection
+            // clears Modified.
+            _sampleRangeBox.Leave += (s, e) =>
+            {
+                if (_sampleRangeBox.Modified)
+                {
+                    _sampleRangeBox.Modified = false;
+                    CommitTypedSampleRange(silent: true);
+                }
+            };
             layout.Controls.Add(_sampleRangeBox, 1, layout.RowCount);
             layout.SetColumnSpan(_sampleRangeBox, 2);
             NextCardRow(layout);
@@ -214,6 +223,8 @@ namespace ExcelAddIn1
             layout.SetColumnSpan(_documentSummaryLabel, 4);
             NextCardRow(layout);
 
+            // The default group exists from the start, so the selector shows it at once.
+            RefreshDocumentGroupSelector();
             return WrapCard(layout);
         }
 

@@ -16,7 +16,7 @@ namespace ExcelAddIn1
         private static readonly Color DefaultTable = Color.FromArgb(156, 39, 176);
         private static readonly Color DefaultSum = Color.FromArgb(255, 152, 0);
 
-        public static Color Note { get; } = Color.FromArgb(255, 214, 102);
+        public static Color Note { get; } = Color.FromArgb(255, 193, 7);
 
         public static Color Text => Read(Settings?.TextSnipColor, DefaultText);
 
