@@ -84,7 +84,11 @@ namespace ExcelAddIn1
 
             if (sheet == null)
             {
+                // Adding a sheet activates it, so the user's sheet is activated again afterwards.
+                var previous = workbook.ActiveSheet as Excel.Worksheet;
                 sheet = (Excel.Worksheet)workbook.Worksheets.Add();
+                try { previous?.Activate(); }
+                catch { }
                 sheet.Name = SheetName;
                 for (int column = 0; column < Headers.Length; column++)
                 {

@@ -210,7 +210,7 @@ namespace ExcelAddIn1
             try
             {
                 var redo = CaptureCurrentState(workbook, action);
-                Restore(workbook, action);
+                var removedSnipIds = Restore(workbook, action);
                 RecordCompletion(redo);
                 lock (_sync)
                 {
@@ -219,7 +219,7 @@ namespace ExcelAddIn1
                     history.Redo.Add(new SnipRedoEntry(action, redo));
                 }
 
-                RefreshViewer(workbook);
+                RefreshViewer(workbook, removedSnipIds);
                 return true;
             }
             catch (Exception ex)
@@ -253,7 +253,7 @@ namespace ExcelAddIn1
 
             try
             {
-                Restore(workbook, entry.RedoAction);
+                var removedSnipIds = Restore(workbook, entry.RedoAction);
                 RecordCompletion(entry.UndoAction);
                 lock (_sync)
                 {
@@ -262,7 +262,7 @@ namespace ExcelAddIn1
                     history.Undo.Add(entry.UndoAction);
                 }
 
-                RefreshViewer(workbook);
+                RefreshViewer(workbook, removedSnipIds);
                 return true;
             }
             catch (Exception ex)
@@ -600,10 +600,11 @@ namespace ExcelAddIn1
         /// <summary>
         /// Puts each snapshot back, newest first, so a cell recorded twice ends with its earliest
         /// state: cells first, then the links (links made since are removed, earlier ones come
-        /// back with their highlights and review state).
+        /// back with their highlights and review state). Returns the snip ids of the links removed.
         /// </summary>
-        private void Restore(Excel.Workbook workbook, SnipUndoAction action)
+        private HashSet<string> Restore(Excel.Workbook workbook, SnipUndoAction action)
         {
+            var removedSnipIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var addIn = Globals.ThisAddIn;
             lock (_sync)
             {
@@ -630,7 +631,7 @@ namespace ExcelAddIn1
                         }
                     }
 
-                    RestoreLinks(worksheet, snapshot);
+                    RestoreLinks(worksheet, snapshot, removedSnipIds);
                 }
             }
             finally
@@ -642,9 +643,16 @@ namespace ExcelAddIn1
                     _restoring = false;
                 }
             }
+
+            foreach (var snapshot in action.Snapshots)
+            {
+                removedSnipIds.ExceptWith(snapshot.PriorLinks.Select(link => link.SnipId ?? string.Empty));
+            }
+
+            return removedSnipIds;
         }
 
-        private static void RestoreLinks(Excel.Worksheet worksheet, SnipUndoSnapshot snapshot)
+        private static void RestoreLinks(Excel.Worksheet worksheet, SnipUndoSnapshot snapshot, HashSet<string> removedSnipIds)
         {
             var service = CysaFenCellLinkService.Instance;
             var prior = new HashSet<string>(
@@ -655,6 +663,10 @@ namespace ExcelAddIn1
                 if (!prior.Contains(MakeLinkKey(link.CellAddress, link.SnipId)))
                 {
                     service.RemoveByCell(worksheet.Range[link.CellAddress], true);
+                    if (!string.IsNullOrWhiteSpace(link.SnipId))
+                    {
+                        removedSnipIds.Add(link.SnipId);
+                    }
                 }
             }
 
@@ -744,7 +756,11 @@ namespace ExcelAddIn1
                 MessageBoxIcon.Question) == DialogResult.Yes;
         }
 
-        private static void RefreshViewer(Excel.Workbook workbook)
+        /// <summary>
+        /// Drops the removed snips' highlights from the viewer's documents, then reloads the
+        /// viewer's highlights from the workbook state, which holds the restored ones.
+        /// </summary>
+        private static void RefreshViewer(Excel.Workbook workbook, HashSet<string> removedSnipIds)
         {
             try
             {
@@ -753,6 +769,12 @@ namespace ExcelAddIn1
                 if (viewer == null || workbook == null)
                 {
                     return;
+                }
+
+                var documents = viewer.DocumentManager;
+                for (int i = 0; documents != null && i < documents.Count; i++)
+                {
+                    documents.GetDocument(i)?.Highlights.RemoveAll(h => h != null && h.SnipId != null && removedSnipIds.Contains(h.SnipId));
                 }
 
                 addIn.EnsureViewerStateForWorkbook(workbook, viewer);
