@@ -83,7 +83,8 @@ namespace Microsoft.Office.Interop.Excel
         public Workbooks Workbooks { get; }
         public WorksheetFunction WorksheetFunction { get; }
         public Microsoft.Office.Core.CommandBars CommandBars { get; }
-        public int Hwnd { get; }
+        /// <summary>A made-up window id; a host window may put its own handle here.</summary>
+        public int Hwnd { get; set; }
         public string UserName { get; set; } = Environment.UserName;
         public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
         public bool ScreenUpdating { get; set; } = true;
@@ -330,6 +331,8 @@ namespace Microsoft.Office.Interop.Excel
             return sheet;
         }
 
+        internal void SetActiveSheetRaw(Worksheet sheet) => _activeSheet = sheet;
+
         internal void SetActiveSheet(Worksheet sheet)
         {
             if (!ReferenceEquals(Application.ActiveWorkbook, this))
@@ -460,7 +463,8 @@ namespace Microsoft.Office.Interop.Excel
             Hwnd = Application.NextHwnd();
         }
 
-        public int Hwnd { get; }
+        /// <summary>A made-up window id; a host window may put its own handle here.</summary>
+        public int Hwnd { get; set; }
         public object Parent { get; }
         public string Caption => (Parent as Workbook)?.Name;
         public void Activate() => ((Workbook)Parent).Activate();

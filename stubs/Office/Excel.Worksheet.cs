@@ -168,6 +168,8 @@ namespace Microsoft.Office.Interop.Excel
                     && !Workbook.SheetList.Any(s => !ReferenceEquals(s, this) && s.Visible == XlSheetVisibility.xlSheetVisible))
                     throw new InvalidOperationException("A workbook must keep at least one visible sheet.");
                 _visible = value;
+                if (value != XlSheetVisibility.xlSheetVisible && ReferenceEquals(Workbook.ActiveSheet, this))
+                    Workbook.SetActiveSheet(Workbook.SheetList.First(s => s.Visible == XlSheetVisibility.xlSheetVisible));
             }
         }
 

@@ -103,6 +103,9 @@ namespace Microsoft.Office.Interop.Excel
                 wbPart.Workbook.Append(definedNames);
             }
 
+            int activeTab = Math.Max(0, workbook.SheetList.IndexOf(workbook.ActiveSheet as Worksheet));
+            wbPart.Workbook.InsertBefore(new S.BookViews(new S.WorkbookView { ActiveTab = (uint)activeTab }), sheets);
+
             foreach (Microsoft.Office.Core.CustomXMLPart part in workbook.CustomXMLParts.All)
             {
                 CustomXmlPart xmlPart = wbPart.AddCustomXmlPart(CustomXmlPartType.CustomXml);
@@ -205,6 +208,13 @@ namespace Microsoft.Office.Interop.Excel
                         }
                     }
                 }
+
+                uint activeTab = wbPart.Workbook.BookViews?.GetFirstChild<S.WorkbookView>()?.ActiveTab?.Value ?? 0;
+                Worksheet active = activeTab < workbook.SheetList.Count ? workbook.SheetList[(int)activeTab] : null;
+                if (active == null || active.Visible != XlSheetVisibility.xlSheetVisible)
+                    active = workbook.SheetList.FirstOrDefault(ws => ws.Visible == XlSheetVisibility.xlSheetVisible);
+                if (active != null)
+                    workbook.SetActiveSheetRaw(active);
 
                 foreach (S.DefinedName dn in wbPart.Workbook.DefinedNames?.Elements<S.DefinedName>() ?? Enumerable.Empty<S.DefinedName>())
                 {
