@@ -201,6 +201,11 @@ namespace Microsoft.Office.Interop.Excel
                         Store(Worksheet.GetCell(a.R1 + r, a.C1 + c, true), v, asFormula);
                     }
             }
+            else if (Normalize(value, asFormula) == null)
+            {
+                foreach (Cell c in StoredCells())
+                    Store(c, null, asFormula);
+            }
             else
             {
                 foreach (CellRect a in _areas)
@@ -337,16 +342,17 @@ namespace Microsoft.Office.Interop.Excel
 
         internal void SetStyle(string key, object value)
         {
+            if (value == null)
+            {
+                foreach (Cell c in StoredCells())
+                    c.Style?.Remove(key);
+                return;
+            }
             foreach (CellRect a in _areas)
                 foreach (var p in Worksheet.Enumerate(a))
                 {
-                    Cell c = Worksheet.GetCell(p.Key, p.Value, value != null);
-                    if (c == null)
-                        continue;
-                    if (value == null)
-                        c.Style?.Remove(key);
-                    else
-                        (c.Style ?? (c.Style = new Dictionary<string, object>()))[key] = value;
+                    Cell c = Worksheet.GetCell(p.Key, p.Value, true);
+                    (c.Style ?? (c.Style = new Dictionary<string, object>()))[key] = value;
                 }
         }
 

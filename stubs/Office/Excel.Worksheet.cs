@@ -318,21 +318,21 @@ namespace Microsoft.Office.Interop.Excel
         public Range this[object Cell1, object Cell2 = null] => _sheet.get_Range(Cell1, Cell2);
     }
 
+    /// <summary>The sheet's comments in row order, read live (deleting one shifts the later indexes).</summary>
     public class Comments : IEnumerable
     {
-        private readonly List<Comment> _items;
+        private readonly Worksheet _sheet;
 
-        internal Comments(Worksheet sheet)
-        {
-            _items = sheet.AllCells.Where(c => c.Comment != null).OrderBy(c => c.Row).ThenBy(c => c.Col)
-                .Select(c => c.Comment).ToList();
-        }
+        internal Comments(Worksheet sheet) { _sheet = sheet; }
 
-        public int Count => _items.Count;
-        public Comment Item(int Index) => _items[Index - 1];
+        private List<Comment> Items => _sheet.AllCells.Where(c => c.Comment != null).OrderBy(c => c.Row).ThenBy(c => c.Col)
+            .Select(c => c.Comment).ToList();
+
+        public int Count => Items.Count;
+        public Comment Item(int Index) => Items[Index - 1];
         [System.Runtime.CompilerServices.IndexerName("_Default")]
         public Comment this[int Index] => Item(Index);
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
     public class Comment
