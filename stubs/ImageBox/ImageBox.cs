@@ -29,7 +29,6 @@ namespace Cyotek.Windows.Forms
             BackColor = Color.White;
         }
 
-        public event EventHandler ImageChanged;
         public event EventHandler ZoomChanged;
 
         [DefaultValue(null)]
@@ -42,7 +41,6 @@ namespace Cyotek.Windows.Forms
                     return;
                 _image = value;
                 UpdateScrollSize();
-                OnImageChanged(EventArgs.Empty);
                 Invalidate();
             }
         }
@@ -70,9 +68,6 @@ namespace Cyotek.Windows.Forms
         [DefaultValue(true)]
         public bool AutoPan { get; set; }
 
-        public bool IsPanning => _panning;
-
-        protected virtual void OnImageChanged(EventArgs e) => ImageChanged?.Invoke(this, e);
         protected virtual void OnZoomChanged(EventArgs e) => ZoomChanged?.Invoke(this, e);
 
         private Size ScaledImageSize =>
@@ -98,8 +93,6 @@ namespace Cyotek.Windows.Forms
             Point origin = ImageOrigin;
             return new Point((int)Math.Floor((point.X - origin.X) / ZoomFactor), (int)Math.Floor((point.Y - origin.Y) / ZoomFactor));
         }
-
-        public Point PointToImage(int x, int y) => PointToImage(new Point(x, y));
 
         /// <summary>An image rectangle in client coordinates at the current zoom and scroll.</summary>
         public virtual Rectangle GetOffsetRectangle(Rectangle source)
@@ -127,8 +120,6 @@ namespace Cyotek.Windows.Forms
         /// <summary>Scrolls so the image point is in the middle of the view.</summary>
         public virtual void CenterAt(Point imageLocation) =>
             ScrollTo(imageLocation, new Point(ClientSize.Width / 2, ClientSize.Height / 2));
-
-        public void CenterAt(int x, int y) => CenterAt(new Point(x, y));
 
         public void ZoomIn() => Zoom = Array.Find(ZoomSteps, z => z > _zoom) is int next && next > 0 ? next : _zoom;
 

@@ -47,17 +47,6 @@ namespace Microsoft.Office.Core
 
         /// <summary>Pressed state of a built-in Office control; none is pressed in the stand-in.</summary>
         public bool GetPressedMso(string idMso) => false;
-
-        public CommandBarControl FindControl(object Type = null, object Id = null, object Tag = null, object Visible = null, object Recursive = null) =>
-            FindControls(Type, Id, Tag, Visible)?.FirstOrDefault();
-
-        public List<CommandBarControl> FindControls(object Type = null, object Id = null, object Tag = null, object Visible = null)
-        {
-            var found = _bars.SelectMany(b => b.Controls.Flatten())
-                .Where(c => !(Tag is string t) || c.Tag == t)
-                .Where(c => !(Visible is bool v) || c.Visible == v).ToList();
-            return found.Count == 0 ? null : found;
-        }
     }
 
     public class CommandBar
@@ -69,10 +58,7 @@ namespace Microsoft.Office.Core
         }
 
         public string Name { get; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
         public CommandBarControls Controls { get; }
-        public void Reset() => Controls.Clear();
     }
 
     public class CommandBarControls : IEnumerable
@@ -100,10 +86,6 @@ namespace Microsoft.Office.Core
         public IEnumerator GetEnumerator() => _items.ToList().GetEnumerator();
 
         internal void Remove(CommandBarControl control) => _items.Remove(control);
-        internal void Clear() => _items.Clear();
-
-        internal IEnumerable<CommandBarControl> Flatten() =>
-            _items.SelectMany(c => new[] { c }.Concat(c is CommandBarPopup p ? p.Controls.Flatten() : Enumerable.Empty<CommandBarControl>())).ToList();
     }
 
     public abstract class CommandBarControl
@@ -202,7 +184,6 @@ namespace Microsoft.Office.Core
         }
 
         public string Id { get; }
-        public bool BuiltIn => false;
         internal bool IsDeleted { get; private set; }
         public string NamespaceURI => _doc.DocumentElement?.NamespaceURI ?? string.Empty;
         public string XML => _doc.DocumentElement == null ? string.Empty : _doc.OuterXml;
@@ -217,9 +198,6 @@ namespace Microsoft.Office.Core
             _doc = doc;
             return true;
         }
-
-        public CustomXMLNodes SelectNodes(string XPath) => new CustomXMLNodes(_doc.SelectNodes(XPath)?.Cast<XmlNode>());
-        public CustomXMLNode SelectSingleNode(string XPath) => CustomXMLNode.Wrap(_doc.SelectSingleNode(XPath));
 
         public void Delete()
         {
@@ -246,16 +224,10 @@ namespace Microsoft.Office.Core
 
         public string BaseName => _node.LocalName;
         public string NamespaceURI => _node.NamespaceURI ?? string.Empty;
-        public string NodeValue { get => _node.Value; set => _node.Value = value; }
         public string Text { get => _node.InnerText; set => _node.InnerText = value; }
-        public string XML => _node.OuterXml;
-        public MsoCustomXMLNodeType NodeType => (MsoCustomXMLNodeType)(int)_node.NodeType;
         public CustomXMLNode FirstChild => Wrap(_node.FirstChild);
-        public CustomXMLNode LastChild => Wrap(_node.LastChild);
-        public CustomXMLNode ParentNode => Wrap(_node is XmlAttribute a ? a.OwnerElement : _node.ParentNode);
         public CustomXMLNodes ChildNodes => new CustomXMLNodes(_node.ChildNodes.Cast<XmlNode>());
         public CustomXMLNodes Attributes => new CustomXMLNodes(_node.Attributes?.Cast<XmlNode>());
-        public bool HasChildNodes() => _node.HasChildNodes;
 
         public void Delete()
         {

@@ -90,7 +90,6 @@ namespace Microsoft.Office.Interop.Excel
         public bool ScreenUpdating { get; set; } = true;
         public bool EnableEvents { get; set; } = true;
         public bool DisplayAlerts { get; set; } = true;
-        public bool Visible { get; set; } = true;
 
         public Workbook ActiveWorkbook => _activeWorkbook;
         public object ActiveSheet => _activeWorkbook?.ActiveSheet;
@@ -376,8 +375,6 @@ namespace Microsoft.Office.Interop.Excel
             SaveTo(System.IO.Path.GetFullPath(target), true);
         }
 
-        public void SaveCopyAs(object Filename) => XlsxIO.Save(this, System.IO.Path.GetFullPath((string)Filename));
-
         private void SaveTo(string fullPath, bool saveAs)
         {
             if (Application.RaiseBeforeSave(this, false))
@@ -466,8 +463,6 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>A made-up window id; a host window may put its own handle here.</summary>
         public int Hwnd { get; set; }
         public object Parent { get; }
-        public string Caption => (Parent as Workbook)?.Name;
-        public void Activate() => ((Workbook)Parent).Activate();
     }
 
     public class WorksheetFunction

@@ -36,7 +36,6 @@ namespace Microsoft.Office.Interop.Excel
         public Range Rows => new Range(Worksheet, _areas, Kind.Rows);
         public Range Columns => new Range(Worksheet, _areas, Kind.Columns);
         public Range EntireRow => new Range(Worksheet, _areas.Select(a => new CellRect(a.R1, 1, a.R2, RangeAddress.MaxCols)).ToList());
-        public Range EntireColumn => new Range(Worksheet, _areas.Select(a => new CellRect(1, a.C1, RangeAddress.MaxRows, a.C2)).ToList());
         public Areas Areas => new Areas(_areas.Select(a => new Range(Worksheet, new List<CellRect> { a })).ToList());
 
         /// <summary>Rows for a Rows collection, columns for a Columns collection, else cells.</summary>
@@ -102,7 +101,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public ResizeIndexer Resize => new ResizeIndexer(this);
-        public OffsetIndexer Offset => new OffsetIndexer(this);
 
         private static CellRect Check(CellRect r)
         {
@@ -133,12 +131,6 @@ namespace Microsoft.Office.Interop.Excel
         public object Value2
         {
             get => Read(c => c?.Value ?? FormulaResult(c));
-            set => Write(value, false);
-        }
-
-        public object Value
-        {
-            get => Value2;
             set => Write(value, false);
         }
 
@@ -445,9 +437,7 @@ namespace Microsoft.Office.Interop.Excel
         private readonly List<Range> _items;
         internal Areas(List<Range> items) { _items = items; }
         public int Count => _items.Count;
-        [System.Runtime.CompilerServices.IndexerName("_Default")]
         public Range this[int Index] => _items[Index - 1];
-        public Range Item(int Index) => _items[Index - 1];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -468,14 +458,6 @@ namespace Microsoft.Office.Interop.Excel
         private readonly Range _range;
         internal ResizeIndexer(Range range) { _range = range; }
         public Range this[object RowSize, object ColumnSize = null] => _range.get_Resize(RowSize, ColumnSize);
-    }
-
-    /// <summary>Gives `range.Offset[rows, cols]`.</summary>
-    public struct OffsetIndexer
-    {
-        private readonly Range _range;
-        internal OffsetIndexer(Range range) { _range = range; }
-        public Range this[object RowOffset, object ColumnOffset = null] => _range.get_Offset(RowOffset, ColumnOffset);
     }
 
     /// <summary>Excel's displayed text for a value under a number format (General, 0.00, #,##0, 0%, dates).</summary>

@@ -330,8 +330,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public int Count => Items.Count;
         public Comment Item(int Index) => Items[Index - 1];
-        [System.Runtime.CompilerServices.IndexerName("_Default")]
-        public Comment this[int Index] => Item(Index);
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
@@ -393,10 +391,8 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal Font(Range range) : base(range, "Font.") { }
         public object Bold { get => Get("Bold", false); set => Set("Bold", value); }
-        public object Italic { get => Get("Italic", false); set => Set("Italic", value); }
         /// <summary>OLE BGR colour as a double.</summary>
         public object Color { get => Get("Color", 0d); set => Set("Color", Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
-        public object Size { get => Get("Size", 11d); set => Set("Size", value); }
     }
 
     public class Interior : FormatPart

@@ -43,9 +43,6 @@ namespace Microsoft.Office.Tools.Ribbon
         public RibbonButton CreateRibbonButton() => new RibbonButton();
         public RibbonToggleButton CreateRibbonToggleButton() => new RibbonToggleButton();
         public RibbonSplitButton CreateRibbonSplitButton() => new RibbonSplitButton();
-        public RibbonMenu CreateRibbonMenu() => new RibbonMenu();
-        public RibbonSeparator CreateRibbonSeparator() => new RibbonSeparator();
-        public RibbonCheckBox CreateRibbonCheckBox() => new RibbonCheckBox();
     }
 
     public abstract class RibbonCollectionBase
@@ -167,12 +164,10 @@ namespace Microsoft.Office.Tools.Ribbon
     {
         public string Label { get => Get<string>(nameof(Label)); set => Set(nameof(Label), value); }
         public Image Image { get => Get<Image>(nameof(Image)); set => Set(nameof(Image), value); }
-        public string OfficeImageId { get => Get<string>(nameof(OfficeImageId)); set => Set(nameof(OfficeImageId), value); }
         public bool Enabled { get => Get(nameof(Enabled), true); set => Set(nameof(Enabled), value); }
         public bool Visible { get => Get(nameof(Visible), true); set => Set(nameof(Visible), value); }
         public string ScreenTip { get => Get<string>(nameof(ScreenTip)); set => Set(nameof(ScreenTip), value); }
         public string SuperTip { get => Get<string>(nameof(SuperTip)); set => Set(nameof(SuperTip), value); }
-        public string KeyTip { get => Get<string>(nameof(KeyTip)); set => Set(nameof(KeyTip), value); }
         public RibbonControlSize ControlSize { get => Get(nameof(ControlSize), RibbonControlSize.RibbonControlSizeRegular); set => Set(nameof(ControlSize), value); }
         public bool ShowImage { get => Get(nameof(ShowImage), false); set => Set(nameof(ShowImage), value); }
         public bool ShowLabel { get => Get(nameof(ShowLabel), true); set => Set(nameof(ShowLabel), value); }
@@ -217,19 +212,10 @@ namespace Microsoft.Office.Tools.Ribbon
         }
     }
 
-    public class RibbonCheckBox : RibbonToggleButton { }
-
-    public class RibbonSeparator : RibbonControl { }
-
-    public class RibbonMenu : RibbonControl
+    public class RibbonSplitButton : RibbonControl
     {
-        public RibbonMenu() { Items = new RibbonComponentCollection<RibbonControl>(this); }
+        public RibbonSplitButton() { Items = new RibbonComponentCollection<RibbonControl>(this); }
         public RibbonComponentCollection<RibbonControl> Items { get; }
         internal override IEnumerable<RibbonComponent> Descendants() => Items.SelectMany(i => new RibbonComponent[] { i }.Concat(i.Descendants()));
-    }
-
-    public class RibbonSplitButton : RibbonMenu
-    {
-        public bool ButtonEnabled { get => Get(nameof(ButtonEnabled), true); set => Set(nameof(ButtonEnabled), value); }
     }
 }
