@@ -83,13 +83,13 @@ namespace Microsoft.Office.Interop.Excel
         public Workbooks Workbooks { get; }
         public WorksheetFunction WorksheetFunction { get; }
         public Microsoft.Office.Core.CommandBars CommandBars { get; }
-        public int Hwnd { get; }
+        /// <summary>A made-up window id; a host window may put its own handle here.</summary>
+        public int Hwnd { get; set; }
         public string UserName { get; set; } = Environment.UserName;
         public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
         public bool ScreenUpdating { get; set; } = true;
         public bool EnableEvents { get; set; } = true;
         public bool DisplayAlerts { get; set; } = true;
-        public bool Visible { get; set; } = true;
 
         public Workbook ActiveWorkbook => _activeWorkbook;
         public object ActiveSheet => _activeWorkbook?.ActiveSheet;
@@ -330,6 +330,8 @@ namespace Microsoft.Office.Interop.Excel
             return sheet;
         }
 
+        internal void SetActiveSheetRaw(Worksheet sheet) => _activeSheet = sheet;
+
         internal void SetActiveSheet(Worksheet sheet)
         {
             if (!ReferenceEquals(Application.ActiveWorkbook, this))
@@ -372,8 +374,6 @@ namespace Microsoft.Office.Interop.Excel
                 target = FullName;
             SaveTo(System.IO.Path.GetFullPath(target), true);
         }
-
-        public void SaveCopyAs(object Filename) => XlsxIO.Save(this, System.IO.Path.GetFullPath((string)Filename));
 
         private void SaveTo(string fullPath, bool saveAs)
         {
@@ -460,10 +460,9 @@ namespace Microsoft.Office.Interop.Excel
             Hwnd = Application.NextHwnd();
         }
 
-        public int Hwnd { get; }
+        /// <summary>A made-up window id; a host window may put its own handle here.</summary>
+        public int Hwnd { get; set; }
         public object Parent { get; }
-        public string Caption => (Parent as Workbook)?.Name;
-        public void Activate() => ((Workbook)Parent).Activate();
     }
 
     public class WorksheetFunction

@@ -168,6 +168,8 @@ namespace Microsoft.Office.Interop.Excel
                     && !Workbook.SheetList.Any(s => !ReferenceEquals(s, this) && s.Visible == XlSheetVisibility.xlSheetVisible))
                     throw new InvalidOperationException("A workbook must keep at least one visible sheet.");
                 _visible = value;
+                if (value != XlSheetVisibility.xlSheetVisible && ReferenceEquals(Workbook.ActiveSheet, this))
+                    Workbook.SetActiveSheet(Workbook.SheetList.First(s => s.Visible == XlSheetVisibility.xlSheetVisible));
             }
         }
 
@@ -316,21 +318,19 @@ namespace Microsoft.Office.Interop.Excel
         public Range this[object Cell1, object Cell2 = null] => _sheet.get_Range(Cell1, Cell2);
     }
 
+    /// <summary>The sheet's comments in row order, read live (deleting one shifts the later indexes).</summary>
     public class Comments : IEnumerable
     {
-        private readonly List<Comment> _items;
+        private readonly Worksheet _sheet;
 
-        internal Comments(Worksheet sheet)
-        {
-            _items = sheet.AllCells.Where(c => c.Comment != null).OrderBy(c => c.Row).ThenBy(c => c.Col)
-                .Select(c => c.Comment).ToList();
-        }
+        internal Comments(Worksheet sheet) { _sheet = sheet; }
 
-        public int Count => _items.Count;
-        public Comment Item(int Index) => _items[Index - 1];
-        [System.Runtime.CompilerServices.IndexerName("_Default")]
-        public Comment this[int Index] => Item(Index);
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        private List<Comment> Items => _sheet.AllCells.Where(c => c.Comment != null).OrderBy(c => c.Row).ThenBy(c => c.Col)
+            .Select(c => c.Comment).ToList();
+
+        public int Count => Items.Count;
+        public Comment Item(int Index) => Items[Index - 1];
+        public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
     public class Comment
@@ -391,10 +391,8 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal Font(Range range) : base(range, "Font.") { }
         public object Bold { get => Get("Bold", false); set => Set("Bold", value); }
-        public object Italic { get => Get("Italic", false); set => Set("Italic", value); }
         /// <summary>OLE BGR colour as a double.</summary>
         public object Color { get => Get("Color", 0d); set => Set("Color", Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
-        public object Size { get => Get("Size", 11d); set => Set("Size", value); }
     }
 
     public class Interior : FormatPart
