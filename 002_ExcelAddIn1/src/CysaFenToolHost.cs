@@ -222,7 +222,9 @@ namespace ExcelAddIn1
                 if (!IsAuthorized(request.Headers["Authorization"]))
                     throw new ToolHostException(401, "unauthorized", "A valid bearer token is required.");
 
-                string[] segments = request.Url.AbsolutePath
+                // The raw target is split before unescaping, so an id holding an escaped '/'
+                // stays one segment (Mono's Url.AbsolutePath is already unescaped).
+                string[] segments = (request.RawUrl ?? string.Empty).Split('?')[0]
                     .Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(Uri.UnescapeDataString)
                     .ToArray();
@@ -723,15 +725,32 @@ namespace ExcelAddIn1
             return DescribeRun(session.Manifest);
         }
 
+        /// <summary>
+        /// A run not held by this Excel session is cancelled in the workbook state directly, so
+        /// cancelling never needs its documents loaded.
+        /// </summary>
         private object CancelRun(string runId, JsonObject body)
         {
+            const string Message = "Cancelled by the invoking MCP client; pending proposals were not committed.";
             Excel.Workbook workbook = RequireWorkbook(body);
-            CysaFenToolHostSession session = RequireSession(workbook, runId);
-            if (string.Equals(session.Manifest.Status, "cancelled", StringComparison.OrdinalIgnoreCase))
-                return DescribeRun(session.Manifest);
-            RequireOpen(session);
+            CysaFenToolHostSession session = FindSession(runId, workbook);
+            CysaFenAgentRunManifest manifest = session?.Manifest;
+            if (manifest == null && !CysaFenCellLinkService.Instance.TryGetAgentRun(workbook, runId, out manifest))
+                throw new ToolHostException(404, "run_not_found", "Agent run '" + runId + "' does not exist.");
+            if (string.Equals(manifest.Status, "cancelled", StringComparison.OrdinalIgnoreCase))
+                return DescribeRun(manifest);
+            if (!IsOpen(manifest))
+                throw new ToolHostException(409, "run_closed", "Agent run '" + runId + "' is " + manifest.Status + ".");
+            if (session == null)
+            {
+                MarkClosed(manifest, "cancelled", Message);
+                if (!CysaFenCellLinkService.Instance.UpsertAgentRun(workbook, manifest))
+                    throw new ToolHostException(500, "save_failed", "The agent run could not be stored in the workbook state.");
+                return DescribeRun(manifest);
+            }
+
             session.SyncManifest();
-            Close(workbook, session, "cancelled", "Cancelled by the invoking MCP client; pending proposals were not committed.");
+            Close(workbook, session, "cancelled", Message);
             return DescribeRun(session.Manifest);
         }
 
@@ -956,6 +975,9 @@ namespace ExcelAddIn1
         /// </summary>
         private void ExpireLeases()
         {
+            lock (_sessions)
+                if (_sessions.Count == 0)
+                    return;
             if (_disposed || Interlocked.Exchange(ref _leaseCheckRunning, 1) == 1)
                 return;
             try
@@ -991,14 +1013,19 @@ namespace ExcelAddIn1
 
         private void Close(Excel.Workbook workbook, CysaFenToolHostSession session, string status, string message)
         {
-            session.Manifest.Status = status;
-            session.Manifest.StatusMessage = message;
-            session.Manifest.CompletedUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
-            session.Manifest.LeaseExpiresUtc = null;
+            MarkClosed(session.Manifest, status, message);
             ReleaseGate(session);
             Persist(workbook, session);
             lock (_sessions)
                 _sessions.Remove(session.RunId);
+        }
+
+        private static void MarkClosed(CysaFenAgentRunManifest manifest, string status, string message)
+        {
+            manifest.Status = status;
+            manifest.StatusMessage = message;
+            manifest.CompletedUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
+            manifest.LeaseExpiresUtc = null;
         }
 
         private static void ReleaseGate(CysaFenToolHostSession session)
