@@ -57,6 +57,8 @@ namespace Microsoft.Office.Tools
         public event EventHandler Startup;
         public event EventHandler Shutdown;
 
+        /// <summary>The factory the host made the add-in with; the host window reads it.</summary>
+        internal Factory HostFactory => _factory;
         protected IServiceProvider ServiceProvider { get; }
         public string PrimaryCookie { get; }
         public string Identifier { get; }
