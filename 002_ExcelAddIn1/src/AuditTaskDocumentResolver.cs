@@ -331,13 +331,12 @@ namespace ExcelAddIn1
 
             try
             {
-                // requireFilledRows is false so a peek never fails just because the mapped range
-                // has no data rows.
+                // expandToFilledRegion is false so a peek reads the mapped range as it stands.
                 snapshot = ExcelAgentToolService.CaptureNamedRange(
                     excel,
                     worksheetName.Trim(),
                     rangeAddress.Trim(),
-                    requireFilledRows: false);
+                    expandToFilledRegion: false);
                 return snapshot != null;
             }
             catch

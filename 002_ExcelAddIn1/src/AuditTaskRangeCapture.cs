@@ -35,18 +35,16 @@ namespace ExcelAddIn1
 
             snapshot = ExcelAgentToolService.CaptureSelectedRange(
                 excel,
-                includeHeaders: true,
-                requireFilledRows: requireFilled);
+                expandToFilledRegion: requireFilled);
 
             // Invoice extraction may not require filled rows, so a click on one filled cell would
-            // capture only that cell; recapturing with requireFilledRows expands it to the
+            // capture only that cell; recapturing with expandToFilledRegion expands it to the
             // surrounding filled block.
             if (IsInvoiceExtraction(taskType) && IsSingleFilledCell(snapshot))
             {
                 snapshot = ExcelAgentToolService.CaptureSelectedRange(
                     excel,
-                    includeHeaders: true,
-                    requireFilledRows: true);
+                    expandToFilledRegion: true);
             }
 
             if (snapshot == null)
@@ -104,7 +102,7 @@ namespace ExcelAddIn1
                     excel,
                     worksheetName.Trim(),
                     rangeAddress.Trim(),
-                    requireFilledRows: taskType == null || taskType.RequiresFilledRows);
+                    expandToFilledRegion: taskType == null || taskType.RequiresFilledRows);
 
                 // Same single-cell recapture as the selection path, so both entry points treat
                 // invoice extraction alike.
@@ -114,7 +112,7 @@ namespace ExcelAddIn1
                         excel,
                         worksheetName.Trim(),
                         rangeAddress.Trim(),
-                        requireFilledRows: true);
+                        expandToFilledRegion: true);
                 }
             }
             catch (Exception ex)

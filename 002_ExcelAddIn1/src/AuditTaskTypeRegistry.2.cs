@@ -153,9 +153,8 @@ namespace ExcelAddIn1
             if (!IsGerman(uiLanguage))
             {
                 // This asks for missing fields to be left blank with no write proposal. The shared
-                // instructions ask for an empty-value write instead. Both reach a task whenever
-                // includeInvoiceScopeGuidance is set, so check the two together before editing
-                // either.
+                // instructions ask for an empty-value write instead. Both reach the sheet-scoped
+                // invoice_extraction task, so check the two together before editing either.
                 return "In a prepared document table, each row belongs to the document in its Document column. In an existing invoice register, match rows using filenames, invoice numbers, vendors and amounts. Write only into empty cells inside the frozen range and preserve existing values. For missing fields, leave the cell blank without a write proposal.";
             }
 
@@ -181,9 +180,7 @@ namespace ExcelAddIn1
                     false,
                     "excel_agent",
                     AuditTaskTypeMaturity.Verified,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: false),
+                    usesSheetDocumentScope: false),
                 new AuditTaskTypeDefinition(
                     InvoiceExtractionKey,
                     () => UiLocalization.T("Invoice Extraction", "Rechnungsextraktion", "Factuurextractie"),
@@ -193,9 +190,7 @@ namespace ExcelAddIn1
                     true,
                     InvoiceExtractionKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: false,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: true),
+                    usesSheetDocumentScope: true),
                 new AuditTaskTypeDefinition(
                     DocumentTableKey,
                     () => UiLocalization.T("Document Data Extraction", "Datenextraktion aus Dokumenten", "Gegevensextractie uit documenten"),
@@ -205,9 +200,7 @@ namespace ExcelAddIn1
                     false,
                     DocumentTableKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: false),
+                    usesSheetDocumentScope: false),
                 new AuditTaskTypeDefinition(
                     TestOfDetailsKey,
                     () => UiLocalization.T("Test of Details", "Einzelfallpruefung", "Detailtest"),
@@ -217,9 +210,7 @@ namespace ExcelAddIn1
                     true,
                     TestOfDetailsKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: true),
+                    usesSheetDocumentScope: true),
                 new AuditTaskTypeDefinition(
                     ThreeWayMatchKey,
                     () => UiLocalization.T("Three-Way Match", "Dreifach-Abgleich", "Three-way match"),
@@ -229,9 +220,7 @@ namespace ExcelAddIn1
                     true,
                     ThreeWayMatchKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: true),
+                    usesSheetDocumentScope: true),
                 new AuditTaskTypeDefinition(
                     ReviewerSummaryKey,
                     () => UiLocalization.T("Reviewer Summary", "Reviewer-Zusammenfassung", "Reviewersamenvatting"),
@@ -241,9 +230,7 @@ namespace ExcelAddIn1
                     true,
                     ReviewerSummaryKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: false,
-                    includeInvoiceScopeGuidance: false,
-                    offerFullDocumentPass: false),
+                    usesSheetDocumentScope: false),
                 new AuditTaskTypeDefinition(
                     VoucherTestKey,
                     () => UiLocalization.T("Voucher Test", "Belegprüfung", "Voucher Test"),
@@ -253,9 +240,7 @@ namespace ExcelAddIn1
                     true,
                     LegacyVoucherTestKey,
                     AuditTaskTypeMaturity.Verified,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: true),
+                    usesSheetDocumentScope: true),
                 new AuditTaskTypeDefinition(
                     ConfirmationTestKey,
                     () => UiLocalization.T("Confirmations", "Saldenbestaetigungen", "Saldobevestigingen"),
@@ -265,9 +250,7 @@ namespace ExcelAddIn1
                     true,
                     ConfirmationTestKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: true),
+                    usesSheetDocumentScope: true),
                 new AuditTaskTypeDefinition(
                     FsTieOutKey,
                     () => UiLocalization.T("FS Tie-Out", "Zahlenspiegel", "Cijferaansluiting"),
@@ -277,9 +260,7 @@ namespace ExcelAddIn1
                     true,
                     FsTieOutKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: false),
+                    usesSheetDocumentScope: false),
                 new AuditTaskTypeDefinition(
                     FixedAssetTestKey,
                     () => UiLocalization.T("Fixed Assets & Depreciation", "Anlagenzugaenge & AfA", "Vaste activa & afschrijving"),
@@ -289,9 +270,7 @@ namespace ExcelAddIn1
                     true,
                     FixedAssetTestKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: true),
+                    usesSheetDocumentScope: true),
                 new AuditTaskTypeDefinition(
                     CutoffTestKey,
                     () => UiLocalization.T("Cut-Off Testing", "Periodenabgrenzung", "Cut-off toetsing"),
@@ -301,9 +280,7 @@ namespace ExcelAddIn1
                     true,
                     CutoffTestKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: true),
+                    usesSheetDocumentScope: true),
                 new AuditTaskTypeDefinition(
                     AttributeTestKey,
                     () => UiLocalization.T("Control Attribute Testing", "IKS-Attributpruefung", "Attribuuttoetsing"),
@@ -313,9 +290,7 @@ namespace ExcelAddIn1
                     true,
                     AttributeTestKey,
                     AuditTaskTypeMaturity.Preview,
-                    includeDocumentScopeGuidance: true,
-                    includeInvoiceScopeGuidance: true,
-                    offerFullDocumentPass: true),
+                    usesSheetDocumentScope: true),
             };
         }
 

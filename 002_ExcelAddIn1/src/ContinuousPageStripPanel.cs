@@ -1814,8 +1814,8 @@ namespace ExcelAddIn1
             _documentManager.PrefetchPdfPageWindow(
                 _document,
                 primaryAnchor,
-                belowCount: Math.Max(islandBelow, 6),
-                aboveCount: Math.Max(islandAbove, 4));
+                pagesAhead: Math.Max(islandBelow, 6),
+                pagesBehind: Math.Max(islandAbove, 4));
         }
 
         #endregion

@@ -133,7 +133,7 @@ namespace ExcelAddIn1
 
         public static ExcelAgentToolService CreateToolService(ImageViewerControl viewer, AuditTask task, AuditTaskRunRequest request, IEnumerable<DocumentEntry> documents, CysaFenAgentTaskManifest persisted)
         {
-            var service = new ExcelAgentToolService(viewer, documents, request.CapturedRange, task.TaskType.AllowExcelWrites, task.TaskType.CaptureRowOutcomes, includeRangeCellsInDocumentRows: false, shareProposalMode: false);
+            var service = new ExcelAgentToolService(viewer, documents, request.CapturedRange, task.TaskType.AllowExcelWrites, task.TaskType.CaptureRowOutcomes);
             // Restores proposals from an earlier run of this task; with no manifest or no saved
             // JSON the service starts empty.
             ExcelAgentRunResult before = CysaFenToolHostSession.Deserialize<ExcelAgentRunResult>(persisted?.ProposalJson);

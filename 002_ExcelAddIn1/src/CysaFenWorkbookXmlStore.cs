@@ -601,10 +601,9 @@ namespace ExcelAddIn1
             error = null;
             try
             {
-                // The XML is written indented, but the body is re-serialized with
-                // DisableFormatting, so only the declaration line and a newline precede the
-                // compact body.
-                XDocument doc = state.ToXDocument(indented: true);
+                // The body is serialized with DisableFormatting, so only the declaration line and
+                // a newline precede the compact body.
+                XDocument doc = state.ToXDocument();
                 xml = doc.Declaration != null
                     ? doc.Declaration.ToString() + Environment.NewLine + doc.ToString(SaveOptions.DisableFormatting)
                     : doc.ToString(SaveOptions.DisableFormatting);

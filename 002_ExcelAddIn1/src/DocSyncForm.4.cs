@@ -505,7 +505,7 @@ namespace ExcelAddIn1
 					{
 						if (!ShouldPreserveSourceCell(mapping.OutputColumnIndex))
 						{
-							ClearCellLink(worksheet, row, mapping.OutputColumnIndex, clearComment: true);
+							ClearCellLink(worksheet, row, mapping.OutputColumnIndex, clearValue: true);
 							touchedOutputCells.Add((row, mapping.OutputColumnIndex));
 						}
 						continue;
@@ -637,7 +637,7 @@ namespace ExcelAddIn1
 				if (currentPreservedSourceCells.Contains(touched))
 					continue;
 
-				ClearCellLink(worksheet, touched.Row, touched.ColumnIndex, clearComment: true);
+				ClearCellLink(worksheet, touched.Row, touched.ColumnIndex, clearValue: true);
 			}
 		}
 

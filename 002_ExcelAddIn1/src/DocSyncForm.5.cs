@@ -264,7 +264,7 @@ namespace ExcelAddIn1
 
             try
             {
-                CysaFenCellLinkService.Instance.RemoveByCell(range, removeMetadata: true);
+                CysaFenCellLinkService.Instance.RemoveByCell(range, deleteAnchor: true);
             }
             catch
             {
@@ -985,7 +985,7 @@ namespace ExcelAddIn1
                 ShowCandidatePreviewHighlight(candidate.Document, targetPage, rect);
                 // The permanent preview box stays until cleared, while the flash briefly draws
                 // attention to it.
-                _viewer.FlashDocumentHighlight(targetPage, rect, Color.FromArgb(220, SnipColors.Text), duration: 900, delay: 120);
+                _viewer.FlashDocumentHighlight(targetPage, rect, Color.FromArgb(220, SnipColors.Text), durationMs: 900, intervalMs: 120);
             }
             catch
             {

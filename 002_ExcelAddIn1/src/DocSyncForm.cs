@@ -94,7 +94,7 @@ namespace ExcelAddIn1
         /// Output cells the last run wrote, tied to the workbook path and sheet name stored above
         /// them.
         /// </summary>
-        private readonly HashSet<(int Row, int Column)> _lastRunTouchedOutputCells = new HashSet<(int Row, int Column)>();
+        private readonly HashSet<(int Row, int ColumnIndex)> _lastRunTouchedOutputCells = new HashSet<(int Row, int ColumnIndex)>();
         private readonly List<DocSyncGroupDefinition> _documentGroups = new List<DocSyncGroupDefinition>();
         private string _activeDocumentGroupId;
         private string _documentListDisplayedGroupId;
@@ -266,7 +266,7 @@ namespace ExcelAddIn1
             LoadPresets();
             EnsureDocumentGroupsInitialized();
             RefreshDocumentList();
-            RefreshSampleRangeFromSelection(initializeMappings: true);
+            RefreshSampleRangeFromSelection();
             SetActiveStep(1);
             UpdateRunCommandButtons();
 

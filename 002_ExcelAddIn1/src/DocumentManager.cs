@@ -2369,8 +2369,8 @@ namespace ExcelAddIn1
                 startNode = await _ocrService.StartDocumentInitAsync(
                     doc.WorkingPath,
                     startPage: firstSourcePage,
-                    totalPages: sourceTotalPages,
-                    imageOcr: false).ConfigureAwait(false);
+                    count: sourceTotalPages,
+                    includeImageOcr: false).ConfigureAwait(false);
             }
             catch (Exception)
             {

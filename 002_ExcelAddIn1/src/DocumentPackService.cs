@@ -965,7 +965,7 @@ namespace ExcelAddIn1
             {
                 if ((viewer.DocumentManager?.Count ?? 0) == 0 && packPaths != null && packPaths.Count > 0)
                 {
-                    viewer.LoadDocuments(packPaths, bringToFront: true);
+                    viewer.LoadDocuments(packPaths);
                 }
 
                 return;
@@ -1032,7 +1032,7 @@ namespace ExcelAddIn1
                 // The viewer is cleared first so the reload does not stack duplicates on top of
                 // documents already open.
                 viewer.ClearDocuments();
-                viewer.LoadDocuments(loadPaths, bringToFront: true);
+                viewer.LoadDocuments(loadPaths);
                 string workbookName = null;
                 try
                 {

@@ -838,7 +838,7 @@ namespace ExcelAddIn1
                     {
                         try
                         {
-                            if (CysaFenCellLinkService.Instance.RemoveByCell(cell, saveState: true))
+                            if (CysaFenCellLinkService.Instance.RemoveByCell(cell))
                             {
                                 snipsRemoved++;
                             }

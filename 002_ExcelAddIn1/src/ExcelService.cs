@@ -1689,7 +1689,7 @@ namespace ExcelAddIn1
             {
                 // The link and its snip are removed first. A failure here does not stop the
                 // clearing of the comment and contents.
-                CysaFenCellLinkService.Instance.RemoveByCell(cell, deleteSnip: true);
+                CysaFenCellLinkService.Instance.RemoveByCell(cell);
             }
             catch
             {

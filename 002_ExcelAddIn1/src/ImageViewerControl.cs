@@ -261,8 +261,8 @@ namespace ExcelAddIn1
                 {
                     await ProcessSelectionRectangleAsync(rect, endpoint).ConfigureAwait(true);
                 },
-                isPointOverExistingSnip: IsSnipAtClientPoint,
-                isPointInsidePersistedHighlightInteriorOrLabel: IsSnipAtClientPoint);
+                suppressLeftSelectionAtPoint: IsSnipAtClientPoint,
+                suppressRightSelectionAtPoint: IsSnipAtClientPoint);
 
             // Puts the control into its single-page baseline layout. This must run after
             // SelectionHandler exists, because it clears SelectionHandler.InputSuspended.
@@ -479,9 +479,7 @@ namespace ExcelAddIn1
             pageIndex = Math.Max(1, Math.Min(pageIndex, doc.PageCount));
             currentPage = pageIndex;
             _continuousStrip.SeedPageSizeEstimateForPage(pageIndex);
-            // forceRebase: true is used for user-driven jumps. The restore variant below passes
-            // false.
-            _continuousStrip.ScrollParentToPage(scrollPanel, pageIndex, landAtBottom, forceRebase: true);
+            _continuousStrip.ScrollParentToPage(scrollPanel, pageIndex, landAtBottom);
             PrefetchPdfTextWindow(doc, pageIndex);
             try { State.ZoomFactor = imageViewer.Zoom / 100f; } catch { }
         }
@@ -496,7 +494,7 @@ namespace ExcelAddIn1
             pageIndex = Math.Max(1, Math.Min(pageIndex, doc.PageCount));
             currentPage = pageIndex;
             _continuousStrip.SeedPageSizeEstimateForPage(pageIndex);
-            _continuousStrip.ScrollParentToPage(scrollPanel, pageIndex, landAtBottom, forceRebase: false);
+            _continuousStrip.ScrollParentToPage(scrollPanel, pageIndex, landAtBottom);
             PrefetchPdfTextWindow(doc, pageIndex);
             try { State.ZoomFactor = imageViewer.Zoom / 100f; } catch { }
         }
@@ -764,7 +762,7 @@ namespace ExcelAddIn1
                 ? CalculateInitialFitZoomPercent(bmpForStrip, vwEarly, vhEarly, reserveWidthForNativeVerticalScrollbar: false)
                 : 100;
 
-            _continuousStrip.SetDocument(doc, DocumentManager, initialZoomPercent: initialContinuousZoom);
+            _continuousStrip.SetDocument(doc, DocumentManager, zoomPercent: initialContinuousZoom);
             imageViewer.Zoom = initialContinuousZoom;
 
             // The scrollbar is attached before layout and the first scroll, because scrolling goes
@@ -856,7 +854,7 @@ namespace ExcelAddIn1
             {
                 // The strip's document reference is released so it stops rendering or holding that
                 // document's pages.
-                _continuousStrip.SetDocument(null, null);
+                _continuousStrip.SetDocument(null, null, _continuousStrip.ZoomPercent);
                 _continuousStrip.Visible = false;
             }
 
@@ -936,8 +934,8 @@ namespace ExcelAddIn1
                 // Keeps five pages ahead and two behind prefetched, and trims rendered pages
                 // outside eight ahead and two behind. Failures are ignored because prefetching is
                 // optional.
-                DocumentManager?.PrefetchPdfPageWindow(doc, page, forwardCount: 5, backwardCount: 2);
-                DocumentManager?.TrimRenderedPdfPagesAround(doc, page, forwardKeep: 8, backwardKeep: 2);
+                DocumentManager?.PrefetchPdfPageWindow(doc, page, pagesAhead: 5, pagesBehind: 2);
+                DocumentManager?.TrimRenderedPdfPagesAround(doc, page, pagesAhead: 8, pagesBehind: 2);
             }
             catch { }
         }
@@ -1337,7 +1335,7 @@ namespace ExcelAddIn1
             // position is clamped at 0.
             var newScrollX = Math.Max(0, _continuousStripPanScrollStart.X - deltaX);
             var newScrollY = Math.Max(0, _continuousStripPanScrollStart.Y - deltaY);
-            _continuousStrip.SetLogicalScrollPosition(scrollPanel, newScrollX, newScrollY, requireFreshViewport: true, allowBoundaryRelayout: false, phase: ContinuousScrollPhase.UserScrolling);
+            _continuousStrip.SetLogicalScrollPosition(scrollPanel, newScrollX, newScrollY, notifyVisiblePageChanged: true, allowRebase: false, sourcePhase: ContinuousScrollPhase.UserScrolling);
         }
 
         private void EndContinuousStripPan()
@@ -1748,7 +1746,7 @@ namespace ExcelAddIn1
         {
             _zoomController?.ApplyZoomPreference();
             _interactionController?.RefreshSelectionVisual();
-            _navigationPanel?.ApplyConfiguredAutoMoveDirection(clearSelectionState: true);
+            _navigationPanel?.ApplyConfiguredAutoMoveDirection();
             _interactionController?.SetSnipAutoMoveDirection(_navigationPanel?.AutoMoveDirection ?? SnipAutoMoveDirection.Down);
             if (_continuousScrollActive && _continuousStrip != null)
                 _continuousStrip.NotifyScrollSpeedPreferenceChanged();

@@ -445,7 +445,7 @@ namespace ExcelAddIn1
             var swInit = Stopwatch.StartNew();
             try
             {
-                await _host.DocumentManager.InitializeDocumentsAsync(documentPaths, includeImages: true);
+                await _host.DocumentManager.InitializeDocumentsAsync(documentPaths);
                 CysaFenDebugLog.LogTiming("DocLoad", "InitializeDocumentsAsync", swInit.ElapsedMilliseconds, $"docs={documentPaths?.Count ?? 0}");
                 await PrefetchEmbeddedTextForOpenDocumentsAsync(documentPaths);
 
@@ -577,8 +577,8 @@ namespace ExcelAddIn1
                             bool isActive = status?.IsActive ?? false;
                             _host.NavigationPanel?.SetImageOcrLoading(isActive);
                         },
-                        pollDelayMs: 1200,
-                        maxTotalPollMs: 240_000);
+                        pollIntervalMs: 1200,
+                        timeoutMs: 240_000);
                 }
             }
             catch (Exception)
@@ -615,8 +615,8 @@ namespace ExcelAddIn1
 
                         _host.NavigationPanel?.SetImageOcrLoading(isActive);
                     },
-                    pollDelayMs: 1200,
-                    maxTotalPollMs: 240_000);
+                    pollIntervalMs: 1200,
+                    timeoutMs: 240_000);
             }
             catch (Exception)
             {

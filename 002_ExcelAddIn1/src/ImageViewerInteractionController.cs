@@ -1957,7 +1957,7 @@ namespace ExcelAddIn1
                     ? SnipTickKey
                     : SnipErrorKey;
 
-            _host.ExcelService.WriteOcrResult(targetCell, markerText, rect, markerColor, page, filePath, applyCellColor: true, sumFormulaToSet: null);
+            _host.ExcelService.WriteOcrResult(targetCell, markerText, rect, markerColor, page, filePath, applyCellColor: true, formulaOverride: null);
             FormatStatusSnipCell(targetCell, markerColor);
 
             if (existingHighlight != null)
@@ -2436,7 +2436,7 @@ namespace ExcelAddIn1
                 return false;
             }
 
-            if (!_host.ExcelService.WriteTableData(targetCell, adjustment.Table, realRect, c, selectionPage, selectionFilePath, endpoint, adjustment.StraightBoundaries, rowCount: 0, columnCount: 0, normalizedColumnSeparators: adjustment.Separators))
+            if (!_host.ExcelService.WriteTableData(targetCell, adjustment.Table, realRect, c, selectionPage, selectionFilePath, endpoint, adjustment.StraightBoundaries, extendClearPriorRows: 0, extendClearPriorColumns: 0, normalizedColumnSeparators: adjustment.Separators))
             {
                 return false;
             }
@@ -2709,10 +2709,10 @@ namespace ExcelAddIn1
                 .Select(e =>
                 {
                     var bounds = e.Bbox!.GetBounds();
-                    float minX = bounds.MinX;
-                    float maxX = bounds.MaxX;
-                    float minY = bounds.MinY;
-                    float maxY = bounds.MaxY;
+                    float minX = bounds.minX;
+                    float maxX = bounds.maxX;
+                    float minY = bounds.minY;
+                    float maxY = bounds.maxY;
                     float cx = (minX + maxX) / 2f;
                     float cy = (minY + maxY) / 2f;
                     return new ManualWord
@@ -3357,7 +3357,7 @@ namespace ExcelAddIn1
             }
 
             var color = highlight.Color.IsEmpty ? _host.ExcelService.GetColorForCell(targetCell) : highlight.Color;
-            _host.ExcelService.WriteOcrResult(targetCell, finalText, highlight.Rect, color, currentPage, currentFilePath, applyCellColor: false, sumFormulaToSet: formulaToSet);
+            _host.ExcelService.WriteOcrResult(targetCell, finalText, highlight.Rect, color, currentPage, currentFilePath, applyCellColor: false, formulaOverride: formulaToSet);
             highlight.Page = currentPage;
             highlight.Color = color;
             highlight.SnipEndpoint = endpoint;
@@ -3791,7 +3791,7 @@ namespace ExcelAddIn1
             var refreshedPageData = document.GetOcrData(pageIndex);
             if (refreshedPageData?.TextElements == null || refreshedPageData.TextElements.Count == 0)
             {
-                var pageWindowTask = dm.EnsurePdfPageWindowLoadedAsync(document, pageIndex, prefetchRadius: 1);
+                var pageWindowTask = dm.EnsurePdfPageWindowLoadedAsync(document, pageIndex - 1, count: 3);
                 // Waits at most the fixed limit. If the page load finishes first, it is awaited so
                 // its exceptions are observed and ignored. Otherwise it keeps running in the
                 // background.

@@ -4485,15 +4485,13 @@ namespace ExcelAddIn1
 
             var linkService = new ExcelService();
             var stored = linkService.AddOrUpdateCellLink(
-                cell: outputCell,
-                rect: rect,
-                color: highlight.Color,
+                targetCell: outputCell,
+                realRect: rect,
+                cellColor: highlight.Color,
                 page: page,
-                imagePath: imagePath,
-                ocrText: null,
-                endpoint: ExportLinkedHighlightEndpoint,
-                errorMessage: null,
-                snipId: existingSnipId);
+                filePath: imagePath,
+                snipEndpoint: ExportLinkedHighlightEndpoint,
+                existingSnipId: existingSnipId);
 
             if (stored == null)
             {

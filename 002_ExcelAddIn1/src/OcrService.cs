@@ -202,8 +202,7 @@ namespace ExcelAddIn1
                             filePath,
                             endpoint,
                             extendClearPriorRows: extendClearPriorRows,
-                            extendClearPriorColumns: extendClearPriorColumns,
-                            selectedPdfText: null);
+                            extendClearPriorColumns: extendClearPriorColumns);
                         if (applyCellColor)
                         {
                             _excelService.ApplyTableHeaderCellColor(targetCell, pdfTable, colorPdf);
@@ -253,8 +252,7 @@ namespace ExcelAddIn1
                         filePath,
                         endpoint,
                         extendClearPriorRows: extendClearPriorRows,
-                        extendClearPriorColumns: extendClearPriorColumns,
-                        selectedPdfText: null);
+                        extendClearPriorColumns: extendClearPriorColumns);
                     if (applyCellColor)
                     {
                         _excelService.ApplyTableHeaderCellColor(targetCell, tableData, color);

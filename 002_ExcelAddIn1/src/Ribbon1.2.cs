@@ -681,7 +681,7 @@ namespace ExcelAddIn1
                 _evidenceReviewPaneWindowHwnd = activeHwnd;
             }
 
-            _evidenceReviewPaneControl.RefreshItems(focusText: true);
+            _evidenceReviewPaneControl.RefreshItems();
             _evidenceReviewPane.Visible = true;
         }
 
@@ -762,7 +762,7 @@ namespace ExcelAddIn1
             floatingForm.Controls.Add(_evidenceReviewPaneControl);
             _evidenceReviewPaneControl.SetDockedMode(false);
             _evidenceReviewPaneControl.ApplyTheme(_useDarkIcons, GetNavigationThemeColor(_useDarkIcons));
-            _evidenceReviewPaneControl.RefreshItems(focusText: true);
+            _evidenceReviewPaneControl.RefreshItems();
 
             floatingForm.Show();
         }
@@ -1116,7 +1116,7 @@ namespace ExcelAddIn1
         {
             var activeWorkbook = Globals.ThisAddIn?.Application?.ActiveWorkbook;
             TraceViewerRouting("import_Click:before-viewer", activeWorkbook);
-            var viewer = GetOrCreateImageViewer(activateWindow: true);
+            var viewer = GetOrCreateImageViewer(createIfMissing: true);
             if (viewer == null)
             {
                 TraceViewerRouting("import_Click:no-viewer", activeWorkbook);
@@ -1154,7 +1154,7 @@ namespace ExcelAddIn1
             
             // Showing goes through GetOrCreateImageViewer so the viewer is created if needed and
             // its window is activated.
-            GetOrCreateImageViewer(activateWindow: true);
+            GetOrCreateImageViewer(createIfMissing: true);
             TraceViewerRouting("toggleViewer_Click:toggled", null);
         }
     }

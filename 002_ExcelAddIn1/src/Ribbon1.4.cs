@@ -190,7 +190,7 @@ namespace ExcelAddIn1
                 return;
             }
 
-            var viewer = GetOrCreateImageViewer(showPane: true, isInternal: true);
+            var viewer = GetOrCreateImageViewer(createIfMissing: true);
             if (viewer == null)
             {
                 return;
@@ -213,7 +213,7 @@ namespace ExcelAddIn1
         {
             // If no viewer can be created, the toggle is unchecked again so the ribbon does not
             // show an external window that does not exist.
-            var viewer = GetOrCreateImageViewer(showPane: true, isInternal: true);
+            var viewer = GetOrCreateImageViewer(createIfMissing: true);
             if (viewer == null)
             {
                 extViewer.Checked = false;
@@ -293,7 +293,7 @@ namespace ExcelAddIn1
                 {
                     // The viewer goes back to its own context if it has one, otherwise to the
                     // active one, otherwise to a new pane for the active window.
-                    var ctx = GetContextForViewer(viewer) ?? GetActiveInternalContext() ?? EnsureViewerPaneForActiveWindow(showPane: true);
+                    var ctx = GetContextForViewer(viewer) ?? GetActiveInternalContext() ?? EnsureViewerPaneForActiveWindow(createIfMissing: true);
                     if (ctx != null)
                     {
                         ctx.Viewer = viewer;
@@ -337,7 +337,7 @@ namespace ExcelAddIn1
 
             if (_viewerPane == null)
             {
-                GetOrCreateImageViewer(showPane: true, isInternal: true);
+                GetOrCreateImageViewer(createIfMissing: true);
             }
 
             if (_viewerPane != null)
@@ -518,7 +518,7 @@ namespace ExcelAddIn1
                         return;
 
                     findSums.Label = LabelFindSums + " " + T("(initializing...)", "(initialisiert...)", "(initialiseren...)");
-                    await viewer.DocumentManager.InitializeDocumentsAsync(new List<string> { dlg.FileName }, showProgress: false);
+                    await viewer.DocumentManager.InitializeDocumentsAsync(new List<string> { dlg.FileName });
                     doc = viewer.DocumentManager.GetDocument(viewer.DocumentManager.Count - 1);
                 }
             }
@@ -579,11 +579,11 @@ namespace ExcelAddIn1
 
                 findSums.Label = LabelFindSums + " " + T("(running...)", "(läuft...)", "(loopt...)");
                 var result = await viewer.DocumentManager.FindSums(options.AllDocuments ? documents : new List<DocumentEntry> { doc }, options);
-                HighlightFindSumsResults(viewer, result);
+                HighlightFindSumsResults(viewer, result?.Documents);
 
                 if (result?.HasResults == true)
                 {
-                    ShowFloatingFindSumsResultsForm(viewer, result, options);
+                    ShowFloatingFindSumsResultsForm(viewer, result.Documents, options);
                 }
                 else
                 {
@@ -633,7 +633,7 @@ namespace ExcelAddIn1
             if (needsOcr && !string.IsNullOrWhiteSpace(doc.OriginalPath))
             {
                 findSums.Label = LabelFindSums + " " + T("(initializing...)", "(initialisiert...)", "(initialiseren...)");
-                await viewer.DocumentManager.InitializeDocumentsAsync(new List<string> { doc.OriginalPath }, showProgress: false);
+                await viewer.DocumentManager.InitializeDocumentsAsync(new List<string> { doc.OriginalPath });
                 findSums.Label = BuildSnipLabel(LabelFindSums, 1);
             }
 
@@ -645,7 +645,7 @@ namespace ExcelAddIn1
                 findSums.Label = wantImages
                     ? LabelFindSums + " " + T("(syncing OCR + images...)", "(synchronisiert OCR + Bilder...)", "(OCR + afbeeldingen synchroniseren...)")
                     : LabelFindSums + " " + T("(syncing OCR...)", "(synchronisiert OCR...)", "(OCR synchroniseren...)");
-                await viewer.DocumentManager.PrepareFindSumsDataAsync(doc, cacheImages: wantImages);
+                await viewer.DocumentManager.PrepareFindSumsDataAsync(doc, includeImageOcr: wantImages);
                 findSums.Label = BuildSnipLabel(LabelFindSums, 1);
             }
         }
@@ -782,7 +782,7 @@ namespace ExcelAddIn1
 
             // When a license is already active, the user has just confirmed they want a new key,
             // so the prompt is always shown; otherwise it is shown only if needed.
-            if (_licenseService.PromptAndActivate(null, promptIfNeeded: !isManageMode))
+            if (_licenseService.PromptAndActivate(null, retrySavedKeyFirst: !isManageMode))
             {
                 MessageBox.Show(
                     _licenseService.HasFeature("mcp")

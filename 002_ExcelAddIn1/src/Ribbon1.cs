@@ -524,7 +524,7 @@ namespace ExcelAddIn1
                 EnsureViewerPaneForActiveWindow(true);
                 if (shouldShowExistingPane)
                 {
-                    GetOrCreateImageViewer(showViewer: true, focusViewer: true);
+                    GetOrCreateImageViewer(createIfMissing: true);
                 }
                 else if (_viewerPane != null)
                 {

@@ -134,11 +134,11 @@ namespace ExcelAddIn1
                     return null;
                 }
                 if (createIfMissing)
-                    return ribbons.GetOrCreateImageViewer(open: true, fitToPage: true);
+                    return ribbons.GetOrCreateImageViewer(createIfMissing: true, applyState: true);
                 return ribbons.GetViewerForActiveWindow(
                     createIfMissing: false,
-                    open: false,
-                    fitToPage: false);
+                    ensureVisible: false,
+                    applyState: false);
             }
             catch (Exception ex)
             {
@@ -1832,10 +1832,10 @@ namespace ExcelAddIn1
                     Ribbon1 ribbons = Globals.Ribbons?.Ribbon1;
                     viewer = ribbons?.GetViewerForActiveWindow(
                         createIfMissing: true,
-                        open: false,
-                        fitToPage: true);
+                        ensureVisible: false,
+                        applyState: true);
                     if (viewer == null)
-                        viewer = ribbons?.GetOrCreateImageViewer(open: true, fitToPage: false);
+                        viewer = ribbons?.GetOrCreateImageViewer(createIfMissing: true, applyState: false);
                     if (viewer != null && workbookForScope != null)
                         EnsureViewerStateForWorkbook(workbookForScope, viewer);
                 }
@@ -2782,7 +2782,7 @@ namespace ExcelAddIn1
             CysaFenWorkbookState imported = LegacyCysaFenStateImporter.TryImport(workbook);
             if (imported != null)
             {
-                CysaFenCellLinkService.Instance.SetRuntimeState(workbook, imported, markDirty: true);
+                CysaFenCellLinkService.Instance.SetRuntimeState(workbook, imported, legacyMigrationPending: true);
                 _workbookStateCache[key] = imported;
                 return imported;
             }
@@ -2793,7 +2793,7 @@ namespace ExcelAddIn1
                 if (empty == null)
                 {
                     empty = new CysaFenWorkbookState();
-                    CysaFenCellLinkService.Instance.SetRuntimeState(workbook, empty, markDirty: false);
+                    CysaFenCellLinkService.Instance.SetRuntimeState(workbook, empty, legacyMigrationPending: false);
                 }
                 else
                 {
@@ -3020,8 +3020,8 @@ namespace ExcelAddIn1
                 Ribbon1 ribbon = Globals.Ribbons?.Ribbon1;
                 var activeViewer = ribbon?.GetViewerForActiveWindow(
                     createIfMissing: false,
-                    open: false,
-                    fitToPage: false);
+                    ensureVisible: false,
+                    applyState: false);
                 if (activeViewer != null && !activeViewer.IsDisposed)
                 {
                     TraceStateRouting("FindExistingViewer:active-window", Application?.ActiveWorkbook, activeViewer);
@@ -3287,10 +3287,10 @@ namespace ExcelAddIn1
                         || (workbookDocumentPaths?.Count ?? 0) > 0;
                     viewer = ribbon?.GetViewerForActiveWindow(
                         createIfMissing: shouldCreate,
-                        open: false,
-                        fitToPage: shouldCreate);
+                        ensureVisible: false,
+                        applyState: shouldCreate);
                     if (viewer == null && shouldCreate)
-                        viewer = ribbon?.GetOrCreateImageViewer(open: true, fitToPage: false);
+                        viewer = ribbon?.GetOrCreateImageViewer(createIfMissing: true, applyState: false);
                 }
                 catch
                 {
@@ -3365,8 +3365,8 @@ namespace ExcelAddIn1
                 {
                     targetViewer = Globals.Ribbons?.Ribbon1?.GetViewerForActiveWindow(
                         createIfMissing: false,
-                        open: false,
-                        fitToPage: false);
+                        ensureVisible: false,
+                        applyState: false);
                 }
                 catch
                 {

@@ -18,7 +18,7 @@ namespace ExcelAddIn1
             Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point);
             // The panel's own dock toggle is hidden here, yet its DockModeToggleRequested is still
             // relayed in case the panel raises it.
-            _content = new WorkProgramTaskPaneControl(viewerResolver, allowInteractivePickerReveal: true, showDockModeToggle: false)
+            _content = new WorkProgramTaskPaneControl(viewerResolver, showDockButton: false)
             {
                 Dock = DockStyle.Fill
             };

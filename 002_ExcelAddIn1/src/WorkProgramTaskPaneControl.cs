@@ -670,7 +670,7 @@ namespace ExcelAddIn1
 
             // New tasks start as invoice extraction and try to take their target range from the
             // current Excel selection before the editor opens.
-            AuditTask task = AuditTask.Create("invoice_extraction");
+            AuditTask task = AuditTask.Create("invoice_extraction", null, null);
             AuditTaskDocumentResolver.TrySeedTaskRangeFromExcel(task);
             ShowTaskEditor(task, workbook, selectAfterSave: true);
         }
