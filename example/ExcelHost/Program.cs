@@ -18,6 +18,8 @@ public static class ExcelHostProgram
         else
             app.Workbooks.Add();
         ThisAddIn addIn = LoadAddIn(app);
+        // As Office does, an add-in callback that throws leaves the host running.
+        System.Windows.Forms.Application.ThreadException += (s, e) => Console.Error.WriteLine(e.Exception);
         try
         {
             System.Windows.Forms.Application.Run(new Excel.HostWindow(addIn));

@@ -23,7 +23,7 @@ namespace Microsoft.Office.Interop.Excel
         private readonly Excel.Application _app;
         private readonly ApplicationFactory _factory;
         private readonly List<RibbonBase> _ribbons;
-        private readonly TabControl _ribbonTabs = new TabControl { Dock = DockStyle.Top, Height = 128 };
+        private readonly TabControl _ribbonTabs = new TabControl { Dock = DockStyle.Top, Height = 142 };
         private readonly List<Action> _ribbonUpdates = new List<Action>();
         private readonly DataGridView _grid = new DataGridView();
         private readonly ToolStrip _sheetTabs = new ToolStrip { Dock = DockStyle.Bottom, GripStyle = ToolStripGripStyle.Hidden };
@@ -178,7 +178,8 @@ namespace Microsoft.Office.Interop.Excel
             Watch(rc, () =>
             {
                 bool large = rc.ControlSize == RibbonControlSize.RibbonControlSizeLarge;
-                button.Text = (large || rc.ShowLabel ? rc.Label : null) + (rc is RibbonSplitButton ? " \u25BE" : "");
+                // The label shows even where ShowLabel is off: the add-in's missing art is blank here.
+                button.Text = rc.Label + (rc is RibbonSplitButton ? " \u25BE" : "");
                 Image old = button.Image;
                 button.Image = Scaled(rc.Image, large ? 32 : 16);
                 old?.Dispose();
@@ -247,7 +248,7 @@ namespace Microsoft.Office.Interop.Excel
                             column = 0;
                             cy = GroupTop;
                         }
-                        c.Bounds = new Rectangle(cx, cy, Math.Max(size.Width, large ? 56 : 0), height);
+                        c.Bounds = new Rectangle(cx, cy, large ? Math.Max(48, Math.Min(size.Width, 64)) : size.Width, height);
                         column = Math.Max(column, c.Width + 2);
                         cy += height;
                     }
