@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using ExcelAddIn1;
+using Microsoft.Office.Tools.Ribbon;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -80,6 +81,20 @@ namespace CysaFen.AddIn.Tests
                 Thread.Sleep(100);
             }
             return Ui(condition);
+        }
+
+        /// <summary>Raises a ribbon control's Click as its handler sees it, also where the licence
+        /// leaves the control disabled (tries begin behind the licence check); a toggle flips first.</summary>
+        public void RaiseClick(RibbonControl control)
+        {
+            Ui(() =>
+            {
+                if (control is RibbonToggleButton toggle) toggle.Checked = !toggle.Checked;
+                var click = (MulticastDelegate)typeof(RibbonControl)
+                    .GetField("Click", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .GetValue(control);
+                click?.DynamicInvoke(control, new RibbonControlEventArgs(control));
+            });
         }
 
         private void AnswerDialogs()
