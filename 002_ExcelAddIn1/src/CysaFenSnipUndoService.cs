@@ -777,6 +777,19 @@ namespace ExcelAddIn1
                     documents.GetDocument(i)?.Highlights.RemoveAll(h => h != null && h.SnipId != null && removedSnipIds.Contains(h.SnipId));
                 }
 
+                // The viewer is already bound to the workbook, so links put back come to its documents here.
+                var state = CysaFenCellLinkService.Instance.GetCachedState(CysaFenCellLinkService.GetWorkbookKey(workbook));
+                for (int i = 0; documents != null && state?.Documents != null && i < documents.Count; i++)
+                {
+                    var document = documents.GetDocument(i);
+                    var stateDocument = state.Documents.FirstOrDefault(d => d != null && string.Equals(d.OriginalPath, document?.OriginalPath, StringComparison.OrdinalIgnoreCase));
+                    foreach (var highlight in stateDocument?.Highlights ?? new List<CysaFenHighlightState>())
+                    {
+                        if (highlight != null && !document.Highlights.Any(h => h != null && string.Equals(h.SnipId, highlight.SnipId, StringComparison.OrdinalIgnoreCase)))
+                            document.Highlights.Add(highlight.ToHighlightEntry());
+                    }
+                }
+
                 addIn.EnsureViewerStateForWorkbook(workbook, viewer);
                 viewer.RefreshHighlightsFromState();
             }

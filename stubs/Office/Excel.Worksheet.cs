@@ -403,7 +403,7 @@ namespace Microsoft.Office.Interop.Excel
         public object Color
         {
             get => Get("Color", 16777215d);
-            set => Set("Color", Convert.ToDouble(value, CultureInfo.InvariantCulture));
+            set { Set("Color", Convert.ToDouble(value, CultureInfo.InvariantCulture)); Set("ColorIndex", null); }
         }
 
         public object ColorIndex
