@@ -375,9 +375,12 @@ namespace Microsoft.Office.Interop.Excel
             SaveTo(System.IO.Path.GetFullPath(target), true);
         }
 
-        private void SaveTo(string fullPath, bool saveAs)
+        /// <summary>The user's Save As (the host window's File menu): as in Excel, BeforeSave says SaveAsUI.</summary>
+        internal void SaveAsFromUi(string path) => SaveTo(System.IO.Path.GetFullPath(path), true, true);
+
+        private void SaveTo(string fullPath, bool saveAs, bool saveAsUi = false)
         {
-            if (Application.RaiseBeforeSave(this, false))
+            if (Application.RaiseBeforeSave(this, saveAsUi))
                 return;
             bool ok = false;
             try

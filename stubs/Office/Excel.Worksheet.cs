@@ -249,6 +249,22 @@ namespace Microsoft.Office.Interop.Excel
             return null;
         }
 
+        /// <summary>Copies the sheet's cells into a new sheet named "Name (2)" (or the next free number)
+        /// before or after the given sheet, raises WorkbookNewSheet and activates the copy.</summary>
+        public void Copy(object Before = null, object After = null)
+        {
+            int number = 2;
+            while (Workbook.FindSheet(Name + " (" + number + ")") != null) number++;
+            int index = After is Worksheet after ? Workbook.SheetList.IndexOf(after) + 1
+                : Before is Worksheet before ? Workbook.SheetList.IndexOf(before) : Workbook.SheetList.IndexOf(this) + 1;
+            Worksheet copy = Workbook.AddSheetInternal(Name + " (" + number + ")", null, index);
+            foreach (var pair in _cells)
+                copy._cells[pair.Key] = new Cell { Row = pair.Value.Row, Col = pair.Value.Col, Value = pair.Value.Value, Formula = pair.Value.Formula, Cached = pair.Value.Cached, Style = pair.Value.Style == null ? null : new Dictionary<string, object>(pair.Value.Style) };
+            Workbook.Saved = false;
+            Application.RaiseNewSheet(Workbook, copy);
+            Workbook.SetActiveSheet(copy);
+        }
+
         /// <summary>Raises SheetBeforeDelete and removes the sheet; the last visible sheet cannot go.</summary>
         public void Delete()
         {

@@ -585,7 +585,7 @@ namespace Microsoft.Office.Interop.Excel
                     dialog.InitialDirectory = wb.Path;
                 if (dialog.ShowDialog(this) != DialogResult.OK)
                     return false;
-                wb.SaveAs(dialog.FileName);
+                wb.SaveAsFromUi(dialog.FileName);
             }
             SyncView();
             return true;

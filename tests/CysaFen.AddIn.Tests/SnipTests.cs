@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using ExcelAddIn1;
 using Microsoft.Office.Tools.Ribbon;
 using Xunit;
-using Xunit.Abstractions;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace CysaFen.AddIn.Tests
@@ -17,8 +16,7 @@ namespace CysaFen.AddIn.Tests
     public class SnipTests
     {
         private readonly AddInFixture _host;
-        private readonly ITestOutputHelper _out;
-        public SnipTests(AddInFixture host, ITestOutputHelper output) { _host = host; _out = output; }
+        public SnipTests(AddInFixture host) { _host = host; }
 
         private static readonly string[] Page = { "Invoice 4711", "Total 120.50", "10", "20", "30.5", "Apple    2    1.50", "Pear    3    0.75" };
 
@@ -41,7 +39,7 @@ namespace CysaFen.AddIn.Tests
         private Excel.Range Range(Excel.Workbook book, string a) => ((Excel.Worksheet)book.ActiveSheet).Range[a];
 
         private HighlightEntry Highlight(ImageViewerControl viewer, string cell) =>
-            _host.Ui(() => viewer.DocumentManager.GetDocument(0).Highlights.FirstOrDefault(h => h.CellAddress == cell));
+            _host.Ui(() => viewer.DocumentManager.Count == 0 ? null : viewer.DocumentManager.GetDocument(0).Highlights.FirstOrDefault(h => h.CellAddress == cell && h.WorksheetName != "Sheet1 (2)"));
 
         /// <summary>Cuts with the toggle into the cell and waits until the cell is written.</summary>
         private void SnipInto(Excel.Workbook book, ImageViewerControl viewer, string cell, RibbonToggleButton toggle, RectangleF rect, float pageWidth = 612)
@@ -79,8 +77,8 @@ namespace CysaFen.AddIn.Tests
         [Fact]
         public void Snip_over_an_empty_area_writes_the_no_text_marker()
         {
-            var (book, viewer) = Open(NewPdf());
-            SnipInto(book, viewer, "B2", _host.Ribbon.snipText, RectangleF.FromLTRB(300, 500, 400, 600));
+            var (book, viewer) = Open(TestDocuments.Png(Path.Combine(TestDocuments.NewFolder(), "a.png"), "Invoice 4711"));
+            SnipInto(book, viewer, "B2", _host.Ribbon.snipText, RectangleF.FromLTRB(800, 30, 1150, 110), 1200);
             Assert.Equal("[No text detected]", Cell(book, "B2"));
         }
 
@@ -126,7 +124,6 @@ namespace CysaFen.AddIn.Tests
                 SnipInto(book, viewer, "D2", _host.Ribbon.snipTable, RectangleF.FromLTRB(66, 178, 260, 222));
             }
             finally { _host.DialogHandler = null; }
-            Dump(book, viewer, "D2,E2,F2,D3,E3,F3,D4");
             Assert.Equal(new object[] { "Apple", 2.0, 1.5, "Pear", 3.0, 0.75 },
                 new[] { "D2", "E2", "F2", "D3", "E3", "F3" }.Select(a => Cell(book, a)).ToArray());
         }
@@ -137,13 +134,8 @@ namespace CysaFen.AddIn.Tests
             var (book, viewer) = Open(NewPdf());
             SnipInto(book, viewer, "B2", _host.Ribbon.snipText, Line(0, 160));
             _host.RaiseClick(_host.Ribbon.undoCysaFen);
-            _host.WaitFor(() => Cell(book, "B2") == null, 3000);
-            Dump(book, viewer, "B2");
-            _out.WriteLine("redo pending " + _host.Ui(() => CysaFenSnipUndoService.Instance.HasRedoPending));
             Assert.True(_host.WaitFor(() => Cell(book, "B2") == null && Highlight(viewer, "B2") == null, 5000));
             _host.RaiseClick(_host.Ribbon.redoCysaFen);
-            _host.WaitFor(() => Cell(book, "B2") != null, 3000);
-            Dump(book, viewer, "B2");
             Assert.True(_host.WaitFor(() => "Invoice 4711".Equals(Cell(book, "B2")) && Highlight(viewer, "B2") != null, 5000));
         }
 
@@ -170,7 +162,6 @@ namespace CysaFen.AddIn.Tests
             _host.RaiseClick(_host.Ribbon.omitSnip);
             Click(viewer, Line(0, 160));
             Assert.True(_host.WaitFor(() => Highlight(viewer, "B2") == null, 5000));
-            Dump(book, viewer, "B2");
             Assert.Null(Cell(book, "B2"));
             _host.RaiseClick(_host.Ribbon.omitSnip);
         }
@@ -183,6 +174,18 @@ namespace CysaFen.AddIn.Tests
             Drag(viewer, Line(1), 612);
             Assert.True(_host.WaitFor(() => viewer.DocumentManager.GetDocument(0).Highlights.Any(h => h.IsRedaction), 5000));
             _host.RaiseClick(_host.Ribbon.redactSnip);
+            // The page the export writes (below its file dialog) is black over the cut, blank paper before.
+            _host.Ui(() =>
+            {
+                var export = typeof(ImageViewerControl).GetField("_exportController", Flags).GetValue(viewer);
+                using (var page = (Bitmap)export.GetType().GetMethod("RenderPageWithHighlights", Flags)
+                    .Invoke(export, new object[] { viewer.DocumentManager.GetDocument(0), 1, ExportSnipFilter.RedactionsOnly }))
+                {
+                    float scale = page.Width / 612f;
+                    Color inside = page.GetPixel((int)(250 * scale), (int)(92 * scale));
+                    Assert.True(inside.R < 20 && inside.G < 20 && inside.B < 20, inside.ToString());
+                }
+            });
         }
 
         [Fact]
@@ -205,26 +208,76 @@ namespace CysaFen.AddIn.Tests
             _host.RaiseClick(_host.Ribbon.addNote);
         }
 
-        private void Dump(Excel.Workbook book, ImageViewerControl viewer, string cells)
+        [Fact]
+        public void Cell_links_navigate_and_go_with_their_cells_and_sheets()
         {
+            var (book, viewer) = Open(TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "a.pdf"), Page, new[] { "Page two" }));
+            SnipInto(book, viewer, "B2", _host.Ribbon.snipText, Line(0, 160));
+            SnipInto(book, viewer, "C2", _host.Ribbon.snipText, Line(1));
+            string key = _host.Ui(() => CysaFenCellLinkService.GetWorkbookKey(book));
+            Func<string, bool> sheetHasLinks = name => _host.Ui(() => CysaFenCellLinkService.Instance.GetLinksForWorkbook(key).Any(l => l.WorksheetName == name && l.CellAddress == "B2"));
+
+            // Selecting a linked cell, and the cell menu's go-to, bring the viewer back to the snip's page.
+            Assert.Equal(2, _host.Ui(() => { viewer.GoToPage(2); return viewer.CurrentPage; }));
+            Select(book, "A1");
+            Select(book, "B2");
+            Assert.True(_host.WaitFor(() => viewer.CurrentPage == 1, 5000), "page " + viewer.CurrentPage);
+            Assert.Equal(2, _host.Ui(() => { viewer.GoToPage(2); return viewer.CurrentPage; }));
+            MenuClick("Go to CysaFen highlight");
+            Assert.True(_host.WaitFor(() => viewer.CurrentPage == 1, 5000));
+
+            // A copied sheet gets its own links; deleting the copy removes them again.
+            _host.Ui(() => ((Excel.Worksheet)book.ActiveSheet).Copy(After: book.ActiveSheet));
+            Assert.True(sheetHasLinks("Sheet1 (2)"));
+            _host.Ui(() => ((Excel.Worksheet)book.Worksheets["Sheet1 (2)"]).Delete());
+            Assert.False(sheetHasLinks("Sheet1 (2)"));
+            Assert.True(sheetHasLinks("Sheet1"));
+
+            // The cell menu's remove-cut and emptying a linked cell each take the highlight away.
+            _host.Ui(() => ((Excel.Worksheet)book.Worksheets["Sheet1"]).Activate());
+            Select(book, "B2");
+            MenuClick("Remove CysaFen cut");
+            Assert.True(_host.WaitFor(() => Highlight(viewer, "B2") == null, 5000));
+            _host.Ui(() => Range(book, "C2").Value2 = null);
+            Assert.True(_host.WaitFor(() => Highlight(viewer, "C2") == null, 5000));
+        }
+
+        [Fact]
+        public void Save_and_reopen_bring_back_links_colours_and_highlights()
+        {
+            var (book, viewer) = Open(NewPdf());
+            SnipInto(book, viewer, "B2", _host.Ribbon.snipText, Line(0, 160));
+            string path = Path.Combine(TestDocuments.NewFolder(), "book.xlsx");
+            _host.Ui(() => { book.SaveAs(path); book.Close(false); });
+            // What the viewer still shows goes, so the highlight can only come back from the saved state.
+            _host.Ui(() => { for (int i = 0; i < viewer.DocumentManager.Count; i++) viewer.DocumentManager.GetDocument(i).Highlights.Clear(); });
+            Excel.Workbook reopened = _host.Ui(() => _host.App.Workbooks.Open(path));
+            // The reopened workbook's window has a viewer of its own, filled from the workbook's state.
+            ImageViewerControl shown = _host.Ui(() => _host.Ribbon.GetOrCreateImageViewer(false));
+            Assert.True(_host.WaitFor(() => Highlight(shown, "B2") != null, 15000));
             _host.Ui(() =>
             {
-                var sheet = (Excel.Worksheet)book.ActiveSheet;
-                foreach (string a in cells.Split(','))
-                {
-                    var r = sheet.Range[a];
-                    _out.WriteLine($"{a}: v={r.Value2} f={r.Formula} c={r.Interior.Color}");
-                }
-                _out.WriteLine("active=" + _host.App.ActiveCell.get_Address(false, false));
-                var doc = viewer.DocumentManager.GetDocument(0);
-                foreach (var h in doc.Highlights) _out.WriteLine($"hl {h.Page} {h.Rect} {h.SnipEndpoint} cell={h.CellAddress} ws={h.WorksheetName} anchor={h.AnchorName} red={h.IsRedaction} note={h.Note}");
-                _out.WriteLine("msgs=" + string.Join("|", _host.Messages));
-                string key = CysaFenCellLinkService.GetWorkbookKey(book);
-                _out.WriteLine("links " + string.Join(",", CysaFenCellLinkService.Instance.GetLinksForWorkbook(key).Select(l => l.CellAddress + "/" + l.SnipId + "/" + l.Color)));
-                var st = CysaFenCellLinkService.Instance.GetCachedState(key);
-                foreach (var d in st?.Documents ?? new List<CysaFenDocumentState>()) _out.WriteLine("state doc " + d.OriginalPath + " hl " + string.Join(",", d.Highlights.Select(h => h.CellAddress + "/" + h.SnipId)));
+                Assert.Equal("Invoice 4711", Range(reopened, "B2").Value2);
+                Assert.Equal(SnipColors.Text.ToArgb(), Highlight(shown, "B2").Color.ToArgb());
+                Assert.True(CysaFenCellLinkService.Instance.TryGetByCell(Range(reopened, "B2"), out var link));
+                Assert.Equal(SnipColors.Text.ToArgb(), link.Color.ToArgb());
             });
         }
+
+        [Fact]
+        public void Links_keep_their_cells_after_a_sheet_rename_and_a_save_as()
+        {
+            var (book, viewer) = Open(NewPdf());
+            SnipInto(book, viewer, "B2", _host.Ribbon.snipText, Line(0, 160));
+            _host.Ui(() => ((Excel.Worksheet)book.ActiveSheet).Name = "Costs");
+            // Save As as the host window's File menu does it once its dialog has a file name.
+            _host.Ui(() => book.GetType().GetMethod("SaveAsFromUi", Flags).Invoke(book, new object[] { Path.Combine(TestDocuments.NewFolder(), "renamed.xlsx") }));
+            // The link is found under the new file's key and the new sheet name.
+            Assert.True(_host.Ui(() => CysaFenCellLinkService.Instance.TryGetByCell(Range(book, "B2"), out _)));
+        }
+
+        private void MenuClick(string caption) => _host.Ui(() =>
+            ((Microsoft.Office.Core.CommandBarButton)_host.App.CommandBars["Cell"].Controls.Cast<Microsoft.Office.Core.CommandBarControl>().First(c => c.Caption == caption)).PerformClick());
 
         private static Control Strip(ImageViewerControl viewer) => (Control)typeof(ImageViewerControl).GetField("_continuousStrip", Flags).GetValue(viewer);
 
@@ -254,7 +307,7 @@ namespace CysaFen.AddIn.Tests
             {
                 Excel.Workbook book = _host.App.Workbooks.Add();
                 ImageViewerControl viewer = _host.Ribbon.GetOrCreateImageViewer(createIfMissing: true);
-                bool ok = viewer.ImportDocumentsHeadless(book, paths, null, out var loaded, out _, out _, out string error);
+                bool ok = viewer.ImportDocumentsHeadless(book, paths, null, out _, out _, out _, out string error);
                 Assert.True(ok, error);
                 return (book, viewer);
             });
