@@ -88,6 +88,7 @@ namespace Microsoft.Office.Interop.Excel
             }
             LayOutRibbon();
 
+            _body.Resize += (s, e) => _panes.Keys.ToList().ForEach(ShowPane);
             CustomTaskPaneCollection panes = _factory.CustomTaskPanes;
             if (panes != null)
             {
@@ -301,10 +302,11 @@ namespace Microsoft.Office.Interop.Excel
                 default: host.Dock = DockStyle.Right; break;
             }
             parts[1].Dock = host.Dock;
+            // As in Excel, a pane gets no more room than the window leaves beside the sheet.
             if (host.Dock == DockStyle.Left || host.Dock == DockStyle.Right)
-                host.Width = pane.Width;
+                host.Width = Math.Max(50, Math.Min(pane.Width, _body.ClientSize.Width - 250));
             else
-                host.Height = pane.Height;
+                host.Height = Math.Max(50, Math.Min(pane.Height, _body.ClientSize.Height - 150));
             // A pane made for one workbook window shows only while that window is active.
             bool visible = pane.Visible && (pane.Window == null || ReferenceEquals(pane.Window, _app.ActiveWindow));
             host.Visible = parts[1].Visible = visible;
@@ -534,8 +536,7 @@ namespace Microsoft.Office.Interop.Excel
                 _shownSelection = null;
                 if (sheet != null)
                     Grow(sheet.UsedRange);
-                foreach (CustomTaskPane pane in _panes.Keys.ToList())
-                    ShowPane(pane);
+                _panes.Keys.ToList().ForEach(ShowPane);
             }
             string key = wb == null ? "" : string.Join("\n", wb.SheetList.Where(s => s.Visible == Excel.XlSheetVisibility.xlSheetVisible)
                 .Select(s => s.Name + (ReferenceEquals(s, sheet) ? "*" : "")));
