@@ -22,7 +22,6 @@ namespace Microsoft.Office.Interop.Excel
         private const int GroupTop = 16, GroupInner = 72;
         private readonly Excel.Application _app;
         private readonly ApplicationFactory _factory;
-        private readonly List<RibbonBase> _ribbons;
         private readonly TabControl _ribbonTabs = new TabControl { Dock = DockStyle.Top, Height = 142 };
         private readonly List<Action> _ribbonUpdates = new List<Action>();
         private readonly DataGridView _grid = new DataGridView();
@@ -43,7 +42,6 @@ namespace Microsoft.Office.Interop.Excel
         {
             _factory = (ApplicationFactory)addIn.HostFactory;
             _app = _factory.Application;
-            _ribbons = addIn.Ribbons.OfType<RibbonBase>().ToList();
             Text = "Excel";
             Size = new Size(1280, 820);
 
@@ -75,7 +73,7 @@ namespace Microsoft.Office.Interop.Excel
             Controls.Add(menu);
             MainMenuStrip = menu;
 
-            foreach (RibbonBase ribbon in _ribbons)
+            foreach (RibbonBase ribbon in addIn.Ribbons.OfType<RibbonBase>())
             {
                 ribbon.Invalidated += (s, e) => OnUi(() => { _ribbonUpdates.ForEach(a => a()); LayOutRibbon(); });
                 foreach (RibbonTab tab in ribbon.Tabs.Where(t => t.Visible))
