@@ -7,38 +7,35 @@ using Microsoft.Office.Tools;
 using Microsoft.Office.Tools.Excel;
 using Excel = Microsoft.Office.Interop.Excel;
 
-namespace ExcelHost
+public static class ExcelHostProgram
 {
-    public static class ExcelHostProgram
+    [STAThread]
+    public static void Main(string[] args)
     {
-        [STAThread]
-        public static void Main(string[] args)
+        var app = new Excel.Application();
+        if (args.Length > 0)
+            app.Workbooks.Open(args[0]);
+        else
+            app.Workbooks.Add();
+        ThisAddIn addIn = LoadAddIn(app);
+        // As Office does, an add-in callback that throws leaves the host running.
+        System.Windows.Forms.Application.ThreadException += (s, e) => Console.Error.WriteLine(e.Exception);
+        try
         {
-            var app = new Excel.Application();
-            if (args.Length > 0)
-                app.Workbooks.Open(args[0]);
-            else
-                app.Workbooks.Add();
-            ThisAddIn addIn = LoadAddIn(app);
-            // As Office does, an add-in callback that throws leaves the host running.
-            System.Windows.Forms.Application.ThreadException += (s, e) => Console.Error.WriteLine(e.Exception);
-            try
-            {
-                System.Windows.Forms.Application.Run(new Excel.HostWindow(addIn));
-            }
-            finally
-            {
-                AddInBase.Stop(addIn);
-            }
+            System.Windows.Forms.Application.Run(new Excel.HostWindow(addIn));
         }
+        finally
+        {
+            AddInBase.Stop(addIn);
+        }
+    }
 
-        /// <summary>Loads the add-in as Excel does: ThisAddIn through the VSTO application factory,
-        /// then its ribbon (made from the factory the add-in's constructor hands on), then startup.</summary>
-        public static ThisAddIn LoadAddIn(Excel.Application app)
-        {
-            var addIn = new ThisAddIn(new ApplicationFactory(app), null);
-            AddInBase.Start(addIn, new Ribbon1());
-            return addIn;
-        }
+    /// <summary>Loads the add-in as Excel does: ThisAddIn through the VSTO application factory,
+    /// then its ribbon (made from the factory the add-in's constructor hands on), then startup.</summary>
+    public static ThisAddIn LoadAddIn(Excel.Application app)
+    {
+        var addIn = new ThisAddIn(new ApplicationFactory(app), null);
+        AddInBase.Start(addIn, new Ribbon1());
+        return addIn;
     }
 }
