@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace CysaFen.OcrWorkerStandIn
@@ -33,6 +34,7 @@ namespace CysaFen.OcrWorkerStandIn
 
             pipeName = pipeName.Length == 0 ? fallback : pipeName;
             var handlers = new Handlers();
+            EndWithParent();
 
             while (true)
             {
@@ -46,6 +48,43 @@ namespace CysaFen.OcrWorkerStandIn
                     PipeOptions.Asynchronous);
                 server.WaitForConnection();
                 Task.Run(() => Serve(server, handlers));
+            }
+        }
+
+        /// <summary>
+        /// The add-in kills its workers when it shuts down; when its process ends without doing so
+        /// (killed, crashed), the worker, which Linux hands to another parent, ends as well.
+        /// </summary>
+        private static void EndWithParent()
+        {
+            int parent = ParentProcessId();
+            if (parent <= 1)
+            {
+                return;
+            }
+
+            new Thread(() =>
+            {
+                while (ParentProcessId() == parent)
+                {
+                    Thread.Sleep(2000);
+                }
+
+                Environment.Exit(0);
+            }) { IsBackground = true }.Start();
+        }
+
+        private static int ParentProcessId()
+        {
+            try
+            {
+                // /proc/self/stat: "pid (name) state ppid ...".
+                string stat = File.ReadAllText("/proc/self/stat");
+                return int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]);
+            }
+            catch (Exception)
+            {
+                return 0;
             }
         }
 

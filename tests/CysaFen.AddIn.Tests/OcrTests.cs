@@ -44,6 +44,8 @@ namespace CysaFen.AddIn.Tests
             var onPdf = docs[1].Search("quixotic", false, 1);
             Assert.Equal("Meridian", Assert.Single(onPng).MatchedText);
             Assert.Equal(2, Assert.Single(onPdf).PageIndex);
+            // The PDF's words are the worker's (pdftotext), not only the viewer's own embedded text.
+            Assert.Equal("pdf", onPdf[0].TextElement.Type);
         }
 
         [Fact]
