@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using ExcelAddIn1;
 using Xunit;
@@ -25,11 +26,13 @@ namespace CysaFen.AddIn.Tests
 
         private DocumentEntry[] Open(params string[] paths)
         {
-            DocumentManager documents = _host.Ui(() => _host.Ribbon.GetViewerForActiveWindow(createIfMissing: true).DocumentManager);
-            var loaded = _host.Ui(() => documents.LoadDocuments(paths));
+            ImageViewerControl viewer = _host.Ui(() => _host.Ribbon.GetViewerForActiveWindow(createIfMissing: true, ensureVisible: true));
+            _host.Ui(() => viewer.LoadDocuments(paths));
+            DocumentManager documents = viewer.DocumentManager;
+            var loaded = _host.Ui(() => paths.Select(p => documents.GetDocument(documents.GetDocumentIndex(p))).ToArray());
             foreach (DocumentEntry doc in loaded)
                 Assert.True(documents.EnsureOcrDataLoadedAsync(doc, prioritizeCurrentRequest: true).Wait(Limit));
-            return loaded.ToArray();
+            return loaded;
         }
 
         [Fact]
