@@ -22,7 +22,6 @@ namespace Microsoft.Office.Interop.Excel
         private const int GroupTop = 16, GroupInner = 72;
         private readonly Excel.Application _app;
         private readonly ApplicationFactory _factory;
-        private readonly List<RibbonBase> _ribbons;
         private readonly TabControl _ribbonTabs = new TabControl { Dock = DockStyle.Top, Height = 142 };
         private readonly List<Action> _ribbonUpdates = new List<Action>();
         private readonly DataGridView _grid = new DataGridView();
@@ -43,7 +42,6 @@ namespace Microsoft.Office.Interop.Excel
         {
             _factory = (ApplicationFactory)addIn.HostFactory;
             _app = _factory.Application;
-            _ribbons = addIn.Ribbons.OfType<RibbonBase>().ToList();
             Text = "Excel";
             Size = new Size(1280, 820);
 
@@ -75,7 +73,7 @@ namespace Microsoft.Office.Interop.Excel
             Controls.Add(menu);
             MainMenuStrip = menu;
 
-            foreach (RibbonBase ribbon in _ribbons)
+            foreach (RibbonBase ribbon in addIn.Ribbons.OfType<RibbonBase>())
             {
                 ribbon.Invalidated += (s, e) => OnUi(() => { _ribbonUpdates.ForEach(a => a()); LayOutRibbon(); });
                 foreach (RibbonTab tab in ribbon.Tabs.Where(t => t.Visible))
@@ -88,6 +86,7 @@ namespace Microsoft.Office.Interop.Excel
             }
             LayOutRibbon();
 
+            _body.Resize += (s, e) => _panes.Keys.ToList().ForEach(ShowPane);
             CustomTaskPaneCollection panes = _factory.CustomTaskPanes;
             if (panes != null)
             {
@@ -301,10 +300,11 @@ namespace Microsoft.Office.Interop.Excel
                 default: host.Dock = DockStyle.Right; break;
             }
             parts[1].Dock = host.Dock;
+            // As in Excel, a pane gets no more room than the window leaves beside the sheet.
             if (host.Dock == DockStyle.Left || host.Dock == DockStyle.Right)
-                host.Width = pane.Width;
+                host.Width = Math.Max(50, Math.Min(pane.Width, _body.ClientSize.Width - 250));
             else
-                host.Height = pane.Height;
+                host.Height = Math.Max(50, Math.Min(pane.Height, _body.ClientSize.Height - 150));
             // A pane made for one workbook window shows only while that window is active.
             bool visible = pane.Visible && (pane.Window == null || ReferenceEquals(pane.Window, _app.ActiveWindow));
             host.Visible = parts[1].Visible = visible;
@@ -534,8 +534,7 @@ namespace Microsoft.Office.Interop.Excel
                 _shownSelection = null;
                 if (sheet != null)
                     Grow(sheet.UsedRange);
-                foreach (CustomTaskPane pane in _panes.Keys.ToList())
-                    ShowPane(pane);
+                _panes.Keys.ToList().ForEach(ShowPane);
             }
             string key = wb == null ? "" : string.Join("\n", wb.SheetList.Where(s => s.Visible == Excel.XlSheetVisibility.xlSheetVisible)
                 .Select(s => s.Name + (ReferenceEquals(s, sheet) ? "*" : "")));
