@@ -613,13 +613,35 @@ namespace ResponsesApi
 
                 if (envelope != null && envelope["ok"] is JsonValue ok && ok.GetValueKind() == JsonValueKind.True)
                 {
-                    Result = envelope["result"];
+                    Result = Camel(envelope["result"]);
                 }
                 else
                 {
                     Error = Str(envelope?["error"]) ?? output;
                 }
             }
+        }
+
+        /// <summary>The add-in names some result members in snake_case (display_name), others in camelCase; read them all as camelCase.</summary>
+        private static JsonNode Camel(JsonNode node)
+        {
+            if (node is JsonObject obj)
+            {
+                foreach (var pair in obj.ToList())
+                {
+                    obj.Remove(pair.Key);
+                    obj[Regex.Replace(pair.Key, "_([a-z])", m => m.Groups[1].Value.ToUpperInvariant())] = Camel(pair.Value);
+                }
+            }
+            else if (node is JsonArray array)
+            {
+                foreach (JsonNode item in array)
+                {
+                    Camel(item);
+                }
+            }
+
+            return node;
         }
 
         private sealed class PageText
