@@ -258,8 +258,9 @@ namespace CysaFen.AddIn.Tests
             finally { _host.Ui(() => settings.Close()); }
 
             // Behind the licence check: the server's --connect-chatgpt, found next to the add-in.
+            PlaceMcpServer();
             string server = ChatGptConnectionService.ResolveExecutablePath();
-            Assert.True(server != null, "Build 001_CysaFen and put it in MCP/CysaFen.Mcp.exe next to the add-in (see README).");
+            Assert.True(server != null, "Build 001_CysaFen; its output goes to MCP/ next to the add-in, launcher as CysaFen.Mcp.exe.");
             string codexHome = TestDocuments.NewFolder();
             Environment.SetEnvironmentVariable("CODEX_HOME", codexHome);
             Assert.Equal(ChatGptConnectionStatus.Connected, ChatGptConnectionService.Connect());
@@ -331,6 +332,23 @@ namespace CysaFen.AddIn.Tests
             });
             Assert.True(_host.WaitFor(() => Private<Button>(owner, button).Enabled && Private<Label>(owner, status).Text.Length > 0, 15000));
             return _host.Ui(() => Private<Label>(owner, status).Text);
+        }
+
+        /// <summary>As the README's start does: the MCP server's build in MCP/ next to the add-in, its
+        /// launcher named CysaFen.Mcp.exe, where ChatGptConnectionService looks.</summary>
+        private static void PlaceMcpServer()
+        {
+            string addIn = Path.GetDirectoryName(new Uri(typeof(ThisAddIn).Assembly.CodeBase).LocalPath);
+            string target = Path.Combine(addIn, "MCP");
+            string build = Path.GetFullPath(Path.Combine(addIn, "../../../../../001_CysaFen/bin/Debug/net10.0"));
+            if (File.Exists(Path.Combine(target, "CysaFen.Mcp.exe")) || !File.Exists(Path.Combine(build, "CysaFen.Mcp"))) return;
+            foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(target, file.Substring(build.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy, true);
+            }
+            File.Copy(Path.Combine(build, "CysaFen.Mcp"), Path.Combine(target, "CysaFen.Mcp.exe"), true);
         }
 
         private static object Invoke(object owner, string method, params object[] args) =>
