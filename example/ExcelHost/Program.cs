@@ -30,8 +30,8 @@ public static class ExcelHostProgram
         }
     }
 
-    /// <summary>Loads the add-in as Excel does: ThisAddIn through the VSTO application factory, then
-    /// its ribbon (made from the factory the add-in's constructor hands on), then startup.</summary>
+    /// <summary>Loads the add-in as Excel does: ThisAddIn through the VSTO application factory,
+    /// then its ribbon (made from the factory the add-in's constructor hands on), then startup.</summary>
     public static ThisAddIn LoadAddIn(Excel.Application app)
     {
         var addIn = new ThisAddIn(new ApplicationFactory(app), null);
