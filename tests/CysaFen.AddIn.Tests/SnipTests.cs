@@ -111,19 +111,26 @@ namespace CysaFen.AddIn.Tests
         {
             var (book, viewer) = Open(NewPdf());
             // Lines at 112pt and 136pt of the 66..260pt cut: between "Apple"/"2" and "2"/"1.50".
+            float[] drawn = null;
             _host.DialogHandler = form =>
             {
                 if (!(form is TableSnipAdjustForm)) return null;
                 var lines = (List<TableColumnSeparator>)typeof(TableSnipAdjustForm).GetField("_columnSeparators", Flags).GetValue(form);
-                foreach (float x in new[] { (112f - 66) / 194, (136f - 66) / 194 })
+                foreach (float x in drawn)
                     lines.Add(new TableColumnSeparator { Points = { new PointF(x, 0), new PointF(x, 1) } });
                 return DialogResult.OK;
             };
             try
             {
+                drawn = new float[0];
+                SnipInto(book, viewer, "D6", _host.Ribbon.snipTable, RectangleF.FromLTRB(66, 178, 260, 222));
+                drawn = new[] { (112f - 66) / 194, (136f - 66) / 194 };
                 SnipInto(book, viewer, "D2", _host.Ribbon.snipTable, RectangleF.FromLTRB(66, 178, 260, 222));
             }
             finally { _host.DialogHandler = null; }
+            // With no lines each row is one cell.
+            Assert.Null(Cell(book, "E6"));
+            Assert.NotNull(Cell(book, "D7"));
             Assert.Equal(new object[] { "Apple", 2.0, 1.5, "Pear", 3.0, 0.75 },
                 new[] { "D2", "E2", "F2", "D3", "E3", "F3" }.Select(a => Cell(book, a)).ToArray());
         }
