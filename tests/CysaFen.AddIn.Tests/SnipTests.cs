@@ -34,7 +34,9 @@ namespace CysaFen.AddIn.Tests
             Drag(viewer, rect, pageWidth);
         }
 
-        private string NewPdf() => TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "a.pdf"), Page);
+        private static string NewDoc(string extension) => Path.Combine(TestDocuments.NewFolder(), Path.GetRandomFileName() + extension);
+
+        private string NewPdf() => TestDocuments.Pdf(NewDoc(".pdf"), Page);
 
         private Excel.Range Range(Excel.Workbook book, string a) => ((Excel.Worksheet)book.ActiveSheet).Range[a];
 
@@ -68,7 +70,7 @@ namespace CysaFen.AddIn.Tests
         [Fact]
         public void Text_snip_on_a_png_reads_the_words_through_the_ocr_worker()
         {
-            var (book, viewer) = Open(TestDocuments.Png(Path.Combine(TestDocuments.NewFolder(), "a.png"), "Invoice 4711", "Total 120.50"));
+            var (book, viewer) = Open(TestDocuments.Png(NewDoc(".png"), "Invoice 4711", "Total 120.50"));
             SnipInto(book, viewer, "B2", _host.Ribbon.snipText, RectangleF.FromLTRB(40, 40, 400, 110), 1200);
             Assert.Equal("Invoice 4711", Cell(book, "B2"));
             Assert.NotNull(Highlight(viewer, "B2"));
@@ -77,7 +79,7 @@ namespace CysaFen.AddIn.Tests
         [Fact]
         public void Snip_over_an_empty_area_writes_the_no_text_marker()
         {
-            var (book, viewer) = Open(TestDocuments.Png(Path.Combine(TestDocuments.NewFolder(), "a.png"), "Invoice 4711"));
+            var (book, viewer) = Open(TestDocuments.Png(NewDoc(".png"), "Invoice 4711"));
             SnipInto(book, viewer, "B2", _host.Ribbon.snipText, RectangleF.FromLTRB(800, 30, 1150, 110), 1200);
             Assert.Equal("[No text detected]", Cell(book, "B2"));
         }
@@ -143,7 +145,10 @@ namespace CysaFen.AddIn.Tests
             _host.RaiseClick(_host.Ribbon.undoCysaFen);
             Assert.True(_host.WaitFor(() => Cell(book, "B2") == null && Highlight(viewer, "B2") == null, 5000));
             _host.RaiseClick(_host.Ribbon.redoCysaFen);
-            Assert.True(_host.WaitFor(() => "Invoice 4711".Equals(Cell(book, "B2")) && Highlight(viewer, "B2") != null, 5000));
+            // The cut's link and its highlight in the workbook's state come back with the text.
+            Assert.True(_host.WaitFor(() => "Invoice 4711".Equals(Cell(book, "B2"))
+                && CysaFenCellLinkService.Instance.TryGetByCell(Range(book, "B2"), out var link)
+                && CysaFenCellLinkService.Instance.GetCachedState(CysaFenCellLinkService.GetWorkbookKey(book)).Documents.Any(d => d.Highlights.Any(h => h.SnipId == link.SnipId)), 5000));
         }
 
         [Fact]
@@ -218,7 +223,7 @@ namespace CysaFen.AddIn.Tests
         [Fact]
         public void Cell_links_navigate_and_go_with_their_cells_and_sheets()
         {
-            var (book, viewer) = Open(TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "a.pdf"), Page, new[] { "Page two" }));
+            var (book, viewer) = Open(TestDocuments.Pdf(NewDoc(".pdf"), Page, new[] { "Page two" }));
             SnipInto(book, viewer, "B2", _host.Ribbon.snipText, Line(0, 160));
             SnipInto(book, viewer, "C2", _host.Ribbon.snipText, Line(1));
             string key = _host.Ui(() => CysaFenCellLinkService.GetWorkbookKey(book));
