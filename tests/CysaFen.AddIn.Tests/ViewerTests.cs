@@ -1,0 +1,204 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ExcelAddIn1;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace CysaFen.AddIn.Tests
+{
+    [Collection("AddIn")]
+    public class ViewerTests
+    {
+        private readonly AddInFixture _host;
+        public ViewerTests(AddInFixture host) { _host = host; }
+
+        private static readonly string[] PageOne = { "Invoice 4711", "Total 120.50" };
+        private static readonly string[] PageTwo = { "Delivery note", "Invoice 4711 shipped" };
+
+        [Fact]
+        public void Import_adds_pdf_png_and_docx_to_the_workbook_viewer()
+        {
+            string dir = TestDocuments.NewFolder();
+            string docx = Docx(Path.Combine(dir, "letter.docx"), "Letter 5150");
+            ImageViewerControl viewer = ImportIntoNewWorkbook(
+                TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo),
+                TestDocuments.Png(Path.Combine(dir, "receipt.png"), "Receipt 1234"),
+                docx);
+            _host.Ui(() =>
+            {
+                var docs = Enumerable.Range(0, viewer.DocumentManager.Count).Select(viewer.DocumentManager.GetDocument).ToList();
+                Assert.Equal(new[] { 2, 1, 1 }, docs.Select(d => d.PageCount));
+                Assert.True(docs[2].IsPdf);
+                var selector = Field<ComboBox>(Field<object>(viewer, "_navigationPanel"), "_comboDocuments");
+                Assert.Equal(3, selector.Items.Count);
+            });
+        }
+
+        [Fact]
+        public void Import_of_a_file_that_is_not_a_document_gets_the_code_message()
+        {
+            string bad = Path.Combine(TestDocuments.NewFolder(), "notes.pdf");
+            File.WriteAllText(bad, "not a pdf");
+            _host.ClearMessages();
+            ImportIntoNewWorkbook(0, bad);
+            Assert.True(_host.WaitFor(() => _host.Messages.Count > 1, 20000), string.Join("|", _host.Messages));
+            Assert.Contains(_host.Messages, m => m.IndexOf("notes.pdf", StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        [Fact]
+        public void View_turns_pages_zooms_and_moves_to_the_external_window_and_back()
+        {
+            string dir = TestDocuments.NewFolder();
+            ImageViewerControl viewer = ImportIntoNewWorkbook(TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo));
+            var nav = _host.Ui(() => Field<object>(viewer, "_navigationPanel"));
+            // The continuous page strip: Next scrolls it by a line, a typed page number jumps.
+            var strip = _host.Ui(() => Field<object>(viewer, "_continuousStrip"));
+            int top = _host.Ui(() => (int)Invoke(strip, "GetDocumentScrollY"));
+            _host.Ui(() => Field<Button>(nav, "_btnNextPage").PerformClick());
+            Assert.True(_host.WaitFor(() => (int)Invoke(strip, "GetDocumentScrollY") > top, 5000));
+            _host.Ui(() => { Field<TextBox>(nav, "_txtPageNumber").Text = "2"; Invoke(nav, "SubmitPageInput"); });
+            Assert.True(_host.WaitFor(() => viewer.CurrentPage == 2, 10000));
+
+            var box = _host.Ui(() => Field<Cyotek.Windows.Forms.ImageBox>(viewer, "imageViewer"));
+            int zoom = _host.Ui(() => box.Zoom);
+            _host.Ui(() => box.ZoomIn());
+            Assert.True(_host.Ui(() => box.Zoom) > zoom, "zoom " + zoom + " -> " + _host.Ui(() => box.Zoom));
+
+            _host.RaiseClick(_host.Ribbon.extViewer);
+            Assert.True(_host.WaitFor(() => Field<Form>(_host.Ribbon, "_externalViewerForm")?.Visible == true, 10000), "ext " + string.Join("|", _host.Messages));
+            _host.RaiseClick(_host.Ribbon.extViewer);
+            Assert.True(_host.WaitFor(() => Field<Form>(_host.Ribbon, "_externalViewerForm") == null || !Field<Form>(_host.Ribbon, "_externalViewerForm").Visible, 10000));
+
+            string before = _host.Ui(() => _host.Ribbon.processImagesRibbon.Label);
+            _host.RaiseClick(_host.Ribbon.processImagesRibbon);
+            Assert.NotEqual(before, _host.Ui(() => _host.Ribbon.processImagesRibbon.Label));
+            _host.RaiseClick(_host.Ribbon.processImagesRibbon);
+        }
+
+        [Fact]
+        public void Search_finds_pdf_text_and_png_ocr_text_steps_between_matches_and_an_empty_search_clears()
+        {
+            string dir = TestDocuments.NewFolder();
+            ImageViewerControl viewer = ImportIntoNewWorkbook(
+                TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo),
+                TestDocuments.Png(Path.Combine(dir, "receipt.png"), "Receipt 1234", "Coffee 3.50"));
+            var nav = _host.Ui(() => Field<object>(viewer, "_navigationPanel"));
+            var box = _host.Ui(() => Field<TextBox>(nav, "_txtSearch"));
+            Func<string> status = () => _host.Ui(() => Field<Label>(nav, "_lblSearchResults").Text);
+            Assert.True(_host.WaitFor(() => box.Enabled, 20000));
+
+            _host.Ui(() => box.Text = "4711");
+            Assert.True(_host.WaitFor(() => status() == "1 / 2", 20000), status());
+            _host.Ui(() => Invoke(nav, "TxtSearch_KeyDown", box, new KeyEventArgs(Keys.Enter)));
+            Assert.True(_host.WaitFor(() => status() == "2 / 2" && viewer.CurrentPage == 2, 10000), status());
+
+            _host.Ui(() => box.Text = "Coffee");
+            Assert.True(_host.WaitFor(() => status() == "1 / 1" && viewer.CurrentDocumentIndex == 1, 40000), status());
+
+            _host.Ui(() => box.Text = "");
+            Assert.True(_host.WaitFor(() => status() == "", 10000));
+        }
+
+        [Fact]
+        public void Remove_chosen_document_leaves_the_rest()
+        {
+            string dir = TestDocuments.NewFolder();
+            ImageViewerControl viewer = ImportIntoNewWorkbook(
+                TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo),
+                TestDocuments.Png(Path.Combine(dir, "receipt.png"), "Receipt 1234"));
+            _host.DialogHandler = f =>
+            {
+                if (!(f is RemoveDocumentForm)) return null;
+                Field<CheckedListBox>(f, "_list").SetItemChecked(0, true);
+                return DialogResult.OK;
+            };
+            try { _host.RaiseClick(_host.Ribbon.removeChoose); }
+            finally { _host.DialogHandler = null; }
+            _host.Ui(() => Assert.Equal("receipt.png", viewer.DocumentManager.GetDocument(0).DisplayName));
+            Assert.Equal(1, _host.Ui(() => viewer.DocumentManager.Count));
+        }
+
+        [Fact]
+        public void Export_writes_the_chosen_page_to_a_png_that_opens()
+        {
+            string dir = TestDocuments.NewFolder();
+            ImageViewerControl viewer = ImportIntoNewWorkbook(TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo));
+            string target = Path.Combine(dir, "page2.png");
+            _host.DialogHandler = f =>
+            {
+                if (f is ExportWizardForm)
+                {
+                    Field<RadioButton>(f, "_pageRadio").Checked = true;
+                    Field<NumericUpDown>(f, "_pageUpDown").Value = 2;
+                    Field<ComboBox>(f, "_filterCombo").SelectedIndex = 1;
+                    return DialogResult.OK;
+                }
+                return ChooseFiles(f, target);
+            };
+            try { _host.RaiseClick(_host.Ribbon.exportSplit); }
+            finally { _host.DialogHandler = null; }
+            Assert.True(File.Exists(target), string.Join("|", _host.Messages));
+            using (var image = Image.FromFile(target)) Assert.True(image.Width > 100);
+        }
+
+        [Fact]
+        public void Documents_come_back_after_save_and_reopen()
+        {
+            string dir = TestDocuments.NewFolder();
+            ImageViewerControl viewer = ImportIntoNewWorkbook(
+                TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo),
+                TestDocuments.Png(Path.Combine(dir, "receipt.png"), "Receipt 1234"));
+            string book = Path.Combine(dir, "book.xlsx");
+            _host.Ui(() => { var wb = _host.App.ActiveWorkbook; wb.SaveAs(book); wb.Close(); });
+            foreach (string f in Directory.GetFiles(dir, "*.p*")) File.Delete(f);
+            _host.Ui(() => _host.App.Workbooks.Open(book));
+            Assert.True(_host.WaitFor(() => _host.Ribbon.GetOrCreateImageViewer(true)?.DocumentManager?.Count == 2, 30000));
+        }
+
+        private ImageViewerControl ImportIntoNewWorkbook(params string[] paths) => ImportIntoNewWorkbook(paths.Length, paths);
+
+        private ImageViewerControl ImportIntoNewWorkbook(int expected, params string[] paths)
+        {
+            _host.Ui(() => _host.App.Workbooks.Add());
+            _host.DialogHandler = f => ChooseFiles(f, paths);
+            try { _host.RaiseClick(_host.Ribbon.import); }
+            finally { _host.DialogHandler = null; }
+            ImageViewerControl viewer = null;
+            Assert.True(_host.WaitFor(() => (viewer = _host.Ribbon.GetOrCreateImageViewer())?.DocumentManager?.Count == expected, 60000),
+                string.Join("|", _host.Messages));
+            return viewer;
+        }
+
+        /// <summary>Answers Mono's file dialog as if the files had been picked and Open (Save) pressed.</summary>
+        private static DialogResult? ChooseFiles(Form form, params string[] paths)
+        {
+            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            if (!(form.GetType().GetField("owner", flags)?.GetValue(form) is FileDialog dialog)) return null;
+            typeof(FileDialog).GetField("fileNames", flags).SetValue(dialog, paths);
+            typeof(FileDialog).GetField("disable_form_closed_event", flags).SetValue(dialog, true);
+            return DialogResult.OK;
+        }
+
+        private static object Invoke(object owner, string name, params object[] args) =>
+            owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(owner, args);
+
+        private static T Field<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
+
+        /// <summary>A one-paragraph Word document.</summary>
+        private static string Docx(string path, string text)
+        {
+            using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            {
+                var main = doc.AddMainDocumentPart();
+                main.Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new DocumentFormat.OpenXml.Wordprocessing.Body(
+                    new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Text(text)))));
+            }
+            return path;
+        }
+    }
+}
