@@ -271,7 +271,12 @@ namespace ExcelAddIn1
             }
             catch (Exception)
             {
-                return false;
+                // Without the shell's dialog (no COM shell, as under Mono) the Forms folder dialog asks.
+                if (dialog != null)
+                    return false;
+                using (var fallback = new FolderBrowserDialog { Description = title, SelectedPath = initialPath ?? string.Empty })
+                    selectedPath = fallback.ShowDialog(owner) == DialogResult.OK ? fallback.SelectedPath : null;
+                return !String.IsNullOrWhiteSpace(selectedPath);
             }
             finally
             {

@@ -159,12 +159,34 @@ namespace CysaFen.AddIn.Tests
             Assert.True(_host.WaitFor(() => _host.Ribbon.GetOrCreateImageViewer(true)?.DocumentManager?.Count == 2, 30000));
         }
 
+        [Fact]
+        public void Documents_come_back_from_the_pack_folder_when_packs_are_always_used()
+        {
+            string dir = TestDocuments.NewFolder();
+            string pdf = TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo);
+            string pack = Path.Combine(dir, "pack");
+            var settings = ExcelAddIn1.Properties.Settings.Default;
+            bool always = settings.AlwaysUseDocumentPack;
+            settings.AlwaysUseDocumentPack = true;
+            try { ImportIntoNewWorkbook(1, new[] { pdf }, pack); }
+            finally { settings.AlwaysUseDocumentPack = always; }
+            string book = _host.Ui(() => _host.App.ActiveWorkbook.FullName);
+            Assert.Equal(pack, Path.GetDirectoryName(book));
+            Assert.Contains(Directory.GetFiles(pack, "*", SearchOption.AllDirectories), f => f.EndsWith(".pdf"));
+            _host.Ui(() => { _host.App.ActiveWorkbook.Save(); _host.App.ActiveWorkbook.Close(); });
+            File.Delete(pdf);
+            _host.Ui(() => _host.App.Workbooks.Open(book));
+            Assert.True(_host.WaitFor(() => _host.Ribbon.GetOrCreateImageViewer(true)?.DocumentManager?.Count == 1, 30000));
+        }
+
         private ImageViewerControl ImportIntoNewWorkbook(params string[] paths) => ImportIntoNewWorkbook(paths.Length, paths);
 
-        private ImageViewerControl ImportIntoNewWorkbook(int expected, params string[] paths)
+        private ImageViewerControl ImportIntoNewWorkbook(int expected, params string[] paths) => ImportIntoNewWorkbook(expected, paths, null);
+
+        private ImageViewerControl ImportIntoNewWorkbook(int expected, string[] paths, string packFolder)
         {
             _host.Ui(() => _host.App.Workbooks.Add());
-            _host.DialogHandler = f => ChooseFiles(f, paths);
+            _host.DialogHandler = f => ChooseFiles(f, f.Text.Contains("Folder") ? new[] { packFolder } : paths);
             try { _host.RaiseClick(_host.Ribbon.import); }
             finally { _host.DialogHandler = null; }
             ImageViewerControl viewer = null;
@@ -177,7 +199,9 @@ namespace CysaFen.AddIn.Tests
         private static DialogResult? ChooseFiles(Form form, params string[] paths)
         {
             var flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            if (!(form.GetType().GetField("owner", flags)?.GetValue(form) is FileDialog dialog)) return null;
+            object owner = form.GetType().GetField("owner", flags)?.GetValue(form);
+            if (owner is FolderBrowserDialog folder) { folder.SelectedPath = paths[0]; return DialogResult.OK; }
+            if (!(owner is FileDialog dialog)) return null;
             typeof(FileDialog).GetField("fileNames", flags).SetValue(dialog, paths);
             typeof(FileDialog).GetField("disable_form_closed_event", flags).SetValue(dialog, true);
             return DialogResult.OK;
