@@ -1519,7 +1519,8 @@ namespace ExcelAddIn1
             for (int i = 0; i < _pageTops.Length; i++)
                 _pageTops[i] = -1;
 
-            if (_windowEndPage < _windowStartPage)
+            // A window past the last page (the document lost pages) is clamped too.
+            if (_windowEndPage < _windowStartPage || _windowEndPage > _document.PageCount)
                 SetWindowStart(_windowStartPage);
 
             int y = 0;

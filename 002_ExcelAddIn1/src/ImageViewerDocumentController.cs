@@ -278,6 +278,8 @@ namespace ExcelAddIn1
             if (_host.CurrentDocumentIndex < 0 || _host.CurrentDocumentIndex >= _host.DocumentManager.Count)
                 _host.CurrentDocumentIndex = Math.Max(0, Math.Min(_host.CurrentDocumentIndex, _host.DocumentManager.Count - 1));
 
+            // The shown document's pages may have changed, so its view is rebuilt, not kept.
+            _host.DisplayedDocumentPath = null;
             ActivateDocument(_host.CurrentDocumentIndex);
             _host.UpdateDocumentSelector();
         }

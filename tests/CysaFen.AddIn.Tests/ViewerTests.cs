@@ -123,6 +123,40 @@ namespace CysaFen.AddIn.Tests
         }
 
         [Fact]
+        public void Remove_pages_without_snips_then_without_error_snips_keeps_highlights_on_their_pages_through_reopen()
+        {
+            string dir = TestDocuments.NewFolder();
+            ImageViewerControl viewer = ImportIntoNewWorkbook(TestDocuments.Pdf(Path.Combine(dir, "three.pdf"),
+                new[] { "Cover" }, new[] { "Error here" }, new[] { "Text here" }));
+            DocumentEntry doc = _host.Ui(() => viewer.DocumentManager.GetDocument(0));
+            var error = new HighlightEntry { Page = 2, Rect = new Rectangle(10, 10, 50, 20), Color = SnipColors.Error };
+            var text = new HighlightEntry { Page = 3, Rect = new Rectangle(10, 40, 50, 20), Color = SnipColors.Text };
+            _host.Ui(() => { doc.Highlights.Add(error); doc.Highlights.Add(text); });
+
+            _host.ClearMessages();
+            _host.RaiseClick(_host.Ribbon.removeNoSnips);
+            Assert.Contains(_host.Messages, m => m.Contains("1 page(s) removed."));
+            _host.Ui(() => Assert.Equal(new[] { 2, 3 }, doc.PageSourceNumbers));
+            Assert.Equal(new[] { 1, 2 }, new[] { error.Page, text.Page });
+
+            _host.RaiseClick(_host.Ribbon.removeNoExceptionSnips);
+            _host.Ui(() => Assert.Equal(new[] { 2 }, doc.PageSourceNumbers));
+            Assert.Equal(new[] { error }, _host.Ui(() => doc.Highlights.ToArray()));
+            Assert.Equal(1, error.Page);
+
+            string book = Path.Combine(dir, "book.xlsx");
+            _host.Ui(() => { var wb = _host.App.ActiveWorkbook; wb.SaveAs(book); wb.Close(); });
+            _host.Ui(() => _host.App.Workbooks.Open(book));
+            DocumentEntry reopened = null;
+            Assert.True(_host.WaitFor(() => (reopened = _host.Ribbon.GetOrCreateImageViewer(true)?.DocumentManager?.GetDocument(0)) != null, 30000));
+            _host.Ui(() =>
+            {
+                Assert.Equal(1, reopened.PageCount);
+                Assert.Equal(new[] { 1 }, reopened.Highlights.Select(h => h.Page));
+            });
+        }
+
+        [Fact]
         public void Export_writes_the_chosen_page_to_a_png_that_opens()
         {
             string dir = TestDocuments.NewFolder();
