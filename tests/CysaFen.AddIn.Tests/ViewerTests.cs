@@ -46,7 +46,7 @@ namespace CysaFen.AddIn.Tests
             _host.ClearMessages();
             ImportIntoNewWorkbook(0, bad);
             Assert.True(_host.WaitFor(() => _host.Messages.Count > 1, 20000), string.Join("|", _host.Messages));
-            Assert.Contains(_host.Messages, m => m.IndexOf("notes.pdf", StringComparison.OrdinalIgnoreCase) >= 0);
+            Assert.Contains(_host.Messages, m => m.Contains("Could not load '") && m.Contains("notes.pdf"));
         }
 
         [Fact]
@@ -118,8 +118,13 @@ namespace CysaFen.AddIn.Tests
             };
             try { _host.RaiseClick(_host.Ribbon.removeChoose); }
             finally { _host.DialogHandler = null; }
-            _host.Ui(() => Assert.Equal("receipt.png", viewer.DocumentManager.GetDocument(0).DisplayName));
-            Assert.Equal(1, _host.Ui(() => viewer.DocumentManager.Count));
+            _host.Ui(() =>
+            {
+                Assert.Equal("receipt.png", viewer.DocumentManager.GetDocument(0).DisplayName);
+                Assert.Equal(1, viewer.DocumentManager.Count);
+                var embedded = new EmbeddedSourceStore().ListEmbeddedSources(_host.App.ActiveWorkbook);
+                Assert.Equal(new[] { "receipt.png" }, embedded.Select(e => e.FileName));
+            });
         }
 
         [Fact]
@@ -211,6 +216,54 @@ namespace CysaFen.AddIn.Tests
             File.Delete(pdf);
             _host.Ui(() => _host.App.Workbooks.Open(book));
             Assert.True(_host.WaitFor(() => _host.Ribbon.GetOrCreateImageViewer(true)?.DocumentManager?.Count == 1, 30000));
+        }
+
+        [Fact]
+        public void Document_search_reads_ocr_text_before_embedded_text_wraps_from_the_start_page_and_matches_phrases()
+        {
+            var doc = new DocumentEntry("scan.pdf", "scan.pdf", false, DocumentType.Pdf);
+            doc.SetEmbeddedTextData(1, Text("Invoice", "4711"));
+            doc.SetEmbeddedTextData(2, Text("stale", "4711"));
+            doc.SetOcrData(2, Text("Total", "120.50"));
+            doc.SetOcrData(3, Text("Ref", "4711", "due"));
+
+            Assert.Equal(new[] { 3, 1 }, doc.Search("4711", false, 2).Select(r => r.PageIndex));
+            Assert.Equal(new[] { 3 }, doc.Search("ref  4711", false, 1).Select(r => r.PageIndex));
+            Assert.Empty(doc.Search("REF 4711", true, 1));
+        }
+
+        [Fact]
+        public void Embedded_source_larger_than_a_cell_comes_back_byte_for_byte_after_save_and_reopen()
+        {
+            string dir = TestDocuments.NewFolder();
+            string source = Path.Combine(dir, "big.pdf");
+            var bytes = new byte[150000];
+            new Random(9).NextBytes(bytes);
+            File.WriteAllBytes(source, bytes);
+            string book = Path.Combine(dir, "embedded.xlsx");
+            string restored = _host.Ui(() =>
+            {
+                var wb = _host.App.Workbooks.Add();
+                new EmbeddedSourceStore().EmbedSources(wb, new[] { source });
+                wb.SaveAs(book);
+                wb.Close();
+                wb = _host.App.Workbooks.Open(book);
+                try { return new EmbeddedSourceStore().TryMaterializeSourceToDirectory(wb, source, Path.Combine(dir, "out")); }
+                finally { wb.Close(); }
+            });
+            Assert.Equal(bytes, File.ReadAllBytes(restored));
+        }
+
+        private static OcrData Text(params string[] words)
+        {
+            var data = new OcrData { FullText = string.Join(" ", words) };
+            for (int i = 0; i < words.Length; i++)
+                data.TextElements.Add(new TextElement
+                {
+                    Text = words[i],
+                    Bbox = new BoundingBox { X1 = 10 + 60 * i, Y1 = 10, X2 = 60 + 60 * i, Y2 = 10, X3 = 60 + 60 * i, Y3 = 30, X4 = 10 + 60 * i, Y4 = 30 }
+                });
+            return data;
         }
 
         private ImageViewerControl ImportIntoNewWorkbook(params string[] paths) => ImportIntoNewWorkbook(paths.Length, paths);
