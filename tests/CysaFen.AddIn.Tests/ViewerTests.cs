@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using ExcelAddIn1;
 using Xunit;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace CysaFen.AddIn.Tests
 {
@@ -20,18 +19,35 @@ namespace CysaFen.AddIn.Tests
         private static readonly string[] PageTwo = { "Delivery note", "Invoice 4711 shipped" };
 
         [Fact]
-        public void Import_adds_pdf_png_and_docx_to_the_workbook_viewer()
+        public void Import_from_the_viewer_placeholder_and_the_ribbon_adds_png_pdf_and_docx_as_pdf()
         {
             string dir = TestDocuments.NewFolder();
-            string docx = Docx(Path.Combine(dir, "letter.docx"), "Letter 5150");
-            ImageViewerControl viewer = ImportIntoNewWorkbook(
-                TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo),
-                TestDocuments.Png(Path.Combine(dir, "receipt.png"), "Receipt 1234"),
-                docx);
+            string png = TestDocuments.Png(Path.Combine(dir, "receipt.png"), "Receipt 1234");
+            _host.Ui(() => _host.App.Workbooks.Add());
+            ImageViewerControl viewer = _host.Ui(() => _host.Ribbon.GetOrCreateImageViewer(true));
+            _host.DialogHandler = f => ChooseFiles(f, png);
+            try
+            {
+                _host.Ui(() =>
+                {
+                    var box = Field<CustomImageBox>(viewer, "imageViewer");
+                    Assert.Null(box.Image);
+                    Rectangle placeholder = (Rectangle)Invoke(box, "GetPlaceholderBounds");
+                    var centre = new Point(placeholder.X + placeholder.Width / 2, placeholder.Y + placeholder.Height / 2);
+                    Invoke(box, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, centre.X, centre.Y, 0));
+                });
+            }
+            finally { _host.DialogHandler = null; }
+            Assert.True(_host.WaitFor(() => viewer.DocumentManager.Count == 1, 30000), string.Join("|", _host.Messages));
+
+            _host.DialogHandler = f => ChooseFiles(f, TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo), Docx(Path.Combine(dir, "letter.docx"), "Letter 5150"));
+            try { _host.RaiseClick(_host.Ribbon.import); }
+            finally { _host.DialogHandler = null; }
+            Assert.True(_host.WaitFor(() => viewer.DocumentManager.Count == 3, 60000), string.Join("|", _host.Messages));
             _host.Ui(() =>
             {
-                var docs = Enumerable.Range(0, viewer.DocumentManager.Count).Select(viewer.DocumentManager.GetDocument).ToList();
-                Assert.Equal(new[] { 2, 1, 1 }, docs.Select(d => d.PageCount));
+                var docs = Enumerable.Range(0, 3).Select(viewer.DocumentManager.GetDocument).ToList();
+                Assert.Equal(new[] { 1, 2, 1 }, docs.Select(d => d.PageCount));
                 Assert.True(docs[2].IsPdf);
                 var selector = Field<ComboBox>(Field<object>(viewer, "_navigationPanel"), "_comboDocuments");
                 Assert.Equal(3, selector.Items.Count);
@@ -63,10 +79,10 @@ namespace CysaFen.AddIn.Tests
             _host.Ui(() => { Field<TextBox>(nav, "_txtPageNumber").Text = "2"; Invoke(nav, "SubmitPageInput"); });
             Assert.True(_host.WaitFor(() => viewer.CurrentPage == 2, 10000));
 
-            var box = _host.Ui(() => Field<Cyotek.Windows.Forms.ImageBox>(viewer, "imageViewer"));
-            int zoom = _host.Ui(() => box.Zoom);
-            _host.Ui(() => box.ZoomIn());
-            Assert.True(_host.Ui(() => box.Zoom) > zoom, "zoom " + zoom + " -> " + _host.Ui(() => box.Zoom));
+            // Ctrl+wheel on the strip zooms (the Ctrl key itself can't be held under Xvfb).
+            int zoom = _host.Ui(() => (int)strip.GetType().GetProperty("ZoomPercent").GetValue(strip));
+            _host.Ui(() => Invoke(strip, "ZoomDelta", 1, new Point(100, 100)));
+            Assert.True(_host.WaitFor(() => (int)strip.GetType().GetProperty("ZoomPercent").GetValue(strip) > zoom, 5000));
 
             _host.RaiseClick(_host.Ribbon.extViewer);
             Assert.True(_host.WaitFor(() => Field<Form>(_host.Ribbon, "_externalViewerForm")?.Visible == true, 10000), "ext " + string.Join("|", _host.Messages));
