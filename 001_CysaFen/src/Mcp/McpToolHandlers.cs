@@ -258,18 +258,18 @@ public static class McpToolHandlers
 
     [McpServerTool(Name = "cysafen_advance_research_pass", ReadOnly = false, Destructive = true, Idempotent = true), Description("Advance a persisted Agent Run research pass.")]
     public static Task<object> AdvanceResearchPass(WorkbookTargetInput target, string run_id, string task_id, bool allow_extension = false)
-        => UpdateRun(target, run_id, "Researching", "cysafen_advance_research_pass");
+        => UpdateRun(target, run_id, "Researching", "cysafen_advance_research_pass", fields: new { task_id, allow_extension });
 
     [McpServerTool(Name = "cysafen_resume_agent_run", ReadOnly = false, Destructive = true, Idempotent = true), Description("Resume an interrupted Agent Run without committing pending proposals.")]
     public static Task<object> ResumeAgentRun(WorkbookTargetInput target, string run_id, string? client_name = null, string? model_label = null)
-        => UpdateRun(target, run_id, "Resumed", "cysafen_resume_agent_run");
+        => UpdateRun(target, run_id, "Resumed", "cysafen_resume_agent_run", fields: new { client_name, model_label });
 
     [McpServerTool(Name = "cysafen_commit_agent_run", ReadOnly = false, Destructive = true, Idempotent = true), Description("Validate and commit independently valid CysaFen proposals. Live commits remain unsaved until save_workbook.")]
     public static async Task<object> CommitAgentRun(WorkbookTargetInput target, string run_id, string? summary = null)
     {
         var resolved = target.ToCoreTarget();
         if (resolved.Kind == WorkbookTargetKind.Live)
-            return await UpdateRun(target, run_id, "Committed", "cysafen_commit_agent_run", savedLive: false).ConfigureAwait(false);
+            return await UpdateRun(target, run_id, "Committed", "cysafen_commit_agent_run", savedLive: false, fields: new { summary }).ConfigureAwait(false);
         var result = HeadlessCommit.Commit(resolved.Path, run_id, summary);
         var mutation = new HeadlessMutationResult { WorkbookPath = resolved.Path, RecoveryCopyPath = result.RecoveryCopyPath, Saved = result.Saved };
         // Entities counts cells plus snips. existing_output_overwritten is set whenever at least
@@ -381,7 +381,7 @@ public static class McpToolHandlers
         return record?.WorkingPath ?? throw new InvalidOperationException("The document is not loaded in the selected workbook.");
     }
 
-    private static async Task<object> UpdateRun(WorkbookTargetInput target, string runId, string status, string tool, bool savedLive = true)
+    private static async Task<object> UpdateRun(WorkbookTargetInput target, string runId, string status, string tool, bool savedLive = true, object? fields = null)
     {
         var resolved = target.ToCoreTarget();
         if (resolved.Kind == WorkbookTargetKind.Live)
@@ -395,7 +395,10 @@ public static class McpToolHandlers
                 "cysafen_commit_agent_run" => "commit",
                 _ => "cancel"
             };
-            var payload = await Live.CallAsync(resolved, HttpMethod.Post, $"/v1/agent-runs/{Uri.EscapeDataString(runId)}/{path}", new { work_id = resolved.WorkbookId })
+            // The tool's own arguments go beside work_id under the names the host reads.
+            var body = JsonSerializer.SerializeToNode(fields ?? new { }, JsonDefaults.Options)!.AsObject();
+            body["work_id"] = resolved.WorkbookId;
+            var payload = await Live.CallAsync(resolved, HttpMethod.Post, $"/v1/agent-runs/{Uri.EscapeDataString(runId)}/{path}", body)
                 .ConfigureAwait(false);
             // For live runs, only the commit is reported as unsaved. Pass, resume and cancel
             // report saved_now = true.
