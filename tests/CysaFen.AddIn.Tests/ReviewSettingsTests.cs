@@ -305,7 +305,9 @@ namespace CysaFen.AddIn.Tests
                     if (ViewerShown()) _host.RaiseClick(_host.Ribbon.toggleViewer);
                     _host.RaiseClick(_host.Ribbon.toggleViewer);
                     Assert.True(_host.WaitFor(() => offered, 15000));
-                    Assert.True(SpinWait.SpinUntil(() => { s.Reload(); return s.UpdateCheckDismissedVersion == "2.1"; }, 5000));
+                    Assert.True(_host.WaitFor(() => s.UpdateCheckDismissedVersion == "2.1", 5000));
+                    _host.Ui(() => s.Reload());
+                    Assert.Equal("2.1", s.UpdateCheckDismissedVersion);
                     Assert.Null(UpdateCheckService.CheckForUpdateAsync(CancellationToken.None).Result);
 
                     manifest = "{\"version\":\"0.9\"}";
