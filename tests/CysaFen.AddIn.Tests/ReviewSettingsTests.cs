@@ -117,9 +117,10 @@ namespace CysaFen.AddIn.Tests
         }
 
         [Fact]
-        public void Review_status_rules_normalize_and_require_a_comment_to_decline()
+        public void Review_status_rules_normalize_require_a_comment_to_decline_and_sync_the_task_sign_off()
         {
-            Excel.Workbook book = NewBookWithSnips(1, null);
+            Excel.Workbook book = NewBookWithSnips(1, "T9");
+            _host.Ui(() => WorkProgramStore.Save(book, new AuditTask { TaskId = "T9", Title = "Sales" }));
             string snip = _host.Ui(() => CysaFenCellLinkService.Instance.GetLinksForWorkbook(CysaFenCellLinkService.GetWorkbookKey(book)).Single().SnipId);
             var links = CysaFenCellLinkService.Instance;
 
@@ -135,8 +136,37 @@ namespace CysaFen.AddIn.Tests
             Assert.Single(Comments(book, snip));
             Assert.True(_host.Ui(() => links.SetReviewed(book, snip, true)));
             Assert.Equal("Accepted", Status(book, snip));
+            Func<AuditTaskStatus> task = () => _host.Ui(() =>
+            {
+                EvidenceSignOffService.SyncTaskCompletion(book, new[] { "t9" });
+                return WorkProgramStore.TryGetTask(book, "T9", out AuditTask t) ? t.Status : AuditTaskStatus.Failed;
+            });
+            Assert.Equal(AuditTaskStatus.SignedOff, task());
+            Assert.True(_host.Ui(() => links.SetReviewStatus(book, snip, "ReadyForSignOff")));
+            Assert.NotEqual(AuditTaskStatus.SignedOff, task());
             Assert.False(_host.Ui(() => links.AddReviewComment(book, snip, " ")));
             Assert.False(_host.Ui(() => links.SetReviewStatus(book, "no-such-snip", "Accepted")));
+        }
+
+        [Fact]
+        public void Review_status_and_comments_survive_saving_and_reopening_the_workbook()
+        {
+            Excel.Workbook book = NewBookWithSnips(1, null);
+            string snip = _host.Ui(() => CysaFenCellLinkService.Instance.GetLinksForWorkbook(CysaFenCellLinkService.GetWorkbookKey(book)).Single().SnipId);
+            string path = Path.Combine(TestDocuments.NewFolder(), "reviewed.xlsx");
+            string key = _host.Ui(() =>
+            {
+                CysaFenCellLinkService.Instance.SetReviewStatus(book, snip, "Declined", "Stamp missing", requireComment: true);
+                book.SaveAs(path);
+                string saved = CysaFenCellLinkService.GetWorkbookKey(book);
+                book.Close(false);
+                return saved;
+            });
+            Assert.True(_host.WaitFor(() => CysaFenCellLinkService.Instance.GetCachedState(key) == null, 5000));
+            Excel.Workbook reopened = _host.Ui(() => _host.App.Workbooks.Open(path));
+            _host.Ui(() => Globals.ThisAddIn.EnsureEvidenceReviewStateLoaded(reopened));
+            Assert.Equal("Declined", Status(reopened, snip));
+            Assert.Contains(Comments(reopened, snip), c => c.Body.Contains("Stamp missing"));
         }
 
         [Fact]
@@ -144,6 +174,8 @@ namespace CysaFen.AddIn.Tests
         {
             var names = new[] { "TextSnipColor", "ZoomSensitivity", "ZoomSmoothness", "ContinuousScrollSpeed", "UiLanguage", "IconThemeOverride", "DefaultSnipAutoMoveDirection", "CheckForUpdates", "ConfirmOverwriteBeforeSnipWrite", "AlwaysUseDocumentPack", "DocumentPackThreshold" };
             var before = names.ToDictionary(n => n, n => ExcelAddIn1.Properties.Settings.Default[n]);
+            if (!ViewerShown()) _host.RaiseClick(_host.Ribbon.toggleViewer);
+            ImageViewerControl viewer = _host.Ui(() => Field<ImageViewerControl>(_host.Ribbon, "_viewer"));
             try
             {
                 Answer("Settings", form =>
@@ -177,6 +209,8 @@ namespace CysaFen.AddIn.Tests
                 Assert.Equal("de", UiLocalization.GetLanguageCode());
                 Assert.Equal("Einstellungen", _host.Ui(() => _host.Ribbon.settingsButton.Label));
                 Assert.True(_host.Ui(() => Field<bool>(_host.Ribbon, "_useDarkIcons")));
+                Assert.Equal(2.5f, _host.Ui(() => Field<CustomImageBox>(viewer, "imageViewer").ZoomSensitivity));
+                Assert.Equal(SnipAutoMoveDirection.Right, _host.Ui(() => Field<DocumentNavigationPanel>(viewer, "_navigationPanel").AutoMoveDirection));
 
                 decimal shownZoom = 0;
                 string shownLanguage = null;
@@ -195,7 +229,7 @@ namespace CysaFen.AddIn.Tests
                 foreach (var pair in before) ExcelAddIn1.Properties.Settings.Default[pair.Key] = pair.Value;
                 ExcelAddIn1.Properties.Settings.Default.Save();
                 _host.DialogHandler = null;
-                _host.Ui(() => { Invoke(_host.Ribbon, "ApplyLocalizedRibbonLabels"); Invoke(_host.Ribbon, "RefreshThemeIfChanged"); });
+                _host.Ui(() => { Invoke(_host.Ribbon, "ApplyLocalizedRibbonLabels"); Invoke(_host.Ribbon, "RefreshThemeIfChanged"); viewer?.RefreshUserPreferences(); });
             }
         }
 
