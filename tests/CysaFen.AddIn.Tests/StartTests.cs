@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using ExcelAddIn1;
 using Microsoft.Office.Core;
@@ -13,17 +14,49 @@ namespace CysaFen.AddIn.Tests
         public StartTests(AddInFixture host) { _host = host; }
 
         [Fact]
-        public void Start_adds_the_ribbon_and_the_cell_menu_and_a_selection_reaches_the_add_in()
+        public void Start_adds_the_ribbon_and_the_cell_menu_whose_commands_reach_the_add_in()
         {
+            _host.ClearMessages();
             _host.Ui(() =>
             {
-                Assert.NotNull(_host.Ribbon);
                 Assert.NotNull(_host.Ribbon.toggleViewer);
+                _host.App.Workbooks.Add();
                 CommandBar cell = _host.App.CommandBars["Cell"];
                 var captions = cell.Controls.Cast<CommandBarControl>().Select(c => c.Caption).ToList();
                 Assert.Contains(captions, c => c.Contains("Go to"));
-                Assert.Contains(cell.Controls.Cast<CommandBarControl>(), c => c is CommandBarPopup);
+                Assert.Contains(captions, c => c.Contains("Remove"));
+                CommandBarPopup review = cell.Controls.OfType<CommandBarPopup>().Single();
+                Assert.Equal(7, review.Controls.Cast<CommandBarControl>().Count());
+                review.Controls.OfType<CommandBarButton>().First().PerformClick();
             });
+            Assert.Contains(_host.Messages, m => m.Contains("The selected cell is not linked to a CysaFen cut."));
+        }
+
+        [Fact]
+        public void Selecting_a_linked_cell_opens_its_page_in_the_viewer_and_clearing_the_cell_drops_the_link()
+        {
+            string pdf = TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "evidence.pdf"),
+                new[] { "Invoice 1001" }, new[] { "Total 250.00" });
+            Excel.Range linked = _host.Ui(() =>
+            {
+                var sheet = (Excel.Worksheet)_host.App.Workbooks.Add().Worksheets[1];
+                Excel.Range cell = sheet.Range["B2"];
+                cell.Value2 = 250;
+                cell.AddComment("#snip:highlight:" + pdf + "|2|72,72,200,30|#FFD666");
+                sheet.Range["A1"].Select();
+                cell.Select();
+                return cell;
+            });
+
+            Assert.True(_host.WaitFor(() =>
+            {
+                ImageViewerControl viewer = _host.Ribbon.GetViewerForActiveWindow();
+                return viewer?.DocumentManager?.GetDocumentIndex(pdf) >= 0 && viewer.CurrentPage == 2;
+            }, 20000), "The selection did not bring the viewer to the linked page.");
+
+            // Emptying the linked cell (SheetChange) removes its highlight link.
+            _host.Ui(() => linked.ClearContents());
+            Assert.Null(_host.Ui(() => linked.Comment));
         }
     }
 }
