@@ -1189,15 +1189,15 @@ namespace ExcelAddIn1
                     }
                     finally
                     {
-                        if (sumCell != null) Marshal.ReleaseComObject(sumCell);
-                        if (termCell != null) Marshal.ReleaseComObject(termCell);
+                        if (sumCell != null) { try { Marshal.ReleaseComObject(sumCell); } catch { } }
+                        if (termCell != null) { try { Marshal.ReleaseComObject(termCell); } catch { } }
                     }
                 }
             }
             finally
             {
-                if (targetCell != null) Marshal.ReleaseComObject(targetCell);
-                if (ws != null) Marshal.ReleaseComObject(ws);
+                if (targetCell != null) { try { Marshal.ReleaseComObject(targetCell); } catch { } }
+                if (ws != null) { try { Marshal.ReleaseComObject(ws); } catch { } }
             }
         }
 
@@ -1331,15 +1331,15 @@ namespace ExcelAddIn1
                     }
                     finally
                     {
-                        if (sumCell != null) Marshal.ReleaseComObject(sumCell);
-                        if (termCell != null) Marshal.ReleaseComObject(termCell);
+                        if (sumCell != null) { try { Marshal.ReleaseComObject(sumCell); } catch { } }
+                        if (termCell != null) { try { Marshal.ReleaseComObject(termCell); } catch { } }
                     }
                 }
             }
             finally
             {
-                if (targetCell != null) Marshal.ReleaseComObject(targetCell);
-                if (ws != null) Marshal.ReleaseComObject(ws);
+                if (targetCell != null) { try { Marshal.ReleaseComObject(targetCell); } catch { } }
+                if (ws != null) { try { Marshal.ReleaseComObject(ws); } catch { } }
             }
         }
 

@@ -24,7 +24,7 @@ namespace ExcelAddIn1
             // Null options mean every page and every total.
             options ??= new FindSumsOptions();
 
-            foreach (var kvp in document.PageOcrData)
+            foreach (var kvp in document.PageOcrData.ToList())
             {
                 int pageNum = kvp.Key;
                 if (!options.ShouldIncludePage(pageNum))

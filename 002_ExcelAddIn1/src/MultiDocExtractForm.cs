@@ -2601,7 +2601,7 @@ namespace ExcelAddIn1
             }
 
             // SbHorz (0) selects the horizontal bar, so only that bar is hidden.
-            ShowScrollBar(_regionList.Handle, SbHorz, false);
+            try { ShowScrollBar(_regionList.Handle, SbHorz, false); } catch { }
         }
 
         private void PopulateDocuments(string selectedDocumentKey = null, HashSet<string> existingDocumentKeys = null, HashSet<string> checkedDocumentKeys = null)

@@ -592,7 +592,7 @@ namespace ExcelAddIn1
             }
             finally
             {
-                findSums.Label = BuildSnipLabel(LabelFindSums, 1);
+                findSums.Label = BuildSnipLabel(LabelFindSums, 0);
             }
         }
 

@@ -97,6 +97,8 @@ namespace Microsoft.Office.Interop.Excel
                     AddPane(pane);
             }
 
+            _app.NewWorkbook += wb => OnUi(GiveWindowHandles);
+            _app.WorkbookOpen += wb => OnUi(GiveWindowHandles);
             _app.SheetChange += (sh, target) => OnUi(() => { if (ReferenceEquals(sh, _sheet)) { Grow(_sheet.UsedRange); _grid.Invalidate(); } });
             _timer.Tick += (s, e) => SyncView();
             _timer.Start();
@@ -107,6 +109,20 @@ namespace Microsoft.Office.Interop.Excel
         {
             base.OnHandleCreated(e);
             _app.Hwnd = Handle.ToInt32();
+            GiveWindowHandles();
+        }
+
+        /// <summary>Gives each workbook window a real handle (a hidden child of this window), so a
+        /// form the add-in shows with that window's Hwnd as owner is owned by this window.</summary>
+        private void GiveWindowHandles()
+        {
+            foreach (Excel.Workbook wb in _app.Workbooks)
+                if (IsHandleCreated && wb.Window != null && Control.FromHandle(new IntPtr(wb.Window.Hwnd)) == null)
+                {
+                    var child = new Control { Visible = false };
+                    Controls.Add(child);
+                    wb.Window.Hwnd = child.Handle.ToInt32();
+                }
         }
 
         /// <summary>Closes every workbook as Excel does on exit (WorkbookBeforeClose, a save prompt);

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using ExcelAddIn1;
+using Xunit;
+using Xunit.Abstractions;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace CysaFen.AddIn.Tests
+{
+    [Collection("AddIn")]
+    public class FindSumsDocSyncTests
+    {
+        private readonly AddInFixture _host;
+        private readonly ITestOutputHelper _out;
+        public FindSumsDocSyncTests(AddInFixture host, ITestOutputHelper output) { _host = host; _out = output; }
+
+        [Fact]
+        public void Find_sums_on_this_document_highlights_the_sum_and_writes_the_sums_sheet()
+        {
+            var (book, viewer) = Load(TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "sums.pdf"), new[] { "Costs", "100.00", "250.50", "350.50" }));
+            DocumentEntry doc = _host.Ui(() => viewer.DocumentManager.GetDocument(0));
+            _host.DialogHandler = form => form is FindSumsScopeForm ? DialogResult.OK : (DialogResult?)null;
+            try { _host.RaiseClick(_host.Ribbon.findSums); Assert.True(_host.WaitFor(() => ResultsForm() != null, 30000), string.Join("|", _host.Messages)); }
+            finally { _host.DialogHandler = null; }
+
+            _host.Ui(() =>
+            {
+                Assert.Equal("Find Sums", _host.Ribbon.findSums.Label);
+                Assert.Equal(2, doc.Highlights.Count(h => h.IsSearchHighlight && h.Page == 1));
+                Form results = ResultsForm();
+                ListView list = Descendants(results).OfType<ListView>().Single();
+                Assert.Equal(new[] { "sums.pdf", "1", "350.5", "250.5 + 100" }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(i => i.Text));
+                Descendants(results).OfType<Button>().Single(b => b.Text == "Write to Excel").PerformClick();
+                results.Close();
+                var sheet = (Excel.Worksheet)book.ActiveSheet;
+                Assert.Equal(new object[] { "ALL SUMS", "Document", "sums.pdf", 350.5, "=250.5 + 100" },
+                    new object[] { sheet.Name, sheet.Range["A1"].Value2, sheet.Range["A2"].Value2, sheet.Range["C2"].Value2, sheet.Range["D2"].Formula });
+            });
+        }
+
+        [Fact]
+        public void Find_sums_on_a_document_without_sums_shows_the_no_results_message()
+        {
+            var (book, viewer) = Load(TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "plain.pdf"), new[] { "Dear customer", "Thank you" }));
+            _host.DialogHandler = form => form is FindSumsScopeForm ? DialogResult.OK : (DialogResult?)null;
+            try { _host.RaiseClick(_host.Ribbon.findSums); Assert.True(_host.WaitFor(() => _host.Ribbon.findSums.Label == "Find Sums" && _host.Messages.Count > 1, 30000)); }
+            finally { _host.DialogHandler = null; }
+            Assert.Equal("Sums: No sums detected.", _host.Messages.Last());
+        }
+
+        [Fact]
+        public void Sum_search_adds_the_numbers_above_a_total_in_its_column_reads_a_misread_currency_five_and_keeps_to_the_filters()
+        {
+            var doc = new DocumentEntry("a.pdf", "a.pdf", false, DocumentType.Pdf);
+            doc.SetOcrData(1, Ocr(("100.00", 300), ("250.50", 300), ("5350.50", 300), ("999.00", 500)));
+            doc.SetOcrData(2, Ocr(("10", 300), ("20", 300), ("31", 300)));
+            var finder = new FindSums();
+
+            SumResult sum = Assert.Single(finder.FindAllSums(doc, new FindSumsOptions { PageFilter = new HashSet<int> { 1 } }));
+            Assert.Equal("1: 350.5 = 250.5 + 100", sum.Page + ": " + sum.SumValue + " = " + string.Join(" + ", sum.TermValues));
+            Assert.Equal(new Rectangle(300, 20, 40, 10), sum.SumRect);
+            Assert.Empty(finder.FindAllSums(doc, new FindSumsOptions { PageFilter = new HashSet<int> { 2 } }));
+            Assert.Empty(finder.FindAllSums(doc, new FindSumsOptions { TargetValue = 352 }));
+            Assert.Single(finder.FindAllSums(doc, new FindSumsOptions { TargetValue = 350.6 }));
+        }
+
+        /// <summary>One OCR page: each number a 40x10 box at the given x, one line (15 units) below the other.</summary>
+        private static OcrData Ocr(params (string Text, float X)[] lines) => new OcrData
+        {
+            TextElements = lines.Select((l, i) => new TextElement
+            {
+                Text = l.Text,
+                Bbox = new BoundingBox { X1 = l.X, Y1 = -10 + 15 * i, X2 = l.X + 40, Y2 = -10 + 15 * i, X3 = l.X + 40, Y3 = 15 * i, X4 = l.X, Y4 = 15 * i }
+            }).ToList()
+        };
+
+        private static Form ResultsForm() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Find Sums" && !(f is FindSumsScopeForm) && f.Visible);
+
+        private static IEnumerable<Control> Descendants(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+        /// <summary>Loads the documents into a new workbook's viewer as the import does once its file dialog has closed.</summary>
+        private (Excel.Workbook, ImageViewerControl) Load(params string[] paths)
+        {
+            _host.ClearMessages();
+            var loaded = _host.Ui(() =>
+            {
+                Excel.Workbook book = _host.App.Workbooks.Add();
+                ImageViewerControl viewer = _host.Ribbon.GetOrCreateImageViewer(createIfMissing: true);
+                Globals.ThisAddIn.EnsureViewerStateForWorkbook(book, viewer);
+                var store = new EmbeddedSourceStore();
+                store.EmbedSources(book, paths);
+                viewer.LoadDocuments(store.ResolveLoadPathsFromEmbeddedMetadata(book, paths));
+                return (book, viewer);
+            });
+            DocumentManager manager = loaded.viewer.DocumentManager;
+            Assert.True(_host.WaitFor(() => manager.Count == paths.Length && Enumerable.Range(0, manager.Count)
+                .All(i => manager.GetDocument(i).PageOcrData.Count > 0 && !manager.IsDocumentInitializationInProgress(manager.GetDocument(i).OriginalPath)), 30000));
+            return loaded;
+        }
+    }
+}
