@@ -53,6 +53,45 @@ namespace CysaFen.AddIn.Tests
         }
 
         [Fact]
+        public void Multi_doc_extract_reads_a_region_drawn_on_one_document_from_every_document_per_page_into_sheet_rows()
+        {
+            string dir = TestDocuments.NewFolder();
+            var (book, viewer) = Load(
+                TestDocuments.Pdf(Path.Combine(dir, "a.pdf"), new[] { "Invoice 111" }, new[] { "Invoice 222" }),
+                TestDocuments.Pdf(Path.Combine(dir, "b.pdf"), new[] { "Invoice 333" }));
+            _host.RaiseClick(_host.Ribbon.multiDocExtract);
+            MultiDocExtractForm form = _host.Ui(() => Application.OpenForms.OfType<MultiDocExtractForm>().Single());
+            try
+            {
+                Assert.True(_host.WaitFor(() => Field<Bitmap>(form, "_currentBitmap") != null, 15000));
+                _host.Ui(() =>
+                {
+                    Size page = Field<Bitmap>(form, "_currentBitmap").Size;
+                    // The first line of the page: 14pt text 58pt from the top, from 72pt to the right.
+                    Call(form, "AddRegionFromImageRect", new RectangleF(page.Width * 60f / 612, page.Height * 50f / 792, page.Width * 240f / 612, page.Height * 30f / 792));
+                    Field<RadioButton>(form, "_repeatPageRadio").Checked = true;
+                    Field<Button>(form, "_extractButton").PerformClick();
+                });
+                Assert.True(_host.WaitFor(() => Field<Button>(form, "_extractButton").Enabled && Field<System.Collections.IList>(form, "_results").Count > 0, 30000));
+                _host.Ui(() =>
+                {
+                    var sheet = (Excel.Worksheet)book.ActiveSheet;
+                    sheet.Range["B2"].Select();
+                    Field<Button>(form, "_exportButton").PerformClick();
+                    Assert.Equal("Document|Page|Extraction 1|a.pdf|1|Invoice 111|a.pdf|2|Invoice 222|b.pdf|1|Invoice 333|||",
+                        string.Join("|", Enumerable.Range(2, 5).SelectMany(r => Enumerable.Range(2, 3).Select(c => ((Excel.Range)sheet.Cells[r, c]).Value2))));
+                });
+            }
+            finally { _host.Ui(() => form.Close()); }
+        }
+
+        private static T Field<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+
+        private static object Call(object owner, string name, params object[] args) =>
+            owner.GetType().GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(owner, args);
+
+        [Fact]
         public void Sum_search_adds_the_numbers_above_a_total_in_its_column_reads_a_misread_currency_five_and_keeps_to_the_filters()
         {
             var doc = new DocumentEntry("a.pdf", "a.pdf", false, DocumentType.Pdf);
