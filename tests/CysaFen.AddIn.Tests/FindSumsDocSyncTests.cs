@@ -92,6 +92,67 @@ namespace CysaFen.AddIn.Tests
             owner.GetType().GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(owner, args);
 
         [Fact]
+        public void Doc_sync_fills_the_rows_of_a_sample_range_from_the_loaded_documents()
+        {
+            string dir = TestDocuments.NewFolder();
+            var (book, viewer) = Load(
+                TestDocuments.Pdf(Path.Combine(dir, "a.pdf"), new[] { "Invoice 4711", "Total 120.50" }),
+                TestDocuments.Pdf(Path.Combine(dir, "b.pdf"), new[] { "Invoice 4712", "Total 99.00" }));
+            _host.Ui(() =>
+            {
+                ExcelAddIn1.Properties.Settings.Default.DocSyncOpenDocked = false;
+                var sheet = (Excel.Worksheet)book.ActiveSheet;
+                sheet.Range["A1"].Value2 = "Invoice"; sheet.Range["B1"].Value2 = "Total";
+                sheet.Range["A2"].Value2 = "4711"; sheet.Range["B2"].Value2 = "120.50";
+                sheet.Range["A3"].Value2 = "4712";
+                sheet.Range["A1:B3"].Select();
+            });
+            _host.RaiseClick(_host.Ribbon.docSync);
+            DocSyncForm form = _host.Ui(() => Application.OpenForms.OfType<DocSyncForm>().Single());
+            try
+            {
+                _host.Ui(() => { Field<Button>(form, "_nextButton").PerformClick(); Field<Button>(form, "_nextButton").PerformClick(); });
+                _host.Ui(() =>
+                {
+                    var rows = Field<System.Collections.IList>(form, "_mappingRows");
+                    ((ComboBox)rows[0].GetType().GetProperty("OutputCombo").GetValue(rows[0])).Text = "C";
+                });
+                // The floating form's candidate picker is modeless and pumps messages until it closes.
+                _host.Window.BeginInvoke(new Action(() => Field<Button>(form, "_matchButton").PerformClick()));
+                var picks = new List<string>();
+                while (_host.WaitFor(() => Picker() != null || Field<Button>(form, "_matchButton").Enabled, 30000) && _host.Ui(() => Picker()) is Form picker && picks.Count < 4)
+                    _host.Ui(() =>
+                    {
+                        ListView list = Descendants(picker).OfType<ListView>().Single();
+                        picks.Add(string.Join(",", list.Items.Cast<ListViewItem>().Select(i => i.Text)));
+                        list.Items[0].Selected = true;
+                        Call(picker, "ConfirmSelection");
+                    });
+                Assert.Equal(new[] { "a.pdf,b.pdf", "a.pdf,a.pdf", "b.pdf,b.pdf" }, picks);
+                _host.Ui(() =>
+                {
+                    var sheet = (Excel.Worksheet)book.ActiveSheet;
+                    Assert.Equal(new object[] { 4711d, 4712d }, new[] { sheet.Range["C2"].Value2, sheet.Range["C3"].Value2 });
+                    Assert.Contains(viewer.DocumentManager.GetDocument(1).Highlights, h => h.CellAddress == "C3" && h.Page == 1);
+
+                    // A preset keeps the options and mappings; loading it puts them back.
+                    var presets = Field<ComboBox>(form, "_presetCombo");
+                    var fuzzy = Field<CheckBox>(form, "_fuzzyMatchCheckBox");
+                    bool saved = fuzzy.Checked;
+                    presets.Text = "j11 test preset";
+                    Call(form, "SaveCurrentAsPreset");
+                    fuzzy.Checked = !saved;
+                    presets.SelectedItem = "j11 test preset";
+                    Call(form, "ApplySelectedPreset");
+                    Assert.Equal(saved, fuzzy.Checked);
+                    Call(form, "DeleteSelectedPreset");
+                    Assert.DoesNotContain("j11 test preset", presets.Items.Cast<object>());
+                });
+            }
+            finally { _host.Ui(() => form.Close()); }
+        }
+
+        [Fact]
         public void Sum_search_adds_the_numbers_above_a_total_in_its_column_reads_a_misread_currency_five_and_keeps_to_the_filters()
         {
             var doc = new DocumentEntry("a.pdf", "a.pdf", false, DocumentType.Pdf);
@@ -116,6 +177,8 @@ namespace CysaFen.AddIn.Tests
                 Bbox = new BoundingBox { X1 = l.X, Y1 = -10 + 15 * i, X2 = l.X + 40, Y2 = -10 + 15 * i, X3 = l.X + 40, Y3 = 15 * i, X4 = l.X, Y4 = 15 * i }
             }).ToList()
         };
+
+        private static Form Picker() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "CandidateSelectionForm" && f.Visible);
 
         private static Form ResultsForm() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Find Sums" && !(f is FindSumsScopeForm) && f.Visible);
 
