@@ -53,12 +53,12 @@ namespace CysaFen.AddIn.Tests
         }
 
         [Fact]
-        public void Multi_doc_extract_reads_a_region_drawn_on_one_document_from_every_document_per_page_into_sheet_rows()
+        public void Multi_doc_extract_reads_a_text_and_a_sum_region_drawn_on_one_document_from_every_document_per_page_into_sheet_rows()
         {
             string dir = TestDocuments.NewFolder();
             var (book, viewer) = Load(
-                TestDocuments.Pdf(Path.Combine(dir, "a.pdf"), new[] { "Invoice 111" }, new[] { "Invoice 222" }),
-                TestDocuments.Pdf(Path.Combine(dir, "b.pdf"), new[] { "Invoice 333" }));
+                TestDocuments.Pdf(Path.Combine(dir, "a.pdf"), new[] { "Invoice 111", "10 20" }, new[] { "Invoice 222", "15 27" }),
+                TestDocuments.Pdf(Path.Combine(dir, "b.pdf"), new[] { "Invoice 333", "1 2" }));
             _host.RaiseClick(_host.Ribbon.multiDocExtract);
             MultiDocExtractForm form = _host.Ui(() => Application.OpenForms.OfType<MultiDocExtractForm>().Single());
             try
@@ -68,7 +68,9 @@ namespace CysaFen.AddIn.Tests
                 {
                     Size page = Field<Bitmap>(form, "_currentBitmap").Size;
                     // The first line of the page: 14pt text 58pt from the top, from 72pt to the right.
-                    Call(form, "AddRegionFromImageRect", new RectangleF(page.Width * 60f / 612, page.Height * 50f / 792, page.Width * 240f / 612, page.Height * 30f / 792));
+                    Call(form, "AddRegionFromImageRect", new RectangleF(page.Width * 60f / 612, page.Height * 50f / 792, page.Width * 240f / 612, page.Height * 22f / 792));
+                    Field<Button>(form, "_sumCutModeButton").PerformClick();
+                    Call(form, "AddRegionFromImageRect", new RectangleF(page.Width * 60f / 612, page.Height * 76f / 792, page.Width * 240f / 612, page.Height * 22f / 792));
                     Field<RadioButton>(form, "_repeatPageRadio").Checked = true;
                     Field<Button>(form, "_extractButton").PerformClick();
                 });
@@ -78,8 +80,8 @@ namespace CysaFen.AddIn.Tests
                     var sheet = (Excel.Worksheet)book.ActiveSheet;
                     sheet.Range["B2"].Select();
                     Field<Button>(form, "_exportButton").PerformClick();
-                    Assert.Equal("Document|Page|Extraction 1|a.pdf|1|Invoice 111|a.pdf|2|Invoice 222|b.pdf|1|Invoice 333|||",
-                        string.Join("|", Enumerable.Range(2, 5).SelectMany(r => Enumerable.Range(2, 3).Select(c => ((Excel.Range)sheet.Cells[r, c]).Value2))));
+                    Assert.Equal("Document|Page|Extraction 1|Extraction 2|a.pdf|1|Invoice 111|= 10 + 20|a.pdf|2|Invoice 222|= 15 + 27|b.pdf|1|Invoice 333|= 1 + 2||||",
+                        string.Join("|", Enumerable.Range(2, 5).SelectMany(r => Enumerable.Range(2, 4).Select(c => ((Excel.Range)sheet.Cells[r, c]).Formula))));
                 });
             }
             finally { _host.Ui(() => form.Close()); }
@@ -150,6 +152,26 @@ namespace CysaFen.AddIn.Tests
                 });
             }
             finally { _host.Ui(() => form.Close()); }
+        }
+
+        [Fact]
+        public void Doc_sync_opens_in_the_docked_pane_and_its_dock_button_moves_it_to_the_floating_form()
+        {
+            Load(TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "a.pdf"), new[] { "Invoice 4711" }));
+            _host.Ui(() => ExcelAddIn1.Properties.Settings.Default.DocSyncOpenDocked = true);
+            _host.RaiseClick(_host.Ribbon.docSync);
+            _host.Ui(() =>
+            {
+                var pane = Field<Microsoft.Office.Tools.CustomTaskPane>(_host.Ribbon, "_docSyncPane");
+                Assert.True(pane.Visible);
+                DocSyncForm inner = Descendants(pane.Control).OfType<DocSyncForm>().Single();
+                Assert.False(inner.TopLevel);
+                Field<Button>(inner, "_dockButton").PerformClick();
+                Assert.Null(Field<object>(_host.Ribbon, "_docSyncPane"));
+                DocSyncForm floating = Application.OpenForms.OfType<DocSyncForm>().Single(f => f.TopLevel && f.Visible);
+                Assert.False(ExcelAddIn1.Properties.Settings.Default.DocSyncOpenDocked);
+                floating.Close();
+            });
         }
 
         [Fact]
