@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using ExcelAddIn1;
 using Xunit;
-using Xunit.Abstractions;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace CysaFen.AddIn.Tests
@@ -15,8 +14,7 @@ namespace CysaFen.AddIn.Tests
     public class FindSumsDocSyncTests
     {
         private readonly AddInFixture _host;
-        private readonly ITestOutputHelper _out;
-        public FindSumsDocSyncTests(AddInFixture host, ITestOutputHelper output) { _host = host; _out = output; }
+        public FindSumsDocSyncTests(AddInFixture host) { _host = host; }
 
         [Fact]
         public void Find_sums_on_this_document_highlights_the_sum_and_writes_the_sums_sheet()
@@ -172,6 +170,30 @@ namespace CysaFen.AddIn.Tests
                 Assert.False(ExcelAddIn1.Properties.Settings.Default.DocSyncOpenDocked);
                 floating.Close();
             });
+        }
+
+        [Fact]
+        public void Doc_sync_scores_exact_partial_fuzzy_and_numeric_matches_by_their_strength()
+        {
+            var form = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(DocSyncForm));
+            Type nested(string name) => typeof(DocSyncForm).GetNestedType(name, System.Reflection.BindingFlags.NonPublic);
+            object options = Activator.CreateInstance(nested("MatchingOptions"), true);
+            foreach (var (name, value) in new (string, object)[] { ("UseFuzzyMatching", true), ("AllowPartialMatches", true), ("NumericToleranceFraction", 0.05) })
+                options.GetType().GetProperty(name).SetValue(options, value);
+            double Score(string method, string element, string value)
+            {
+                object row = nested("RowValue").GetMethod("Create").Invoke(null, new object[] { value });
+                object score = Call(form, method, element, row, options);
+                return Math.Round((double)score.GetType().GetProperty("Score").GetValue(score), 3);
+            }
+
+            Assert.Equal(1.0, Score("ScoreTextMatch", "ACME GmbH, Berlin", "acme gmbh"));
+            Assert.Equal(0.867, Score("ScoreTextMatch", "acme corp", "acme trading corp"));
+            Assert.Equal(0.771, Score("ScoreTextMatch", "invoise", "invoice"));
+            Assert.Equal(0.0, Score("ScoreTextMatch", "delivery", "invoice"));
+            Assert.Equal(1.0, Score("ScoreNumericMatch", "Total 120.50", "120.50"));
+            Assert.Equal(0.733, Score("ScoreNumericMatch", "124", "120"));
+            Assert.Equal(0.0, Score("ScoreNumericMatch", "130", "120"));
         }
 
         [Fact]
