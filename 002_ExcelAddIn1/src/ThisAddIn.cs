@@ -2579,6 +2579,9 @@ namespace ExcelAddIn1
 
         private void Application_WorkbookDeactivate(Workbook Wb)
         {
+            // A navigation still waiting for its debounce belongs to the workbook being left; run
+            // later, it would open that workbook's document in the next workbook's viewer.
+            _pendingSelectionNavigateAction = null;
             EvictClosedWorkbookRuntimes();
         }
 

@@ -83,6 +83,8 @@ namespace Microsoft.Office.Interop.Excel
         public Workbooks Workbooks { get; }
         public WorksheetFunction WorksheetFunction { get; }
         public Microsoft.Office.Core.CommandBars CommandBars { get; }
+        /// <summary>Called with a new workbook before any event about it, as its window exists in Excel by then.</summary>
+        internal Action<Workbook> WindowCreated;
         /// <summary>A made-up window id; a host window may put its own handle here.</summary>
         public int Hwnd { get; set; }
         public string UserName { get; set; } = Environment.UserName;
@@ -224,6 +226,7 @@ namespace Microsoft.Office.Interop.Excel
             var wb = new Workbook(Application, "Book" + (++_newCounter));
             wb.AddSheetInternal(null, null);
             _items.Add(wb);
+            Application.WindowCreated?.Invoke(wb);
             Application.RaiseNewWorkbook(wb);
             Application.SetActiveWorkbook(wb);
             return wb;
@@ -250,8 +253,10 @@ namespace Microsoft.Office.Interop.Excel
             wb.SetPath(full);
             wb.Saved = true;
             _items.Add(wb);
-            Application.RaiseWorkbookOpen(wb);
+            Application.WindowCreated?.Invoke(wb);
+            // As in Excel, the opened workbook is already the active one when WorkbookOpen is raised.
             Application.SetActiveWorkbook(wb);
+            Application.RaiseWorkbookOpen(wb);
             return wb;
         }
     }

@@ -96,8 +96,7 @@ namespace Microsoft.Office.Interop.Excel
                     AddPane(pane);
             }
 
-            _app.NewWorkbook += wb => OnUi(GiveWindowHandles);
-            _app.WorkbookOpen += wb => OnUi(GiveWindowHandles);
+            _app.WindowCreated += wb => OnUi(GiveWindowHandles);
             _app.SheetChange += (sh, target) => OnUi(() => { if (ReferenceEquals(sh, _sheet)) { Grow(_sheet.UsedRange); _grid.Invalidate(); } });
             _timer.Tick += (s, e) => SyncView();
             _timer.Start();

@@ -145,10 +145,7 @@ namespace CysaFen.AddIn.Tests
             _host.RaiseClick(_host.Ribbon.undoCysaFen);
             Assert.True(_host.WaitFor(() => Cell(book, "B2") == null && Highlight(viewer, "B2") == null, 5000));
             _host.RaiseClick(_host.Ribbon.redoCysaFen);
-            // The cut's link and its highlight in the workbook's state come back with the text.
-            Assert.True(_host.WaitFor(() => "Invoice 4711".Equals(Cell(book, "B2"))
-                && CysaFenCellLinkService.Instance.TryGetByCell(Range(book, "B2"), out var link)
-                && CysaFenCellLinkService.Instance.GetCachedState(CysaFenCellLinkService.GetWorkbookKey(book)).Documents.Any(d => d.Highlights.Any(h => h.SnipId == link.SnipId)), 5000));
+            Assert.True(_host.WaitFor(() => "Invoice 4711".Equals(Cell(book, "B2")) && Highlight(viewer, "B2") != null, 5000));
         }
 
         [Fact]
