@@ -21,16 +21,6 @@ namespace ExcelAddIn1
 {
     public class MultiDocExtractForm : Form
     {
-        private sealed class RegionDefinition
-        {
-            public string Label { get; set; }
-            public RectangleF NormalizedRect { get; set; }
-            public int Page { get; set; }
-            public string SnipKey { get; set; }
-            public string Endpoint { get; set; }
-            public bool IsSumMode { get; set; }
-        }
-
         private sealed class ExtractionRow
         {
             public string Document { get; set; }
@@ -78,9 +68,9 @@ namespace ExcelAddIn1
         private SplitContainer _outerLayoutSplit;
         private SplitContainer _contentLayoutSplit;
 
-        private List<RegionDefinition> _regions = new List<RegionDefinition>();
+        private List<MultiDocExtractRegion> _regions = new List<MultiDocExtractRegion>();
         private readonly List<ExtractionRow> _results = new List<ExtractionRow>();
-        private List<RegionDefinition> _resultsColumnTemplate = new List<RegionDefinition>();
+        private List<MultiDocExtractRegion> _resultsColumnTemplate = new List<MultiDocExtractRegion>();
         private Bitmap _currentBitmap;
         private CancellationTokenSource _cts;
         private bool _isExtracting = false;
@@ -891,11 +881,11 @@ namespace ExcelAddIn1
         }
 
 
-        private static List<RegionDefinition> CloneRegions(List<RegionDefinition> source)
+        private static List<MultiDocExtractRegion> CloneRegions(List<MultiDocExtractRegion> source)
         {
-            if (source == null) return new List<RegionDefinition>();
+            if (source == null) return new List<MultiDocExtractRegion>();
 
-            return source.Select(r => new RegionDefinition
+            return source.Select(r => new MultiDocExtractRegion
             {
                 Label = r.Label,
                 NormalizedRect = r.NormalizedRect,
@@ -928,7 +918,7 @@ namespace ExcelAddIn1
             }
         }
 
-        private void SetResultsColumnTemplate(List<RegionDefinition> template)
+        private void SetResultsColumnTemplate(List<MultiDocExtractRegion> template)
         {
             _resultsColumnTemplate = CloneRegions(template ?? _regions);
             RefreshResultsColumns();
@@ -956,7 +946,7 @@ namespace ExcelAddIn1
             return SnipColors.Text;
         }
 
-        private static Color GetColorForRegion(RegionDefinition region)
+        private static Color GetColorForRegion(MultiDocExtractRegion region)
         {
             if (IsRegionSumMode(region))
             {
@@ -973,7 +963,7 @@ namespace ExcelAddIn1
             return string.Equals(snipKey, RegionSnipSumKey, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static bool IsRegionSumMode(RegionDefinition region)
+        private static bool IsRegionSumMode(MultiDocExtractRegion region)
         {
             // A region counts as sum mode if either its flag is set or its key is the sum key,
             // ignoring case.
@@ -1937,7 +1927,7 @@ namespace ExcelAddIn1
                 }
             }
 
-            var updatedRegions = new List<RegionDefinition>();
+            var updatedRegions = new List<MultiDocExtractRegion>();
             foreach (var mapping in overlayByRegionIndex.OrderBy(x => x.RegionIndex))
             {
                 int regionIndex = mapping.RegionIndex;
@@ -1958,7 +1948,7 @@ namespace ExcelAddIn1
                 }
 
                 var existingRegion = _regions[regionIndex];
-                updatedRegions.Add(new RegionDefinition
+                updatedRegions.Add(new MultiDocExtractRegion
                 {
                     Label = existingRegion.Label,
                     Page = Math.Max(1, overlay.Page),
@@ -2203,7 +2193,7 @@ namespace ExcelAddIn1
             _documentManager.DocumentsChanged -= DocumentManager_DocumentsChanged;
             ClearRegionOverlaysFromAllSourceDocuments();
             ClearPersistedMultiDocRegionsFromDocuments();
-            _regions = new List<RegionDefinition>();
+            _regions = new List<MultiDocExtractRegion>();
             if (_embeddedViewer != null)
             {
                 try { _embeddedViewer.AddDocumentRequested -= EmbeddedViewer_AddDocumentRequested; } catch { }
@@ -2657,7 +2647,7 @@ namespace ExcelAddIn1
                 _extractButton.Enabled = false;
                 // With no documents, the regions are cleared too, so regions drawn on a removed
                 // document do not stay behind.
-                _regions = new List<RegionDefinition>();
+                _regions = new List<MultiDocExtractRegion>();
                 RefreshRegionList();
                 _currentBitmap = null;
                 if (_pageSelector != null)
@@ -2802,7 +2792,7 @@ namespace ExcelAddIn1
                 ? $"Extraction {_regions.Count + 1}"
                 : _regionName.Text.Trim();
 
-            var region = new RegionDefinition
+            var region = new MultiDocExtractRegion
             {
                 Label = label,
                 NormalizedRect = normalized,
@@ -3408,8 +3398,8 @@ namespace ExcelAddIn1
         /// </summary>
         private async Task<List<ExtractionRow>> ExtractRowsForDocumentAsync(
             DocumentEntry doc,
-            List<RegionDefinition> templateRegions,
-            List<RegionDefinition> docRegions,
+            List<MultiDocExtractRegion> templateRegions,
+            List<MultiDocExtractRegion> docRegions,
             RepeatMode repeatMode,
             CancellationToken token)
         {
@@ -3480,12 +3470,12 @@ namespace ExcelAddIn1
         /// with pageIndex 5 gives the page-2 rectangles. Rectangles of 2 px or less on either side
         /// are dropped.
         /// </summary>
-        private List<Rectangle> BuildBaseRectsForPage(Size pageSize, int pageIndex, List<RegionDefinition> templateRegions, List<RegionDefinition> docRegions)
+        private List<Rectangle> BuildBaseRectsForPage(Size pageSize, int pageIndex, List<MultiDocExtractRegion> templateRegions, List<MultiDocExtractRegion> docRegions)
         {
             var regionsForDoc = docRegions != null && docRegions.Count > 0 ? docRegions : templateRegions;
             if (regionsForDoc == null)
             {
-                regionsForDoc = new List<RegionDefinition>();
+                regionsForDoc = new List<MultiDocExtractRegion>();
             }
 
             var pageRegions = regionsForDoc.Where(r => r.Page == pageIndex).ToList();
@@ -3614,8 +3604,8 @@ namespace ExcelAddIn1
             DocumentEntry doc,
             int? forcedPage,
             List<Rectangle> rectOverrides,
-            List<RegionDefinition> templateRegions,
-            List<RegionDefinition> docRegions = null,
+            List<MultiDocExtractRegion> templateRegions,
+            List<MultiDocExtractRegion> docRegions = null,
             CancellationToken token = default,
             bool preferLoadedPageDataOnly = false)
         {
@@ -3651,7 +3641,7 @@ namespace ExcelAddIn1
             for (int regionIndex = 0; regionIndex < templateRegions.Count; regionIndex++)
             {
                 var templateRegion = templateRegions[regionIndex];
-                RegionDefinition region = null;
+                MultiDocExtractRegion region = null;
 
                 // Regions are matched to the template by position first. Matching by label,
                 // preferring the same page, is used only for indexes beyond the end of
@@ -4213,7 +4203,7 @@ namespace ExcelAddIn1
             ExcelRange outputCell,
             ExtractionRow row,
             int regionIndex,
-            List<RegionDefinition> columnsSource,
+            List<MultiDocExtractRegion> columnsSource,
             Color snipColor,
             out string detail)
         {
