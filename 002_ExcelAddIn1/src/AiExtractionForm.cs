@@ -317,7 +317,8 @@ namespace ExcelAddIn1
         /// <summary>
         /// Writes a header row (Document, then one column per field) and one row per document,
         /// starting at the active cell. Values land as text exactly as extracted; a missing value
-        /// leaves its cell empty.
+        /// leaves its cell empty. A value with a matched page and box is linked to its evidence
+        /// snip the way the Excel Agent commits its snips.
         /// </summary>
         private void WriteResultsToExcel()
         {
@@ -333,6 +334,7 @@ namespace ExcelAddIn1
 
             var fields = result.FieldDefinitions;
             var values = new object[result.Documents.Count + 1, fields.Count + 1];
+            var evidence = new ExcelAgentRunResult { TaskTypeKey = AuditTaskTypeRegistry.DocumentTableKey };
             values[0, 0] = T("Document", "Dokument", "Document");
             for (int column = 0; column < fields.Count; column++)
             {
@@ -346,12 +348,22 @@ namespace ExcelAddIn1
                 {
                     var field = document.FindField(fields[column].Name);
                     values[row + 1, column + 1] = field != null && field.HasValue ? field.Value : null;
+                    if (field != null && field.HasValue && field.SourcePage.HasValue && field.BoundingBox != null)
+                    {
+                        evidence.SnipProposals.Add(new ExcelAgentSnipProposal
+                        {
+                            DocumentPath = field.SourceDocumentPath, Page = field.SourcePage.Value, BoundingBox = field.BoundingBox,
+                            WorksheetName = anchor.Worksheet.Name, CellAddress = anchor.get_Offset(row + 1, column + 1).get_Address(false, false),
+                            Reason = field.Reason, MatchedText = field.MatchedText, Confidence = field.Confidence
+                        });
+                    }
                 }
             }
 
             try
             {
                 anchor.Resize[values.GetLength(0), values.GetLength(1)].Value2 = values;
+                new ExcelAgentCommitService().Commit(_viewer, evidence, true);
                 _statusLabel.Text = T("Results written to Excel.", "Ergebnisse in Excel geschrieben.", "Resultaten naar Excel geschreven.");
             }
             catch (Exception ex)

@@ -55,6 +55,9 @@ namespace CysaFen.AddIn.Tests
                         var evidence = Private<DataGridView>(form, "_resultGrid").Rows.Cast<DataGridViewRow>()
                             .Select(r => (AiExtractionFieldResult)r.Tag).ToList();
                         Assert.All(evidence, f => Assert.True(f.SourcePage == 1 && f.BoundingBox != null, f.FieldName));
+                        Assert.True(CysaFenCellLinkService.Instance.TryGetByCell(sheet.Range["C3"], out var link));
+                        Assert.Equal(1, link.Page);
+                        Assert.Contains(viewer.DocumentManager.GetDocument(0).Highlights, h => h.CellAddress == "C3" && h.SnipId == link.SnipId);
                     });
                 }
                 finally { _host.Ui(() => form.Close()); }
