@@ -2510,7 +2510,7 @@ namespace ExcelAddIn1
             }
         }
 
-        private static CysaFenHighlightState FindHighlightBySnipId(CysaFenWorkbookState state, string snipId)
+        internal static CysaFenHighlightState FindHighlightBySnipId(CysaFenWorkbookState state, string snipId)
         {
             if (state?.Documents == null || string.IsNullOrWhiteSpace(snipId))
             {

@@ -429,7 +429,7 @@ namespace ExcelAddIn1
                 {
                     for (int c = 0; c < columnCount && allKnown; c++)
                     {
-                        string address = ToA1(startRow + r, startColumn + c);
+                        string address = DocumentStateMapper.ToA1(startColumn + c, startRow + r);
                         allKnown = pending.Snapshots.Any(s =>
                             string.Equals(s.WorksheetName, worksheetName, StringComparison.OrdinalIgnoreCase)
                             && Contains(s, address));
@@ -462,7 +462,7 @@ namespace ExcelAddIn1
             {
                 WorkbookKey = workbookKey,
                 WorksheetName = worksheetName,
-                AnchorAddress = ToA1(startRow, startColumn),
+                AnchorAddress = DocumentStateMapper.ToA1(startColumn, startRow),
                 StartRow = startRow,
                 StartColumn = startColumn,
                 RowCount = rowCount,
@@ -481,7 +481,7 @@ namespace ExcelAddIn1
             foreach (var link in LinksInRegion(snapshot))
             {
                 snapshot.PriorLinks.Add(CloneLink(link));
-                var highlight = FindHighlightState(state, link.SnipId);
+                var highlight = CysaFenCellLinkService.FindHighlightBySnipId(state, link.SnipId);
                 if (highlight != null)
                 {
                     snapshot.PriorStateHighlights[link.SnipId] = CysaFenHighlightState.FromXElement(highlight.ToXElement());
@@ -494,7 +494,7 @@ namespace ExcelAddIn1
         private static CellUndoSnapshot CaptureCellState(Excel.Worksheet worksheet, int row, int column)
         {
             Excel.Range cell = null;
-            var state = new CellUndoSnapshot { Address = ToA1(row, column) };
+            var state = new CellUndoSnapshot { Address = DocumentStateMapper.ToA1(column, row) };
             try
             {
                 cell = worksheet.Cells[row, column] as Excel.Range;
@@ -696,7 +696,7 @@ namespace ExcelAddIn1
                     {
                         for (int c = 0; c < snapshot.ColumnCount; c++)
                         {
-                            snapshot.CompletedCells[ToA1(snapshot.StartRow + r, snapshot.StartColumn + c)] =
+                            snapshot.CompletedCells[DocumentStateMapper.ToA1(snapshot.StartColumn + c, snapshot.StartRow + r)] =
                                 ReadValueText(worksheet, snapshot.StartRow + r, snapshot.StartColumn + c);
                         }
                     }
@@ -858,19 +858,6 @@ namespace ExcelAddIn1
             }
         }
 
-        private static CysaFenHighlightState FindHighlightState(CysaFenWorkbookState state, string snipId)
-        {
-            if (state?.Documents == null || string.IsNullOrWhiteSpace(snipId))
-            {
-                return null;
-            }
-
-            return state.Documents
-                .Where(d => d?.Highlights != null)
-                .SelectMany(d => d.Highlights)
-                .FirstOrDefault(h => h != null && string.Equals(h.SnipId, snipId, StringComparison.OrdinalIgnoreCase));
-        }
-
         private static CysaFenCellLink CloneLink(CysaFenCellLink link)
         {
             return new CysaFenCellLink
@@ -1028,37 +1015,11 @@ namespace ExcelAddIn1
             return (address ?? string.Empty) + "|" + (snipId ?? string.Empty);
         }
 
-        private static string ToA1(int row, int column)
-        {
-            var letters = new Stack<char>();
-            for (int index = column; index > 0; index = (index - 1) / 26)
-            {
-                letters.Push((char)('A' + (index - 1) % 26));
-            }
-
-            return new string(letters.ToArray()) + row.ToString(CultureInfo.InvariantCulture);
-        }
-
         private static bool TryParseA1(string address, out int row, out int column)
         {
-            row = 0;
-            column = 0;
-            if (string.IsNullOrWhiteSpace(address))
-            {
-                return false;
-            }
-
-            string text = address.Replace("$", string.Empty).Trim().ToUpperInvariant();
-            int i = 0;
-            while (i < text.Length && text[i] >= 'A' && text[i] <= 'Z')
-            {
-                column = column * 26 + (text[i] - 'A' + 1);
-                i++;
-            }
-
-            return i > 0 && i < text.Length
-                && int.TryParse(text.Substring(i), NumberStyles.None, CultureInfo.InvariantCulture, out row)
-                && row > 0;
+            row = DocumentStateMapper.ParseRow(address);
+            column = DocumentStateMapper.ParseColumnIndex(address);
+            return row > 0 && column > 0;
         }
 
         private static void TryRead(Action read)

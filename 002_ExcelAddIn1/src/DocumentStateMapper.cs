@@ -675,7 +675,7 @@ namespace ExcelAddIn1
             return best;
         }
 
-        private static string ToA1(int columnIndex, int row)
+        internal static string ToA1(int columnIndex, int row)
         {
             if (columnIndex <= 0 || row <= 0)
             {
@@ -697,7 +697,7 @@ namespace ExcelAddIn1
             return new string(sb.ToArray()) + row.ToString(CultureInfo.InvariantCulture);
         }
 
-        private static int ParseRow(string cellAddress)
+        internal static int ParseRow(string cellAddress)
         {
             if (string.IsNullOrWhiteSpace(cellAddress))
             {
@@ -717,7 +717,7 @@ namespace ExcelAddIn1
                 : 0;
         }
 
-        private static int ParseColumnIndex(string cellAddress)
+        internal static int ParseColumnIndex(string cellAddress)
         {
             if (string.IsNullOrWhiteSpace(cellAddress))
             {
