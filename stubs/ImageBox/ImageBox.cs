@@ -29,8 +29,6 @@ namespace Cyotek.Windows.Forms
             BackColor = Color.White;
         }
 
-        public event EventHandler ZoomChanged;
-
         [DefaultValue(null)]
         public virtual Image Image
         {
@@ -57,7 +55,6 @@ namespace Cyotek.Windows.Forms
                     return;
                 _zoom = zoom;
                 UpdateScrollSize();
-                OnZoomChanged(EventArgs.Empty);
                 Invalidate();
             }
         }
@@ -68,7 +65,6 @@ namespace Cyotek.Windows.Forms
         [DefaultValue(true)]
         public bool AutoPan { get; set; }
 
-        protected virtual void OnZoomChanged(EventArgs e) => ZoomChanged?.Invoke(this, e);
 
         private Size ScaledImageSize =>
             _image == null ? Size.Empty : new Size((int)Math.Round(_image.Width * ZoomFactor), (int)Math.Round(_image.Height * ZoomFactor));

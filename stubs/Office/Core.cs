@@ -12,14 +12,11 @@ namespace Microsoft.Office.Core
     public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionTop = 1, msoCTPDockPositionRight = 2, msoCTPDockPositionBottom = 3, msoCTPDockPositionFloating = 4 }
     public enum MsoCustomXMLNodeType { msoCustomXMLNodeElement = 1, msoCustomXMLNodeAttribute = 2, msoCustomXMLNodeText = 3, msoCustomXMLNodeCData = 4, msoCustomXMLNodeProcessingInstruction = 7, msoCustomXMLNodeComment = 8, msoCustomXMLNodeDocument = 9 }
     public enum MsoControlType { msoControlButton = 1, msoControlEdit = 2, msoControlDropdown = 3, msoControlComboBox = 4, msoControlPopup = 10 }
-    public enum MsoButtonStyle { msoButtonAutomatic = 0, msoButtonIcon = 1, msoButtonCaption = 2, msoButtonIconAndCaption = 3 }
     public enum RibbonControlSize { RibbonControlSizeRegular = 0, RibbonControlSizeLarge = 1 }
 
     public interface IRibbonUI
     {
         void Invalidate();
-        void InvalidateControl(string ControlID);
-        void ActivateTab(string ControlID);
     }
 
     public delegate void _CommandBarButtonEvents_ClickEventHandler(CommandBarButton Ctrl, ref bool CancelDefault);
@@ -109,8 +106,6 @@ namespace Microsoft.Office.Core
 
     public class CommandBarButton : CommandBarControl
     {
-        public int FaceId { get; set; }
-        public MsoButtonStyle Style { get; set; }
         public event _CommandBarButtonEvents_ClickEventHandler Click;
 
         /// <summary>Host side: raises Click as when the user picks the menu item; returns CancelDefault.</summary>
@@ -226,7 +221,6 @@ namespace Microsoft.Office.Core
         public string NamespaceURI => _node.NamespaceURI ?? string.Empty;
         public string Text { get => _node.InnerText; set => _node.InnerText = value; }
         public CustomXMLNode FirstChild => Wrap(_node.FirstChild);
-        public CustomXMLNodes ChildNodes => new CustomXMLNodes(_node.ChildNodes.Cast<XmlNode>());
         public CustomXMLNodes Attributes => new CustomXMLNodes(_node.Attributes?.Cast<XmlNode>());
 
         public void Delete()

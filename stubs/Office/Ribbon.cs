@@ -30,7 +30,6 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public interface IRibbonExtension
     {
-        object Context { get; }
     }
 
     /// <summary>Hands out the ribbon parts and remembers the ribbons made with it.</summary>
@@ -61,8 +60,6 @@ namespace Microsoft.Office.Tools.Ribbon
             private readonly RibbonBase _ribbon;
             public UiHandle(RibbonBase ribbon) { _ribbon = ribbon; }
             public void Invalidate() => _ribbon.Invalidated?.Invoke(_ribbon, EventArgs.Empty);
-            public void InvalidateControl(string ControlID) => Invalidate();
-            public void ActivateTab(string ControlID) { }
         }
 
         protected RibbonBase(RibbonFactory factory)
@@ -76,7 +73,6 @@ namespace Microsoft.Office.Tools.Ribbon
         public RibbonFactory Factory { get; }
         public string Name { get; set; }
         public string RibbonType { get; set; }
-        public object Context { get; set; }
         public IRibbonUI RibbonUI { get; }
         public RibbonComponentCollection<RibbonTab> Tabs { get; }
 
@@ -91,13 +87,6 @@ namespace Microsoft.Office.Tools.Ribbon
 
         /// <summary>Host side: raises Load, as Office does once the ribbon is shown.</summary>
         public void PerformLoad() => Load?.Invoke(this, new RibbonUIEventArgs(RibbonUI));
-
-        /// <summary>Host side: every tab, group and control of this ribbon, depth first.</summary>
-        public IEnumerable<RibbonComponent> AllComponents =>
-            Tabs.SelectMany(t => new RibbonComponent[] { t }.Concat(t.Descendants()));
-
-        /// <summary>Host side: the component with that designer Name, or null.</summary>
-        public RibbonComponent FindComponent(string name) => AllComponents.FirstOrDefault(c => c.Name == name);
 
         protected override void Dispose(bool disposing)
         {
@@ -146,8 +135,6 @@ namespace Microsoft.Office.Tools.Ribbon
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(key));
         }
 
-        internal virtual IEnumerable<RibbonComponent> Descendants() => Enumerable.Empty<RibbonComponent>();
-
         public void SuspendLayout() { }
         public void ResumeLayout(bool performLayout) { }
         public void PerformLayout() { }
@@ -156,7 +143,6 @@ namespace Microsoft.Office.Tools.Ribbon
     public class RibbonControlId
     {
         public RibbonControlIdType ControlIdType { get; set; }
-        public string OfficeId { get; set; }
     }
 
     /// <summary>Base of the clickable controls; PerformClick is the host's way to click one.</summary>
@@ -187,14 +173,12 @@ namespace Microsoft.Office.Tools.Ribbon
         public RibbonTab() { Groups = new RibbonComponentCollection<RibbonGroup>(this); }
         public RibbonControlId ControlId { get; } = new RibbonControlId();
         public RibbonComponentCollection<RibbonGroup> Groups { get; }
-        internal override IEnumerable<RibbonComponent> Descendants() => Groups.SelectMany(g => new RibbonComponent[] { g }.Concat(g.Descendants()));
     }
 
     public class RibbonGroup : RibbonControl
     {
         public RibbonGroup() { Items = new RibbonComponentCollection<RibbonControl>(this); }
         public RibbonComponentCollection<RibbonControl> Items { get; }
-        internal override IEnumerable<RibbonComponent> Descendants() => Items.SelectMany(i => new RibbonComponent[] { i }.Concat(i.Descendants()));
     }
 
     public class RibbonButton : RibbonControl { }
@@ -216,6 +200,5 @@ namespace Microsoft.Office.Tools.Ribbon
     {
         public RibbonSplitButton() { Items = new RibbonComponentCollection<RibbonControl>(this); }
         public RibbonComponentCollection<RibbonControl> Items { get; }
-        internal override IEnumerable<RibbonComponent> Descendants() => Items.SelectMany(i => new RibbonComponent[] { i }.Concat(i.Descendants()));
     }
 }

@@ -50,8 +50,6 @@ namespace Microsoft.Office.Tools
         {
             _factory = factory;
             ServiceProvider = serviceProvider;
-            PrimaryCookie = primaryCookie;
-            Identifier = identifier;
         }
 
         public event EventHandler Startup;
@@ -60,8 +58,6 @@ namespace Microsoft.Office.Tools
         /// <summary>The factory the host made the add-in with; the host window reads it.</summary>
         internal Factory HostFactory => _factory;
         protected IServiceProvider ServiceProvider { get; }
-        public string PrimaryCookie { get; }
-        public string Identifier { get; }
         protected CachedDataHost DataHost { get; } = new CachedDataHost();
 
         /// <summary>The ribbons the add-in made (CreateRibbonObjects), loaded by Start.</summary>
