@@ -204,12 +204,19 @@ public sealed class HeadlessJobTests : IDisposable
     {
         var (run, task) = await PrepareRun();
         await McpToolHandlers.ProposeExcelWrite(_files.Target, run, task, "Sheet1", "D2", "1234.56");
+        await McpToolHandlers.ProposeExcelWrite(_files.Target, run, task, "Sheet1", "A3", "total");
         await McpToolHandlers.ProposeSnip(_files.Target, run, task, _files.Pdf, 1, new SnipBoundingBoxInput { x = 10, y = 20, width = 30, height = 40 }, "Sheet1", "D2");
 
         var commit = Json(await McpToolHandlers.CommitAgentRun(_files.Target, run)).GetProperty("commit_result");
 
-        Assert.Equal(1, commit.GetProperty("CellsWritten").GetInt32());
+        Assert.Equal(2, commit.GetProperty("CellsWritten").GetInt32());
         Assert.Equal("1234.56", CellText(_files.Workbook, "D2"));
+        using (var reopened = SpreadsheetDocument.Open(_files.Workbook, false))
+        {
+            // A cell written before an existing one in its row goes in column order.
+            var row3 = reopened.WorkbookPart!.WorksheetParts.First().Worksheet.Descendants<Row>().Single(row => row.RowIndex!.Value == 3);
+            Assert.Equal(["A3", "B3"], row3.Elements<Cell>().Select(cell => cell.CellReference!.Value));
+        }
         var highlight = new HeadlessWorkbookStore().Read(_files.Workbook, state => state.Document.Descendants().Single(item => item.Name.LocalName == "highlight"));
         Assert.Equal("text", (string?)highlight.Attribute("snipEndpoint"));
         using var document = SpreadsheetDocument.Open(_files.Workbook, false);

@@ -107,15 +107,17 @@ public sealed class HeadlessCommitService
         if (row is null)
         {
             row = new Row { RowIndex = (uint)rowNumber };
-            // New rows are appended at the end, not inserted in row order.
-            sheetData.Append(row);
+            // Rows stay in row order, as the file format requires.
+            var nextRow = sheetData.Elements<Row>().FirstOrDefault(item => item.RowIndex is not null && item.RowIndex.Value > rowNumber);
+            if (nextRow is null) sheetData.Append(row); else sheetData.InsertBefore(row, nextRow);
         }
         var cell = row.Elements<Cell>().FirstOrDefault(item => string.Equals(item.CellReference?.Value, address, StringComparison.OrdinalIgnoreCase));
         if (cell is null)
         {
             cell = new Cell { CellReference = address };
-            // New cells are appended at the end of the row, not in column order.
-            row.Append(cell);
+            // Cells stay in column order within the row, as the file format requires.
+            var nextCell = row.Elements<Cell>().FirstOrDefault(item => item.CellReference?.Value is { } reference && CompareColumns(reference, address) > 0);
+            if (nextCell is null) row.Append(cell); else row.InsertBefore(cell, nextCell);
         }
         var isFormula = cell.CellFormula is not null;
         // Any stored value that is not a formula counts as hand-entered, including values written
@@ -201,6 +203,13 @@ public sealed class HeadlessCommitService
         // normalised uppercase references.
         for (var value = column; value > 0; value /= 26) { value--; letters = (char)('A' + value % 26) + letters; }
         return new CellAddress(letters, row);
+    }
+
+    private static int CompareColumns(string left, string right)
+    {
+        // Shorter letters come first ("Z" before "AA"), then the letters in order.
+        string a = ParseCell(left).ColumnLetters, b = ParseCell(right).ColumnLetters;
+        return a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.CompareOrdinal(a, b);
     }
 
     private sealed record Proposal(string Tool, string Arguments);
