@@ -1,7 +1,7 @@
 // Replacement for Cyotek's ImageBox control (Cyotek.Windows.Forms.ImageBox), which is not served
 // here: a small ScrollableControl that paints an image at a zoom given in percent, scrolls it,
-// pans with the left mouse button when AutoPan is on, zooms with Ctrl+wheel, and converts between
-// control and image coordinates.
+// pans with the left mouse button when AutoPan is on, and converts between control and image
+// coordinates.
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -12,8 +12,6 @@ namespace Cyotek.Windows.Forms
 {
     public class ImageBox : ScrollableControl
     {
-        private static readonly int[] ZoomSteps = { 10, 15, 20, 25, 33, 50, 67, 75, 100, 125, 150, 200, 300, 400, 600, 800, 1200, 1600, 3200 };
-
         private Image _image;
         private int _zoom = 100;
         private bool _panning;
@@ -117,10 +115,6 @@ namespace Cyotek.Windows.Forms
         public virtual void CenterAt(Point imageLocation) =>
             ScrollTo(imageLocation, new Point(ClientSize.Width / 2, ClientSize.Height / 2));
 
-        public void ZoomIn() => Zoom = Array.Find(ZoomSteps, z => z > _zoom) is int next && next > 0 ? next : _zoom;
-
-        public void ZoomOut() => Zoom = Array.FindLast(ZoomSteps, z => z < _zoom) is int prev && prev > 0 ? prev : _zoom;
-
         protected override void OnPaint(PaintEventArgs e)
         {
             e.Graphics.Clear(BackColor);
@@ -147,19 +141,9 @@ namespace Cyotek.Windows.Forms
             Invalidate();
         }
 
-        /// <summary>Ctrl+wheel zooms around the cursor; the plain wheel scrolls. MouseWheel is raised either way.</summary>
+        /// <summary>The wheel scrolls; MouseWheel is raised.</summary>
         protected override void OnMouseWheel(MouseEventArgs e)
         {
-            if ((ModifierKeys & Keys.Control) == Keys.Control && _image != null)
-            {
-                Point scroll = new Point(-AutoScrollPosition.X, -AutoScrollPosition.Y);
-                base.OnMouseWheel(e);
-                AutoScrollPosition = scroll;
-                Point anchor = PointToImage(e.Location);
-                if (e.Delta > 0) ZoomIn(); else ZoomOut();
-                ScrollTo(anchor, e.Location);
-                return;
-            }
             base.OnMouseWheel(e);
             Invalidate();
         }

@@ -106,27 +106,17 @@ public sealed class HeadlessJobTests : IDisposable
     }
 
     [Fact]
-    public async Task AdvanceResearchPass_MarksTheRunResearching()
+    public async Task PassResumeAndCancel_MarkTheRunResearchingResumedAndCancelled()
     {
         var (run, task) = await PrepareRun();
+        async Task<string?> Status() => Json(await McpToolHandlers.GetAgentRun(_files.Target, run)).GetProperty("Status").GetString();
+
         await McpToolHandlers.AdvanceResearchPass(_files.Target, run, task);
-        Assert.Equal("Researching", Json(await McpToolHandlers.GetAgentRun(_files.Target, run)).GetProperty("Status").GetString());
-    }
-
-    [Fact]
-    public async Task ResumeAgentRun_MarksTheRunResumed()
-    {
-        var (run, _) = await PrepareRun();
+        Assert.Equal("Researching", await Status());
         await McpToolHandlers.ResumeAgentRun(_files.Target, run);
-        Assert.Equal("Resumed", Json(await McpToolHandlers.GetAgentRun(_files.Target, run)).GetProperty("Status").GetString());
-    }
-
-    [Fact]
-    public async Task CancelAgentRun_MarksTheRunCancelled()
-    {
-        var (run, _) = await PrepareRun();
+        Assert.Equal("Resumed", await Status());
         await McpToolHandlers.CancelAgentRun(_files.Target, run);
-        Assert.Equal("Cancelled", Json(await McpToolHandlers.GetAgentRun(_files.Target, run)).GetProperty("Status").GetString());
+        Assert.Equal("Cancelled", await Status());
     }
 
     [Fact]

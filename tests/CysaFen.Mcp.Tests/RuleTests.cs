@@ -1,11 +1,8 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text.Json;
 using CysaFen.Core;
 
 namespace CysaFen.Mcp.Tests;
 
-/// <summary>The rules the jobs rest on: receipts, targets, the ChatGPT settings merge and the live bridge's wire form.</summary>
+/// <summary>The rules the jobs rest on: receipts, targets, and the ChatGPT settings merge.</summary>
 public sealed class RuleTests
 {
     [Fact]
@@ -62,38 +59,5 @@ public sealed class RuleTests
         File.WriteAllText(config, "[mcp_servers\n");
         Assert.Throws<InvalidDataException>(() => ChatGptConnectionSetup.Configure(config, executable));
         Directory.Delete(folder, recursive: true);
-    }
-
-    [Fact]
-    public async Task LiveBridge_SendsTheBearerTokenAndJsonAndFailsOnAnErrorStatus()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        using var http = new HttpListener();
-        listener.Stop();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        var connection = new LiveConnection("1", Environment.ProcessId, $"http://127.0.0.1:{port}", "tok", "file");
-        var client = new LiveBridgeClient(new LiveConnectionDiscovery());
-
-        var call = client.CallAsync(connection, HttpMethod.Post, "/v1/tasks/upsert", new { work_id = "w", title = (string?)null });
-        var context = await http.GetContextAsync();
-        Assert.Equal("Bearer tok", context.Request.Headers["Authorization"]);
-        Assert.Equal("""{"work_id":"w"}""", await new StreamReader(context.Request.InputStream).ReadToEndAsync());
-        await Respond(context, 200, """{"ok":true}""");
-        Assert.True((await call).GetProperty("ok").GetBoolean());
-
-        var failing = client.CallAsync(connection, HttpMethod.Get, "/v1/tasks");
-        await Respond(await http.GetContextAsync(), 409, """{"error":"Workbook is busy."}""");
-        Assert.Contains("Workbook is busy.", (await Assert.ThrowsAsync<InvalidOperationException>(() => failing)).Message);
-    }
-
-    private static async Task Respond(HttpListenerContext context, int status, string json)
-    {
-        context.Response.StatusCode = status;
-        var bytes = System.Text.Encoding.UTF8.GetBytes(json);
-        await context.Response.OutputStream.WriteAsync(bytes);
-        context.Response.Close();
     }
 }

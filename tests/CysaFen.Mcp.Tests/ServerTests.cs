@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Pipelines;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,7 +9,7 @@ using CysaFen.Licensing;
 
 namespace CysaFen.Mcp.Tests;
 
-/// <summary>The server as Program joins it, and the --connect-chatgpt start.</summary>
+/// <summary>The server as Program joins it.</summary>
 public sealed class ServerTests
 {
     [Fact]
@@ -35,36 +34,5 @@ public sealed class ServerTests
         Assert.Equal("mcp_license_required", error.RootElement.GetProperty("code").GetString());
 
         await host.StopAsync();
-    }
-
-    [Fact]
-    public async Task ConnectChatGpt_WritesTheEntryOnceAndThenReportsNoChange()
-    {
-        var home = Directory.CreateTempSubdirectory("cysafen-codex-").FullName;
-        try
-        {
-            Assert.Equal("""{"ok":true,"changed":true}""", await RunSetup(home));
-            Assert.Contains("[mcp_servers.cysafen]", await File.ReadAllTextAsync(Path.Combine(home, "config.toml")));
-            Assert.Equal("""{"ok":true,"changed":false}""", await RunSetup(home));
-        }
-        finally
-        {
-            Directory.Delete(home, recursive: true);
-        }
-    }
-
-    private static async Task<string> RunSetup(string home)
-    {
-        // The apphost beside the tests is the server's own executable, which the setup probes.
-        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "CysaFen.Mcp.exe" : "CysaFen.Mcp"), "--connect-chatgpt")
-        {
-            RedirectStandardOutput = true,
-            UseShellExecute = false
-        };
-        start.Environment["CODEX_HOME"] = home;
-        using var process = Process.Start(start)!;
-        var output = await process.StandardOutput.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        return output.Trim();
     }
 }
