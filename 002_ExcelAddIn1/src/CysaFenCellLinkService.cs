@@ -1410,16 +1410,9 @@ namespace ExcelAddIn1
 
                 plan = DocumentRemovalPlanner.Plan(request, ToReferences(state, workbookDirectory));
 
-                foreach (var storedLink in plan.Links)
-                {
-                    CysaFenCellLink existing;
-                    // Anchors are deleted from the live index, which may still hold links whose
-                    // document is about to be removed.
-                    if (runtime.BySnipId.TryGetValue(storedLink.SnipId, out existing) && existing?.AnchorName is string anchor)
-                    {
-                        DeleteDefinedName(workbook, anchor);
-                    }
-                }
+                // Links are removed through the live index, which may still hold links whose
+                // document is about to be removed; this also drops their anchors and highlights.
+                int linksRemoved = plan.Links.Count(storedLink => RemoveLinkLocked(runtime, storedLink.SnipId, workbook, deleteAnchor: true));
 
                 var ids = new HashSet<string>(plan.DocumentIds, StringComparer.OrdinalIgnoreCase);
                 state.Documents?.RemoveAll(d => d != null && ids.Contains(d.DocumentId));
@@ -1435,7 +1428,7 @@ namespace ExcelAddIn1
                 // Files are only queued here. They become deletable in TakeDeletablePackFiles once
                 // a save has recorded the removal.
                 runtime.PendingPackFileDeletes.UnionWith(plan.PackFileCandidates);
-                if (ids.Count > 0 || plan.TaskEdits.Count > 0)
+                if (ids.Count > 0 || plan.TaskEdits.Count > 0 || linksRemoved > 0)
                 {
                     RebuildIndex(runtime);
                     runtime.Dirty = true;

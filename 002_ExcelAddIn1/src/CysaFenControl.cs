@@ -28,6 +28,9 @@ namespace ExcelAddIn1
         public bool AnyChanges => PagesRemoved > 0 || EmptiedDocuments.Count > 0;
 
         public List<DocumentEntry> EmptiedDocuments { get; } = new List<DocumentEntry>();
+
+        /// <summary>Highlights that went with the removed pages.</summary>
+        public List<HighlightEntry> DroppedHighlights { get; } = new List<HighlightEntry>();
     }
 
     internal sealed class ContinuousSelectionEventArgs : EventArgs

@@ -104,7 +104,8 @@ namespace ExcelAddIn1
                 return -1;
             }
 
-            string normalizedPath = NormalizePath(path);
+            // A loaded embedded copy is found by its own path too, under the original recorded for it.
+            string normalizedPath = NormalizePath(EmbeddedSourceStore.GetRecordedOriginalPath(NormalizePath(path)));
             return _documentIndexByPath.TryGetValue(normalizedPath, out int index)
                 ? index
                 : -1;
@@ -372,6 +373,8 @@ namespace ExcelAddIn1
             }
 
             string path = NormalizePath(rawPath);
+            // An embedded copy is known under the original path the workbook records for it.
+            string originalPath = EmbeddedSourceStore.GetRecordedOriginalPath(path);
             string ext = Path.GetExtension(path)?.ToLowerInvariant() ?? string.Empty;
             var loadSw = Stopwatch.StartNew();
             string loadName = System.IO.Path.GetFileName(path);
@@ -380,7 +383,7 @@ namespace ExcelAddIn1
             {
                 if (ImageExtensions.Contains(ext))
                 {
-                    var imageEntry = new DocumentEntry(path, path, ownsWorkingPath: false, type: DocumentType.Image);
+                    var imageEntry = new DocumentEntry(originalPath, path, ownsWorkingPath: false, type: DocumentType.Image);
 
                     // FileShare.ReadWrite lets the image open while another process has it open
                     // for writing.
@@ -404,7 +407,7 @@ namespace ExcelAddIn1
 
                 if (string.Equals(ext, ".pdf", StringComparison.OrdinalIgnoreCase))
                 {
-                    var pdfEntry = new DocumentEntry(path, path, ownsWorkingPath: false, type: DocumentType.Pdf);
+                    var pdfEntry = new DocumentEntry(originalPath, path, ownsWorkingPath: false, type: DocumentType.Pdf);
                     if (!InitializePdfEntry(pdfEntry))
                     {
                         DisposeDocumentEntry(pdfEntry);
@@ -431,7 +434,7 @@ namespace ExcelAddIn1
                     string tempPdf = ConvertDocToPdfTemp(path);
                     // The entry points at the converted temp PDF and owns it, so disposing the
                     // entry deletes that file.
-                    var wordEntry = new DocumentEntry(path, tempPdf, ownsWorkingPath: true, DocumentType.Pdf);
+                    var wordEntry = new DocumentEntry(originalPath, tempPdf, ownsWorkingPath: true, DocumentType.Pdf);
                     bool opened = InitializePdfEntry(wordEntry);
                     try
                     {
@@ -1246,7 +1249,7 @@ namespace ExcelAddIn1
                     continue;
                 }
 
-                RebuildDocumentPages(doc, pagesToKeep);
+                RebuildDocumentPages(doc, pagesToKeep, summary.DroppedHighlights);
             }
 
             return summary;
@@ -1399,7 +1402,7 @@ namespace ExcelAddIn1
         /// 5→2, and every other page's bitmap, OCR, characters, embedded text and highlights are
         /// discarded.
         /// </summary>
-        private static void RebuildDocumentPages(DocumentEntry doc, List<int> pagesToKeep)
+        private static void RebuildDocumentPages(DocumentEntry doc, List<int> pagesToKeep, List<HighlightEntry> droppedHighlights = null)
         {
             if (doc == null || pagesToKeep == null)
             {
@@ -1490,6 +1493,7 @@ namespace ExcelAddIn1
                 }
                 else
                 {
+                    droppedHighlights?.Add(hl);
                     doc.Highlights.RemoveAt(i);
                 }
             }
@@ -2274,7 +2278,7 @@ namespace ExcelAddIn1
                 return;
             }
 
-            var rawData = await _ocrService.InitializeDocumentImageAsync(doc.OriginalPath);
+            var rawData = await _ocrService.InitializeDocumentImageAsync(doc.WorkingPath);
             OcrData ocrData = DeserializeOcrDataResult(
                 rawData,
                 doc.OriginalPath,
@@ -3382,18 +3386,26 @@ namespace ExcelAddIn1
                 using (IDocReader docReader = PdfLibrary.GetDocReader(entry.WorkingPath, PdfRenderDimensions))
                 {
                     int pageCount = docReader.GetPageCount();
-                    for (int pageIndex = 0; pageIndex < pageCount; pageIndex++)
+                    for (int displayPage = 1; displayPage <= entry.PageCount; displayPage++)
                     {
+                        // The file is read by source page and the text kept under the display
+                        // page, so pages that were removed are not read.
+                        int pageIndex = GetSourcePageNumber(entry, displayPage) - 1;
+                        if (pageIndex < 0 || pageIndex >= pageCount)
+                        {
+                            continue;
+                        }
+
                         using (IPageReader pageReader = docReader.GetPageReader(pageIndex))
                         {
                             IEnumerable<Character> pageChars = pageReader.GetCharacters();
                             List<Character> characters = pageChars?.ToList();
                             // Character data is stored for every page, including pages that yield
                             // no text elements.
-                            entry.SetCharacterData(pageIndex + 1, characters);
+                            entry.SetCharacterData(displayPage, characters);
 
                             bool pageHasReliableGaps = HasReliableWordGaps(characters);
-                            entry.MarkPageWordGapsReliable(pageIndex + 1, pageHasReliableGaps);
+                            entry.MarkPageWordGapsReliable(displayPage, pageHasReliableGaps);
 
                             List<TextElement> elements = BuildTextElementsFromCharacters(characters);
                             if (elements.Count == 0)
@@ -3407,7 +3419,7 @@ namespace ExcelAddIn1
                                 FullText = string.Join(Environment.NewLine, elements.Select(te => te.Text))
                             };
 
-                            embeddedTextData[pageIndex + 1] = ocrData;
+                            embeddedTextData[displayPage] = ocrData;
                             foundText = true;
                         }
                     }

@@ -135,6 +135,9 @@ namespace ExcelAddIn1
             // one snip therefore yield it once.
             var links = removedDocuments.SelectMany(d => d.Links).Where(l =>
                 !string.IsNullOrWhiteSpace(l.SnipId) && !survivingSnipIds.Contains(l.SnipId) && seenSnipIds.Add(l.SnipId)).ToList();
+            // A snip on a removed page of a surviving document goes the same way.
+            links.AddRange(survivingDocuments.SelectMany(d => d.Links).Where(l =>
+                request.DroppedSnipIds.Contains(l.SnipId, StringComparer.OrdinalIgnoreCase) && seenSnipIds.Add(l.SnipId)));
 
             // Membership is by identity, not by path text: stored paths are sometimes relative, and the same file
             // can be recorded with different case or a differently-shaped absolute path. Keep the shape that was

@@ -1080,7 +1080,8 @@ namespace ExcelAddIn1
             IReadOnlyList<ViewerDocument> kept,
             IReadOnlyList<EmbeddedSourceRow> embeddedSources,
             IReadOnlyCollection<string> pathsInUseElsewhere,
-            IReadOnlyList<UndoMention> undoHistory)
+            IReadOnlyList<UndoMention> undoHistory,
+            IReadOnlyCollection<string> droppedSnipIds = null)
         {
             // Every collection defaults to empty, so removal logic can iterate them without null
             // checks.
@@ -1089,6 +1090,7 @@ namespace ExcelAddIn1
             EmbeddedSources = embeddedSources ?? Array.Empty<EmbeddedSourceRow>();
             PathsInUseElsewhere = pathsInUseElsewhere ?? Array.Empty<string>();
             UndoHistory = undoHistory ?? Array.Empty<UndoMention>();
+            DroppedSnipIds = droppedSnipIds ?? Array.Empty<string>();
         }
 
         public IReadOnlyList<ViewerDocument> Removed { get; }
@@ -1097,5 +1099,8 @@ namespace ExcelAddIn1
         public IReadOnlyCollection<string> PathsInUseElsewhere { get; }
 
         public IReadOnlyList<UndoMention> UndoHistory { get; }
+
+        /// <summary>Snips whose highlights went with removed pages of documents that stay.</summary>
+        public IReadOnlyCollection<string> DroppedSnipIds { get; }
     }
 }

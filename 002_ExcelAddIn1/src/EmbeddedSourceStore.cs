@@ -41,6 +41,9 @@ namespace ExcelAddIn1
         private const string PayloadSheetName = "_embedded_payloads";
         private readonly Dictionary<string, string> _materializedPathCache =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Each copy written for loading, with the original path the workbook records for it.
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> RecordedOriginalPaths =
+            new System.Collections.Concurrent.ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private const int MaxPayloadChunkLength = 30000;
 
         public void EmbedSources(Microsoft.Office.Interop.Excel.Workbook workbook, IEnumerable<string> sourcePaths)
@@ -893,6 +896,16 @@ namespace ExcelAddIn1
             return result;
         }
 
+        /// <summary>
+        /// The original path recorded for an embedded copy written for loading, so the loaded copy
+        /// is known under it; any other path is returned as given.
+        /// </summary>
+        internal static string GetRecordedOriginalPath(string loadPath)
+        {
+            return !string.IsNullOrWhiteSpace(loadPath) && RecordedOriginalPaths.TryGetValue(loadPath, out var original)
+                && !string.IsNullOrWhiteSpace(original) ? original : loadPath;
+        }
+
         #region Private helpers
 
         private string ResolvePreferredPathFromEntry(
@@ -929,6 +942,7 @@ namespace ExcelAddIn1
                 {
                     _materializedPathCache[sid] = materialized;
                 }
+                RecordedOriginalPaths[materialized] = entry.OriginalPath;
                 return materialized;
             }
 

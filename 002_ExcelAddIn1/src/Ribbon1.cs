@@ -707,7 +707,7 @@ namespace ExcelAddIn1
 
             // Documents left with no pages after the page removal are removed as whole documents.
             // The viewer is refreshed only after both steps have run.
-            var removalResult = Globals.ThisAddIn.RemoveDocuments(viewer, result.EmptiedDocuments);
+            var removalResult = Globals.ThisAddIn.RemoveDocuments(viewer, result.EmptiedDocuments, result.DroppedHighlights);
             viewer.RefreshAfterDocumentMutation();
             string message = $"{result.PagesRemoved} page(s) removed.";
             if (result.EmptiedDocuments.Count > 0)

@@ -3462,10 +3462,11 @@ namespace ExcelAddIn1
 
         internal DocumentRemovalResult RemoveDocuments(
             ImageViewerControl viewer,
-            IReadOnlyCollection<DocumentEntry> documents)
+            IReadOnlyCollection<DocumentEntry> documents,
+            IReadOnlyCollection<HighlightEntry> droppedHighlights = null)
         {
             DocumentManager manager = viewer?.DocumentManager;
-            if (manager == null || documents == null || documents.Count == 0)
+            if (manager == null || documents == null || (documents.Count == 0 && (droppedHighlights?.Count ?? 0) == 0))
                 return DocumentRemovalResult.None;
 
             Workbook workbook = ResolveViewerWorkbook(viewer);
@@ -3496,7 +3497,8 @@ namespace ExcelAddIn1
                         .ToList(),
                     ReadEmbeddedSourceRows(workbook),
                     CollectPathsInUse(viewer, workbook),
-                    CysaFenSnipUndoService.Instance.DescribeHistory(workbook));
+                    CysaFenSnipUndoService.Instance.DescribeHistory(workbook),
+                    droppedHighlights?.Select(h => h.SnipId).ToList());
                 plan = CysaFenCellLinkService.Instance.RemoveDocuments(workbook, request);
             }
 

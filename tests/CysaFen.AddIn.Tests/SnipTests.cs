@@ -27,11 +27,11 @@ namespace CysaFen.AddIn.Tests
 
         private void Select(Excel.Workbook book, string a) => _host.Ui(() => ((Excel.Worksheet)book.ActiveSheet).Range[a].Select());
 
-        private void Snip(ImageViewerControl viewer, RibbonToggleButton toggle, RectangleF rect, float pageWidth = 612)
+        private void Snip(ImageViewerControl viewer, RibbonToggleButton toggle, RectangleF rect, float pageWidth = 612, int page = 1)
         {
             _host.Ui(() => toggle.Checked = false);
             _host.RaiseClick(toggle);
-            Drag(viewer, rect, pageWidth);
+            Drag(viewer, rect, pageWidth, page);
         }
 
         private static string NewDoc(string extension) => Path.Combine(TestDocuments.NewFolder(), Path.GetRandomFileName() + extension);
@@ -44,10 +44,10 @@ namespace CysaFen.AddIn.Tests
             _host.Ui(() => viewer.DocumentManager.Count == 0 ? null : viewer.DocumentManager.GetDocument(0).Highlights.FirstOrDefault(h => h.CellAddress == cell && h.WorksheetName != "Sheet1 (2)"));
 
         /// <summary>Cuts with the toggle into the cell and waits until the cell is written.</summary>
-        private void SnipInto(Excel.Workbook book, ImageViewerControl viewer, string cell, RibbonToggleButton toggle, RectangleF rect, float pageWidth = 612)
+        private void SnipInto(Excel.Workbook book, ImageViewerControl viewer, string cell, RibbonToggleButton toggle, RectangleF rect, float pageWidth = 612, int page = 1)
         {
             Select(book, cell);
-            Snip(viewer, toggle, rect, pageWidth);
+            Snip(viewer, toggle, rect, pageWidth, page);
             Assert.True(_host.WaitFor(() => Cell(book, cell) != null, 30000), "no result in " + cell + ": " + string.Join("|", _host.Messages));
         }
 
@@ -254,18 +254,35 @@ namespace CysaFen.AddIn.Tests
         [Fact]
         public void Save_and_reopen_bring_back_links_colours_and_highlights()
         {
-            var (book, viewer) = Open(NewPdf());
+            string pdf = TestDocuments.Pdf(NewDoc(".pdf"), Page, new[] { "Credit 555" });
+            var (book, viewer) = Open(pdf);
             SnipInto(book, viewer, "B2", _host.Ribbon.snipText, Line(0, 160));
+            SnipInto(book, viewer, "I2", _host.Ribbon.errorSnip, Line(1));
+            SnipInto(book, viewer, "C2", _host.Ribbon.snipText, Line(0, 160), page: 2);
+            // Removing the pages without error cuts takes page 2's snip out of the cell links too.
+            _host.ClearMessages();
+            _host.RaiseClick(_host.Ribbon.removeNoExceptionSnips);
+            Assert.Contains(_host.Messages, m => m.Contains("1 page(s) removed. Removed 1 reference."));
             string path = Path.Combine(TestDocuments.NewFolder(), "book.xlsx");
             _host.Ui(() => { book.SaveAs(path); book.Close(false); });
+            File.Delete(pdf);
             // What the viewer still shows goes, so the highlight can only come back from the saved state.
             _host.Ui(() => { for (int i = 0; i < viewer.DocumentManager.Count; i++) viewer.DocumentManager.GetDocument(i).Highlights.Clear(); });
             Excel.Workbook reopened = _host.Ui(() => _host.App.Workbooks.Open(path));
             // The reopened workbook's window has a viewer of its own, filled from the workbook's state.
             ImageViewerControl shown = _host.Ui(() => _host.Ribbon.GetOrCreateImageViewer(false));
             Assert.True(_host.WaitFor(() => Highlight(shown, "B2") != null, 15000));
+            // The embedded copy comes back with the kept page only: its snips, and its text alone (read as AI extraction reads it) for search.
+            DocumentEntry doc = _host.Ui(() => shown.DocumentManager.GetDocument(0));
+            Assert.True(_host.Ui(() => shown.DocumentManager.TryEnsureEmbeddedText(doc)));
             _host.Ui(() =>
             {
+                Assert.Equal(1, doc.PageCount);
+                Assert.NotNull(Highlight(shown, "I2"));
+                Assert.Null(Highlight(shown, "C2"));
+                Assert.False(CysaFenCellLinkService.Instance.TryGetByCell(Range(reopened, "C2"), out _));
+                Assert.NotEmpty(doc.Search("Invoice", false, 1));
+                Assert.Empty(doc.Search("Credit", false, 1));
                 Assert.Equal("Invoice 4711", Range(reopened, "B2").Value2);
                 Assert.Equal(SnipColors.Text.ToArgb(), Highlight(shown, "B2").Color.ToArgb());
                 Assert.True(CysaFenCellLinkService.Instance.TryGetByCell(Range(reopened, "B2"), out var link));
