@@ -2591,15 +2591,18 @@ namespace ExcelAddIn1
                     }
                 }
 
+                previousCount = DocumentManager?.Count ?? 0;
+                LoadDocuments(selected);
+
                 // Embedding applies to "No", to a failed pack creation and to imports below the
-                // threshold. If embedding throws, the original paths still load after the warning.
-                if (targetWorkbook != null && !shouldImportIntoExistingPack)
+                // threshold, and only to the files that loaded. If embedding throws, the loaded
+                // documents stay after the warning.
+                if (targetWorkbook != null && !shouldImportIntoExistingPack && DocumentManager != null)
                 {
                     try
                     {
-                        var store = new EmbeddedSourceStore();
-                        store.EmbedSources(targetWorkbook, ofd.FileNames);
-                        selected = store.ResolveLoadPathsFromEmbeddedMetadata(targetWorkbook, ofd.FileNames);
+                        new EmbeddedSourceStore().EmbedSources(targetWorkbook, Enumerable.Range(previousCount, DocumentManager.Count - previousCount)
+                            .Select(i => DocumentManager.GetDocument(i).OriginalPath).ToList());
                     }
                     catch (Exception ex)
                     {
@@ -2607,8 +2610,6 @@ namespace ExcelAddIn1
                     }
                 }
 
-                previousCount = DocumentManager?.Count ?? 0;
-                LoadDocuments(selected);
                 LogImportedDocuments(targetWorkbook, previousCount);
             }
         }

@@ -61,6 +61,7 @@ namespace ExcelAddIn1
                 {
                     _host.UpdateDocumentSelector();
                     _host.UpdatePageControls();
+                    UpdateSearchEnabledForCurrent();
                 }
 
                 return;

@@ -55,14 +55,29 @@ namespace CysaFen.AddIn.Tests
         }
 
         [Fact]
-        public void Import_of_a_file_that_is_not_a_document_gets_the_code_message()
+        public void Import_of_files_that_are_not_documents_gets_the_code_messages_and_keeps_nothing_of_them()
         {
-            string bad = Path.Combine(TestDocuments.NewFolder(), "notes.pdf");
+            string dir = TestDocuments.NewFolder();
+            string bad = Path.Combine(dir, "notes.pdf");
             File.WriteAllText(bad, "not a pdf");
+            string text = Path.Combine(dir, "notes.txt");
+            File.WriteAllText(text, "plain text");
+            ImageViewerControl viewer = ImportIntoNewWorkbook(TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo));
+            var box = _host.Ui(() => Field<TextBox>(Field<object>(viewer, "_navigationPanel"), "_txtSearch"));
+            Assert.True(_host.WaitFor(() => box.Enabled, 20000));
             _host.ClearMessages();
-            ImportIntoNewWorkbook(0, bad);
-            Assert.True(_host.WaitFor(() => _host.Messages.Count > 1, 20000), string.Join("|", _host.Messages));
+            _host.DialogHandler = f => ChooseFiles(f, bad, text);
+            try { _host.RaiseClick(_host.Ribbon.import); }
+            finally { _host.DialogHandler = null; }
+            Assert.True(_host.WaitFor(() => _host.Messages.Count > 2, 20000), string.Join("|", _host.Messages));
             Assert.Contains(_host.Messages, m => m.Contains("Could not load '") && m.Contains("notes.pdf"));
+            Assert.Contains(_host.Messages, m => m.Contains("Unsupported file type") && m.Contains("notes.txt"));
+            // Only the document that loaded is kept in the workbook, and search stays on for it.
+            _host.Ui(() =>
+            {
+                Assert.Equal(new[] { "two.pdf" }, new EmbeddedSourceStore().ListEmbeddedSources(_host.App.ActiveWorkbook).Select(e => e.FileName));
+                Assert.True(box.Enabled);
+            });
         }
 
         [Fact]
