@@ -2283,6 +2283,9 @@ namespace ExcelAddIn1
         private void ContinuousStrip_InlineNoteEditCompleted(object sender, EventArgs e)
         {
             NotifyHighlightGeometryChanged();
+            // The note is saved as other local changes are.
+            try { Globals.ThisAddIn?.PersistViewerStateForViewer(this); }
+            catch { }
         }
 
         private void BeginInlineNoteEdit(DocumentEntry document, HighlightEntry highlight, bool isNew)

@@ -214,6 +214,8 @@ namespace CysaFen.AddIn.Tests
             HighlightEntry note = _host.Ui(() => viewer.DocumentManager.GetDocument(0).Highlights.Single(h => h.IsNoteHighlight));
             Assert.Equal("checked with bank", note.Note);
             Assert.True(note.ShowNoteOnImage);
+            // The editor keeps the note in the workbook's state, so Evidence Review lists it before any save.
+            Assert.Contains(_host.Ui(() => EvidenceReviewItem.BuildForWorkbook(book)), i => i.IsStandalone && i.SnipId == note.SnipId);
             _host.RaiseClick(_host.Ribbon.addNote);
         }
 
