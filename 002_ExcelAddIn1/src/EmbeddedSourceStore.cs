@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -42,8 +43,8 @@ namespace ExcelAddIn1
         private readonly Dictionary<string, string> _materializedPathCache =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Each copy written for loading, with the original path the workbook records for it.
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> RecordedOriginalPaths =
-            new System.Collections.Concurrent.ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, string> RecordedOriginalPaths =
+            new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private const int MaxPayloadChunkLength = 30000;
 
         public void EmbedSources(Microsoft.Office.Interop.Excel.Workbook workbook, IEnumerable<string> sourcePaths)

@@ -705,7 +705,8 @@ namespace ExcelAddIn1
                 return;
             }
 
-            // Documents left with no pages after the page removal are removed as whole documents.
+            // Documents left with no pages after the page removal are removed as whole documents,
+            // and the snips that went with removed pages lose their references the same way.
             // The viewer is refreshed only after both steps have run.
             var removalResult = Globals.ThisAddIn.RemoveDocuments(viewer, result.EmptiedDocuments, result.DroppedHighlights);
             viewer.RefreshAfterDocumentMutation();
