@@ -314,6 +314,7 @@ namespace ExcelAddIn1
         public bool AllDocuments { get; set; }
         public ISet<int> PageFilter { get; set; }
         public double? TargetValue { get; set; }
+        public string DocumentKey { get; set; }
 
         public bool ShouldIncludePage(int page)
         {

@@ -518,6 +518,7 @@ namespace ExcelAddIn1
                         return;
 
                     findSums.Label = LabelFindSums + " " + T("(initializing...)", "(initialisiert...)", "(initialiseren...)");
+                    viewer.LoadDocuments(new List<string> { dlg.FileName });
                     await viewer.DocumentManager.InitializeDocumentsAsync(new List<string> { dlg.FileName });
                     doc = viewer.DocumentManager.GetDocument(viewer.DocumentManager.Count - 1);
                 }
@@ -567,6 +568,9 @@ namespace ExcelAddIn1
                     }
                     dialog.Opacity = 1;
                     dialog.Hide();
+                    // Mono's ShowDialog disables every form already shown, this hidden one too, so
+                    // it is enabled again as it comes up.
+                    dialog.VisibleChanged += (s, args) => dialog.Enabled = true;
                     // Cancelling the scope dialog returns early, and the finally block still puts
                     // the Find sums label back from its progress text.
                     if (dialog.ShowDialog() != DialogResult.OK)
@@ -578,12 +582,12 @@ namespace ExcelAddIn1
                 }
 
                 findSums.Label = LabelFindSums + " " + T("(running...)", "(läuft...)", "(loopt...)");
-                var result = await viewer.DocumentManager.FindSums(options.AllDocuments ? documents : new List<DocumentEntry> { doc }, options);
-                HighlightFindSumsResults(viewer, result?.Documents);
+                var result = await viewer.DocumentManager.FindSums(documents, options);
+                HighlightFindSumsResults(viewer, result);
 
                 if (result?.HasResults == true)
                 {
-                    ShowFloatingFindSumsResultsForm(viewer, result.Documents, options);
+                    ShowFloatingFindSumsResultsForm(viewer, result, options);
                 }
                 else
                 {

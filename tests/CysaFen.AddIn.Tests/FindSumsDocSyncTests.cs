@@ -17,14 +17,33 @@ namespace CysaFen.AddIn.Tests
         public FindSumsDocSyncTests(AddInFixture host) { _host = host; }
 
         [Fact]
-        public void Find_sums_on_this_document_highlights_the_sum_and_writes_the_sums_sheet()
+        public void Find_sums_on_a_picked_document_keeps_a_refused_page_open_highlights_the_sum_and_writes_the_sums_sheet()
         {
-            var (book, viewer) = Load(TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "sums.pdf"), new[] { "Costs", "100.00", "250.50", "350.50" }));
-            DocumentEntry doc = _host.Ui(() => viewer.DocumentManager.GetDocument(0));
-            _host.DialogHandler = form => form is FindSumsScopeForm ? DialogResult.OK : (DialogResult?)null;
-            try { _host.RaiseClick(_host.Ribbon.findSums); Assert.True(_host.WaitFor(() => ResultsForm() != null, 30000), string.Join("|", _host.Messages)); }
+            string pdf = TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "sums.pdf"), new[] { "Costs", "100.00", "250.50", "350.50" });
+            _host.ClearMessages();
+            var (book, viewer) = _host.Ui(() =>
+            {
+                Excel.Workbook wb = _host.App.Workbooks.Add();
+                ImageViewerControl v = _host.Ribbon.GetOrCreateImageViewer(createIfMissing: true);
+                Globals.ThisAddIn.EnsureViewerStateForWorkbook(wb, v);
+                return (wb, v);
+            });
+            // The file dialog is answered with the PDF; the options form is left open for the test to fill.
+            _host.DialogHandler = form => form is FindSumsScopeForm ? DialogResult.None : ViewerTests.ChooseFiles(form, pdf);
+            try
+            {
+                _host.RaiseClick(_host.Ribbon.findSums);
+                FindSumsScopeForm scope = null;
+                Assert.True(_host.WaitFor(() => (scope = Application.OpenForms.OfType<FindSumsScopeForm>().FirstOrDefault(f => f.Modal && f.Visible)) != null, 30000), string.Join("|", _host.Messages));
+                _host.Ui(() => { Field<RadioButton>(scope, "_pageRangeRadio").Checked = true; Field<TextBox>(scope, "_pageRangeTextBox").Text = "9"; Find(scope); });
+                Assert.Contains("Find Sums Options: Page 9 is outside the document range 1-1.", _host.Messages);
+                Assert.True(_host.Ui(() => scope.Visible));
+                _host.Ui(() => { Field<RadioButton>(scope, "_allPagesRadio").Checked = true; Find(scope); });
+                Assert.True(_host.WaitFor(() => ResultsForm() != null, 30000), string.Join("|", _host.Messages));
+            }
             finally { _host.DialogHandler = null; }
 
+            DocumentEntry doc = _host.Ui(() => viewer.DocumentManager.GetDocument(0));
             _host.Ui(() =>
             {
                 Assert.Equal("Find Sums", _host.Ribbon.findSums.Label);
@@ -44,10 +63,10 @@ namespace CysaFen.AddIn.Tests
         public void Find_sums_on_a_document_without_sums_shows_the_no_results_message()
         {
             var (book, viewer) = Load(TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "plain.pdf"), new[] { "Dear customer", "Thank you" }));
-            _host.DialogHandler = form => form is FindSumsScopeForm ? DialogResult.OK : (DialogResult?)null;
+            _host.DialogHandler = form => form is FindSumsScopeForm ? Find(form) : (DialogResult?)null;
             try { _host.RaiseClick(_host.Ribbon.findSums); Assert.True(_host.WaitFor(() => _host.Ribbon.findSums.Label == "Find Sums" && _host.Messages.Count > 1, 30000)); }
             finally { _host.DialogHandler = null; }
-            Assert.Equal("Sums: No sums detected.", _host.Messages.Last());
+            Assert.Equal("Sums: No sums were detected on the selected page(s).", _host.Messages.Last());
         }
 
         [Fact]
@@ -221,6 +240,13 @@ namespace CysaFen.AddIn.Tests
                 Bbox = new BoundingBox { X1 = l.X, Y1 = -10 + 15 * i, X2 = l.X + 40, Y2 = -10 + 15 * i, X3 = l.X + 40, Y3 = 15 * i, X4 = l.X, Y4 = 15 * i }
             }).ToList()
         };
+
+        /// <summary>Presses the options form's Find button, which closes the form once its input is valid.</summary>
+        private static DialogResult Find(Form form)
+        {
+            Descendants(form).OfType<Button>().Single(b => b.Text == "Find").PerformClick();
+            return form.DialogResult;
+        }
 
         private static Form Picker() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "CandidateSelectionForm" && f.Visible);
 

@@ -299,7 +299,7 @@ namespace CysaFen.AddIn.Tests
         }
 
         /// <summary>Answers Mono's file dialog as if the files had been picked and Open (Save) pressed.</summary>
-        private static DialogResult? ChooseFiles(Form form, params string[] paths)
+        internal static DialogResult? ChooseFiles(Form form, params string[] paths)
         {
             var flags = BindingFlags.Instance | BindingFlags.NonPublic;
             object owner = form.GetType().GetField("owner", flags)?.GetValue(form);
