@@ -211,7 +211,7 @@ namespace ResponsesApi
                 }
 
                 JsonObject match = t.HeaderLabel ? null : Candidate(t.Found);
-                if (match != null && match["boundingBox"] is JsonObject box)
+                if (match != null && match["bbox"] is JsonObject box)
                 {
                     yield return NewCall("propose_snip", new Dictionary<string, JsonNode>
                     {

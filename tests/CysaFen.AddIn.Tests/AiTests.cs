@@ -77,6 +77,7 @@ namespace CysaFen.AddIn.Tests
                     var sheet = (Excel.Worksheet)book.ActiveSheet;
                     sheet.Range["A1"].Value2 = "Account holder";
                     sheet.Range["B1"].Value2 = "Closing balance";
+                    sheet.Range["B2"].Value2 = 9876.54;
                     sheet.Range["A1:B2"].Select();
                 });
                 var documents = _host.Ui(() => Enumerable.Range(0, viewer.DocumentManager.Count).Select(viewer.DocumentManager.GetDocument).ToList());
@@ -86,7 +87,9 @@ namespace CysaFen.AddIn.Tests
                 {
                     var sheet = (Excel.Worksheet)book.ActiveSheet;
                     Assert.Equal("Jane Miller", Convert.ToString(sheet.Range["A2"].Value2));
-                    Assert.Equal(9876.54, Convert.ToDouble(sheet.Range["B2"].Value2));
+                    // The balance the sheet already holds agrees with the document: the proposed tick snip lands on it.
+                    Assert.Equal("✓", sheet.Range["B2"].Value2);
+                    Assert.Contains(documents[0].Highlights, h => h.CellAddress == "B2" && h.Color == SnipColors.Tick);
                 });
                 Assert.True(commit.SnipsCreated >= 2, string.Join("; ", commit.Messages));
             }
