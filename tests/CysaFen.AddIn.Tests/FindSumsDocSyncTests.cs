@@ -35,6 +35,8 @@ namespace CysaFen.AddIn.Tests
                 _host.RaiseClick(_host.Ribbon.findSums);
                 FindSumsScopeForm scope = null;
                 Assert.True(_host.WaitFor(() => (scope = Application.OpenForms.OfType<FindSumsScopeForm>().FirstOrDefault(f => f.Modal && f.Visible)) != null, 30000), string.Join("|", _host.Messages));
+                // Under Mono too, the buttons lie within the dialog, where they can be clicked.
+                Assert.True(_host.Ui(() => Descendants(scope).OfType<Button>().All(b => scope.ClientRectangle.Contains(scope.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))))));
                 _host.Ui(() => { Field<RadioButton>(scope, "_pageRangeRadio").Checked = true; Field<TextBox>(scope, "_pageRangeTextBox").Text = "9"; Find(scope); });
                 Assert.Contains("Find Sums Options: Page 9 is outside the document range 1-1.", _host.Messages);
                 Assert.True(_host.Ui(() => scope.Visible));
