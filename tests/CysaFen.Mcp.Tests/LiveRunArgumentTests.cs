@@ -1,7 +1,15 @@
+using System.IO.Pipelines;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
+using CysaFen.Licensing;
 
 namespace CysaFen.Mcp.Tests;
 
@@ -47,6 +55,56 @@ public sealed class LiveRunArgumentTests
         finally
         {
             File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task Server_HandsAHandlersErrorAndTheLiveHostsErrorToTheClientWithTheirCode()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        var file = Path.Combine(Path.GetTempPath(), $"cysafen-tool-host-{Environment.ProcessId}.json");
+        File.WriteAllText(file, JsonSerializer.Serialize(new { pid = Environment.ProcessId, baseUrl = $"http://127.0.0.1:{port}", token = "tok" }));
+        var toServer = new Pipe();
+        var toClient = new Pipe();
+        var builder = Host.CreateApplicationBuilder();
+        builder.Logging.ClearProviders();
+        Program.ConfigureServer(builder.Services, McpLicenseClient.Default).WithStreamServerTransport(toServer.Reader.AsStream(), toClient.Writer.AsStream());
+        // The test begins behind the licence check: the filters after it run as Program joins them.
+        builder.Services.PostConfigure<McpServerOptions>(options => options.Filters.Request.CallToolFilters.RemoveAt(0));
+        using var host = builder.Build();
+        await host.StartAsync();
+        try
+        {
+            await using var client = await McpClient.CreateAsync(new StreamClientTransport(toServer.Writer.AsStream(), toClient.Reader.AsStream()));
+            async Task<(string? Code, string? Message)> Error(object target)
+            {
+                var result = await client.CallToolAsync("cysafen_list_tasks", new Dictionary<string, object?> { ["target"] = target });
+                Assert.True(result.IsError);
+                using var error = JsonDocument.Parse(((TextContentBlock)result.Content[0]).Text);
+                return (error.RootElement.GetProperty("code").GetString(), error.RootElement.GetProperty("message").GetString());
+            }
+
+            Assert.Equal(("tool_error", "The workbook does not exist."), await Error(new { kind = "headless", path = Path.Combine(Path.GetTempPath(), "none.xlsx") }));
+            Assert.Equal("live_host_unavailable", (await Error(new { kind = "live", excel_instance_id = "999999", workbook_id = "Book1" })).Code);
+            var call = Error(new { kind = "live", excel_instance_id = Environment.ProcessId.ToString(), workbook_id = "Missing" });
+            var context = await http.GetContextAsync();
+            context.Response.StatusCode = 404;
+            await context.Response.OutputStream.WriteAsync("""{"error":"No open workbook matches 'Missing'.","code":"workbook_not_found"}"""u8.ToArray());
+            context.Response.Close();
+            var (code, message) = await call;
+            Assert.Equal("workbook_not_found", code);
+            Assert.Contains("No open workbook matches 'Missing'.", message);
+        }
+        finally
+        {
+            File.Delete(file);
+            await host.StopAsync();
         }
     }
 }

@@ -1,6 +1,6 @@
 // The token from the host's connection file travels as the HTTP header "Authorization: Bearer <token>".
 // Request bodies are UTF-8 JSON (application/json) written with JsonDefaults.Options; GET requests carry none.
-// A success status returns the response's JSON as it is (an empty body reads as {}); any other status fails the call with its "error" or "message" text.
+// A success status returns the response's JSON as it is (an empty body reads as {}); any other status fails the call with its "error" or "message" text and its "code" where it has one.
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -45,20 +45,22 @@ public sealed class LiveBridgeClient
             var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                throw new InvalidOperationException($"CysaFen Excel host answered {(int)response.StatusCode}: {ErrorText(text) ?? response.ReasonPhrase}");
+                var message = $"CysaFen Excel host answered {(int)response.StatusCode}: {ErrorText(text, "error", "message") ?? response.ReasonPhrase}";
+                // The host's own code, such as workbook_not_found, goes on to the client.
+                throw ErrorText(text, "code") is { } code ? new LiveHostException(code, message) : new InvalidOperationException(message);
             }
             using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(text) ? "{}" : text);
             return document.RootElement.Clone();
         }
     }
 
-    private static string? ErrorText(string text)
+    private static string? ErrorText(string text, params string[] names)
     {
         try
         {
             using var document = JsonDocument.Parse(text);
             var root = document.RootElement;
-            foreach (var name in new[] { "error", "message" })
+            foreach (var name in names)
             {
                 if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String)
                     return value.GetString();
@@ -67,4 +69,11 @@ public sealed class LiveBridgeClient
         catch (JsonException) { }
         return null;
     }
+}
+
+/// <summary>An error reply of the tool host that carries its own code.</summary>
+public sealed class LiveHostException : InvalidOperationException
+{
+    public LiveHostException(string code, string message) : base(message) { Code = code; }
+    public string Code { get; }
 }

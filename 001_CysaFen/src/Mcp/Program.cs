@@ -3,6 +3,7 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 using CysaFen.Licensing;
@@ -64,23 +65,42 @@ internal static class Program
                 }
                 catch (McpLicenseException error)
                 {
-                    return new CallToolResult
-                    {
-                        IsError = true,
-                        Content =
-                        [
-                            new TextContentBlock
-                            {
-                                Text = JsonSerializer.Serialize(new { code = error.Code, message = error.Message })
-                            }
-                        ]
-                    };
+                    return ErrorResult(error.Code, error.Message);
                 }
 
                 return await next(context, cancellationToken).ConfigureAwait(false);
+            }).AddCallToolFilter(next => async (context, cancellationToken) =>
+            {
+                // Behind the licence, a handler's own error reaches the client in the same shape,
+                // with the exception's code where it has one; the SDK would pass on only its name.
+                try
+                {
+                    return await next(context, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception error) when (error is not (OperationCanceledException or McpProtocolException))
+                {
+                    return ErrorResult(error switch
+                    {
+                        LiveHostUnavailableException unavailable => unavailable.Code,
+                        LiveHostException host => host.Code,
+                        _ => "tool_error"
+                    }, error.Message);
+                }
             }))
             .WithToolsFromAssembly(typeof(McpToolHandlers).Assembly);
     }
+
+    private static CallToolResult ErrorResult(string code, string message) => new()
+    {
+        IsError = true,
+        Content =
+        [
+            new TextContentBlock
+            {
+                Text = JsonSerializer.Serialize(new { code, message })
+            }
+        ]
+    };
 }
 
 /// <summary>
