@@ -203,7 +203,7 @@ public sealed class HeadlessJobTests : IDisposable
     public async Task CommitAgentRun_WritesCellsAndSnipsThatTheWorkbookReopensWith()
     {
         var (run, task) = await PrepareRun();
-        await McpToolHandlers.ProposeExcelWrite(_files.Target, run, task, "Sheet1", "D2", "1234.56");
+        await McpToolHandlers.ProposeExcelWrite(_files.Target, run, task, "Sheet1", "D2", "1,234.56");
         await McpToolHandlers.ProposeExcelWrite(_files.Target, run, task, "Sheet1", "A3", "total");
         await McpToolHandlers.ProposeSnip(_files.Target, run, task, _files.Pdf, 1, new SnipBoundingBoxInput { x = 10, y = 20, width = 30, height = 40 }, "Sheet1", "D2");
 

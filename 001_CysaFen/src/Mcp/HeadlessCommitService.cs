@@ -135,7 +135,8 @@ public sealed class HeadlessCommitService
         cell.DataType = null;
         // "=SUM(A1:A3)" becomes the formula "SUM(A1:A3)", stored without its leading equals sign.
         if (rawValue.StartsWith("=", StringComparison.Ordinal)) cell.CellFormula = new CellFormula(rawValue[1..]);
-        else if (decimal.TryParse(rawValue, NumberStyles.Number, CultureInfo.InvariantCulture, out _)) cell.CellValue = new CellValue(rawValue);
+        // A number is stored in invariant form, so "1,234.50" becomes 1234.50.
+        else if (decimal.TryParse(rawValue, NumberStyles.Number, CultureInfo.InvariantCulture, out var number)) cell.CellValue = new CellValue(number.ToString(CultureInfo.InvariantCulture));
         else { cell.DataType = CellValues.InlineString; cell.InlineString = new InlineString(new Text(rawValue)); }
         part.Worksheet.Save();
     }
