@@ -226,6 +226,22 @@ public sealed class HeadlessJobTests : IDisposable
     }
 
     [Fact]
+    public async Task InspectCompleteness_ReportsBlankRequiredCellsAndTheirEvidence()
+    {
+        var (run, task) = await PrepareRun();
+        await McpToolHandlers.ProposeSnip(_files.Target, run, task, _files.Pdf, 1, new SnipBoundingBoxInput { x = 10, y = 20, width = 30, height = 40 }, "Sheet1", "B2");
+        await McpToolHandlers.CommitAgentRun(_files.Target, run);
+
+        var report = Json(await McpToolHandlers.InspectCompleteness(_files.Target, "Sheet1", "A1:C3", ["$b$2", "E3", "Sheet1!E4"]));
+        Assert.Equal(["E3", "E4"], report.GetProperty("blank_cells").EnumerateArray().Select(item => item.GetString()));
+        var evidence = Assert.Single(report.GetProperty("evidence_report").EnumerateArray());
+        Assert.Equal(("B2", _files.Pdf), (evidence.GetProperty("cell_address").GetString(), evidence.GetProperty("document_path").GetString()));
+        Assert.Equal("""{"required":3,"blank":2,"evidenced":1}""", report.GetProperty("coverage").GetRawText());
+        // Without required cells, every data cell of the range is required.
+        Assert.Equal(["A3"], Json(await McpToolHandlers.InspectCompleteness(_files.Target, "Sheet1", "A1:A3")).GetProperty("blank_cells").EnumerateArray().Select(item => item.GetString()));
+    }
+
+    [Fact]
     public async Task CommitAgentRun_OverwritesHandEnteredAndFormulaCellsOnlyWhenTheTaskAllows()
     {
         var (denied, deniedTask) = await PrepareRun();

@@ -80,8 +80,38 @@ public static class McpToolHandlers
         var resolved = target.ToCoreTarget();
         if (resolved.Kind == WorkbookTargetKind.Live)
             return await Live.CallAsync(resolved, HttpMethod.Post, "/v1/range/read", new { work_id = resolved.WorkbookId, worksheet_name, address, required_cells }).ConfigureAwait(false);
-        return new { receipt = TargetReceipt(resolved), worksheet_name, address, required_cells = required_cells ?? Array.Empty<string>(), blank_cells = Array.Empty<string>(), evidence_report = Array.Empty<string>(), coverage = new { required = 0, blank = 0, evidenced = 0 } };
+        // As the live host does: without required_cells every data cell of the range (below its
+        // header row) is required, and a required cell outside the range is read on its own.
+        var range = HeadlessReader.ReadRange(resolved.Path, worksheet_name, address);
+        var values = RangeValues(range);
+        var required = (required_cells ?? []).Select(NormalizeAddress).Where(cell => cell.Length > 0).ToList();
+        if (required.Count == 0) required = values.Keys.ToList();
+        var blank = required.Where(cell => string.IsNullOrWhiteSpace(values.TryGetValue(cell, out var value)
+            ? value : RangeValues(HeadlessReader.ReadRange(resolved.Path, worksheet_name, cell)).Values.FirstOrDefault())).ToList();
+        // The evidence is the snips stored for these cells; where two share a cell the later one
+        // counts, as in the add-in's cell links.
+        var links = Headless.Read(resolved.Path, state => state.Document.Descendants(XName.Get("highlight", CysaFenWorkbookState.XmlNamespace))
+            .Where(item => !string.IsNullOrWhiteSpace((string?)item.Attribute("snipId")) && string.Equals(((string?)item.Attribute("worksheetName"))?.Trim(), worksheet_name.Trim(), StringComparison.OrdinalIgnoreCase))
+            .GroupBy(item => NormalizeAddress((string?)item.Attribute("cellAddress"))).ToDictionary(group => group.Key, group => group.Last()));
+        var evidence = required.Where(links.ContainsKey).Select(cell => links[cell]).Select(link => new
+        {
+            cell_address = NormalizeAddress((string?)link.Attribute("cellAddress")),
+            snip_id = (string?)link.Attribute("snipId"),
+            document_path = (string?)link.Parent?.Parent?.Attribute("originalPath") ?? (string?)link.Parent?.Parent?.Attribute("workingPath"),
+            page = (int)link.Attribute("page")!,
+            review_status = (string?)link.Attribute("reviewStatus") ?? "Open",
+            task_id = (string?)link.Attribute("taskId")
+        }).ToList();
+        return new { receipt = TargetReceipt(resolved), worksheet_name, address, range, required_cells = required, blank_cells = blank, evidence_report = evidence, coverage = new { required = required.Count, blank = blank.Count, evidenced = evidence.Count } };
     }
+
+    /// <summary>The cells of a HeadlessWorkbookReader range by address, the header row left out.</summary>
+    private static Dictionary<string, string?> RangeValues(object range) => JsonSerializer.SerializeToElement(range).GetProperty("rows").EnumerateArray()
+        .SelectMany(row => row.GetProperty("cells").EnumerateArray())
+        .ToDictionary(cell => cell.GetProperty("address").GetString()!, cell => cell.GetProperty("value").GetString(), StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>"Sheet1!$b$4" reads as "B4", as the add-in's tool host reads a cell address.</summary>
+    private static string NormalizeAddress(string? address) => (address ?? string.Empty).Trim().Split('!')[^1].Replace("$", string.Empty).ToUpperInvariant();
 
     [McpServerTool(Name = "cysafen_load_documents", ReadOnly = false, Destructive = true, Idempotent = false), Description("Import PDF/image sources into the selected CysaFen workbook without opening Excel.")]
     public static async Task<object> LoadDocuments(WorkbookTargetInput target, string[] paths, string? pack_folder = null)
