@@ -55,8 +55,11 @@ namespace ExcelAddIn1
         /// Starts as "general" so TaskType resolves even when no task type was set.
         /// </summary>
         public string TaskTypeKey { get; set; } = "general";
+        [JsonInclude]
         public List<ExcelAgentWriteProposal> WriteProposals { get; private set; }
+        [JsonInclude]
         public List<ExcelAgentSnipProposal> SnipProposals { get; private set; }
+        [JsonInclude]
         public List<ExcelAgentRowOutcome> RowOutcomes { get; private set; }
 
         /// <summary>

@@ -71,6 +71,11 @@ namespace CysaFen.AddIn.Tests
                     ["document_path"] = pdf, ["page"] = 1, ["bbox"] = match["bbox"].DeepClone(), ["worksheet_name"] = sheetName, ["cell_address"] = "C2",
                     ["matched_text"] = "1250.00", ["snip_type"] = "text", ["confidence"] = 0.9
                 });
+                // Excel restarts: a new tool host rebuilds the run from the manifest the workbook keeps,
+                // and the resumed run commits the proposals made before.
+                _host.Ui(() => typeof(ThisAddIn).GetMethod("TryStartToolHost", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(_host.AddIn, null));
+                file = JsonNode.Parse(File.ReadAllText(Path.Combine(Path.GetTempPath(), "cysafen-tool-host-" + Process.GetCurrentProcess().Id + ".json")));
+                Ok("/v1/agent-runs/" + run + "/resume", new JsonObject());
                 var commit = Ok("/v1/agent-runs/" + run + "/commit", new JsonObject { ["summary"] = "tied out" })["commit_result"];
                 Assert.Equal(1, (int)commit["cells_written"]);
                 Assert.Equal(1, (int)commit["snips_created"]);
