@@ -415,9 +415,10 @@ namespace ExcelAddIn1
 
             var vw = scrollPanel.ClientSize.Width;
             var vh = scrollPanel.ClientSize.Height;
-            // A scroll host below 96x64 is treated as not yet laid out. The method returns without
-            // clearing the pending flag, so a later resize or Application.Idle pass retries.
-            if (vw < 96 || vh < 64)
+            // A scroll host below 96x64, or one without a handle yet, is treated as not yet laid out.
+            // The method returns without clearing the pending flag, so a later resize or
+            // Application.Idle pass retries.
+            if (vw < 96 || vh < 64 || !scrollPanel.IsHandleCreated)
                 return;
 
             // While a restore is in progress, the fit is computed against the restore target page

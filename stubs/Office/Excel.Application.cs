@@ -465,11 +465,13 @@ namespace Microsoft.Office.Interop.Excel
         internal Window(Workbook workbook)
         {
             Parent = workbook;
-            Hwnd = Application.NextHwnd();
+            Hwnd = Control.Handle.ToInt32();
         }
 
-        /// <summary>A made-up window id; a host window may put its own handle here.</summary>
-        public int Hwnd { get; set; }
+        /// <summary>As in Excel, the window's handle is final from the start: that of a hidden control,
+        /// which a host window takes in, so a form shown with this Hwnd as owner is owned by the host window.</summary>
+        public int Hwnd { get; }
+        internal System.Windows.Forms.Control Control { get; } = new System.Windows.Forms.Control { Visible = false };
         public object Parent { get; }
     }
 

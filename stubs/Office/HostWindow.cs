@@ -96,7 +96,7 @@ namespace Microsoft.Office.Interop.Excel
                     AddPane(pane);
             }
 
-            _app.WindowCreated += wb => OnUi(GiveWindowHandles);
+            _app.WindowCreated += wb => OnUi(AdoptWindows);
             _app.SheetChange += (sh, target) => OnUi(() => { if (ReferenceEquals(sh, _sheet)) { Grow(_sheet.UsedRange); _grid.Invalidate(); } });
             _timer.Tick += (s, e) => SyncView();
             _timer.Start();
@@ -107,20 +107,16 @@ namespace Microsoft.Office.Interop.Excel
         {
             base.OnHandleCreated(e);
             _app.Hwnd = Handle.ToInt32();
-            GiveWindowHandles();
+            AdoptWindows();
         }
 
-        /// <summary>Gives each workbook window a real handle (a hidden child of this window), so a
+        /// <summary>Takes each workbook window's hidden control in as a child of this window, so a
         /// form the add-in shows with that window's Hwnd as owner is owned by this window.</summary>
-        private void GiveWindowHandles()
+        private void AdoptWindows()
         {
             foreach (Excel.Workbook wb in _app.Workbooks)
-                if (IsHandleCreated && wb.Window != null && Control.FromHandle(new IntPtr(wb.Window.Hwnd)) == null)
-                {
-                    var child = new Control { Visible = false };
-                    Controls.Add(child);
-                    wb.Window.Hwnd = child.Handle.ToInt32();
-                }
+                if (IsHandleCreated && wb.Window != null && wb.Window.Control.Parent == null)
+                    Controls.Add(wb.Window.Control);
         }
 
         /// <summary>Closes every workbook as Excel does on exit (WorkbookBeforeClose, a save prompt);

@@ -39,7 +39,7 @@ namespace CysaFen.AddIn.Tests
                 try
                 {
                     App = new Excel.Application();
-                    App.Workbooks.Add();
+                    App.Workbooks.Open(StartBook());
                     AddIn = ExcelHostProgram.LoadAddIn(App);
                     Window = new Excel.HostWindow(AddIn);
                     var watcher = new System.Windows.Forms.Timer { Interval = 150 };
@@ -61,6 +61,18 @@ namespace CysaFen.AddIn.Tests
             _ui.Start();
             if (!_ready.Wait(TimeSpan.FromSeconds(90)) || _startError != null)
                 throw new InvalidOperationException("The add-in did not start.", _startError);
+        }
+
+        /// <summary>The workbook on the example's command line: one whose cell links a page of a PDF.</summary>
+        private string StartBook()
+        {
+            string dir = TestDocuments.NewFolder(), book = System.IO.Path.Combine(dir, "start.xlsx");
+            string pdf = TestDocuments.Pdf(System.IO.Path.Combine(dir, "start.pdf"), new[] { "Start page" });
+            Excel.Workbook wb = App.Workbooks.Add();
+            ((Excel.Worksheet)wb.ActiveSheet).Range["B2"].AddComment("#snip:highlight:" + pdf + "|1|72,72,200,30|#FFD666");
+            wb.SaveAs(book);
+            wb.Close();
+            return book;
         }
 
         public IReadOnlyList<string> Messages { get { lock (_messages) return _messages.ToList(); } }

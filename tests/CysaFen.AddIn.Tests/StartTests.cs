@@ -17,6 +17,11 @@ namespace CysaFen.AddIn.Tests
         public void Start_adds_the_ribbon_and_the_cell_menu_whose_commands_reach_the_add_in()
         {
             _host.ClearMessages();
+            // The workbook on the command line linked a document: its one viewer comes back fitted, not doubled.
+            Excel.Window start = _host.Ui(() => { _host.App.Workbooks[1].Activate(); return _host.App.ActiveWindow; });
+            ImageViewerControl viewer = _host.Ui(() => _host.Ribbon.GetOrCreateImageViewer(true));
+            Assert.True(_host.WaitFor(() => viewer.DocumentManager.Count == 1 && Strip(viewer).ZoomPercent > 25, 20000));
+            Assert.Single(_host.Ui(() => _host.AddIn.CustomTaskPanes.Where(p => p.Title == "CysaFen" && p.Window == start).ToList()));
             _host.Ui(() =>
             {
                 Assert.NotNull(_host.Ribbon.toggleViewer);
@@ -31,6 +36,9 @@ namespace CysaFen.AddIn.Tests
             });
             Assert.Contains(_host.Messages, m => m.Contains("The selected cell is not linked to a CysaFen cut."));
         }
+
+        internal static ContinuousPageStripPanel Strip(ImageViewerControl viewer) => (ContinuousPageStripPanel)typeof(ImageViewerControl)
+            .GetField("_continuousStrip", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(viewer);
 
         [Fact]
         public void Selecting_a_linked_cell_opens_its_page_in_the_viewer_and_clearing_the_cell_drops_the_link()
