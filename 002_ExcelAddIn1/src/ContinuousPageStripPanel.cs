@@ -476,6 +476,9 @@ namespace ExcelAddIn1
             _windowEndPage = 0;
             _logicalScrollX = 0;
             _logicalScrollY = 0;
+            // The strip moves back with the reset offset before the resize below, which under Mono
+            // would otherwise leave its window at the old offset.
+            Location = new Point(0, 0);
             _wheelPendingPixels = 0d;
             _lastWheelInputDirection = 0;
             _pendingRebaseScrollParent = null;

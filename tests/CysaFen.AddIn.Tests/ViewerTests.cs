@@ -69,7 +69,8 @@ namespace CysaFen.AddIn.Tests
         public void View_turns_pages_zooms_and_moves_to_the_external_window_and_back()
         {
             string dir = TestDocuments.NewFolder();
-            ImageViewerControl viewer = ImportIntoNewWorkbook(TestDocuments.Pdf(Path.Combine(dir, "two.pdf"), PageOne, PageTwo));
+            ImageViewerControl viewer = ImportIntoNewWorkbook(TestDocuments.Pdf(Path.Combine(dir, "three.pdf"), PageOne, PageTwo, PageOne),
+                TestDocuments.Png(Path.Combine(dir, "one.png"), "Receipt 1234"));
             var nav = _host.Ui(() => Field<object>(viewer, "_navigationPanel"));
             // The continuous page strip: Next scrolls it by a line, a typed page number jumps.
             var strip = _host.Ui(() => Field<object>(viewer, "_continuousStrip"));
@@ -78,6 +79,13 @@ namespace CysaFen.AddIn.Tests
             Assert.True(_host.WaitFor(() => (int)Invoke(strip, "GetDocumentScrollY") > top, 5000));
             _host.Ui(() => { Field<TextBox>(nav, "_txtPageNumber").Text = "2"; Invoke(nav, "SubmitPageInput"); });
             Assert.True(_host.WaitFor(() => viewer.CurrentPage == 2, 10000));
+            // From page 3 to a one-page document: its page is in view, not a grey strip left scrolled away.
+            _host.Ui(() => { Field<TextBox>(nav, "_txtPageNumber").Text = "3"; Invoke(nav, "SubmitPageInput"); });
+            Assert.True(_host.WaitFor(() => viewer.CurrentPage == 3, 10000));
+            _host.Ui(() => Field<ComboBox>(nav, "_comboDocuments").SelectedIndex = 1);
+            Assert.True(_host.WaitFor(() => viewer.CurrentDocumentIndex == 1, 10000));
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(0, _host.Ui(() => ((Control)strip).Top));
 
             // Ctrl+wheel on the strip zooms (the Ctrl key itself can't be held under Xvfb).
             int zoom = _host.Ui(() => (int)strip.GetType().GetProperty("ZoomPercent").GetValue(strip));
