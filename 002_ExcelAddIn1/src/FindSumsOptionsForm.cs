@@ -160,7 +160,7 @@ namespace ExcelAddIn1
                 WrapContents = true
             };
             var cancelButton = CreateDialogButton("Cancel", DialogResult.Cancel);
-            var okButton = CreateDialogButton("Find", DialogResult.OK);
+            var okButton = CreateDialogButton("Find", DialogResult.None);
             okButton.Click += OkButton_Click;
             buttons.Controls.Add(okButton);
             buttons.Controls.Add(cancelButton);
@@ -463,8 +463,8 @@ namespace ExcelAddIn1
                     "Find Sums Options",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Warning);
-                // The Find button carries DialogResult.OK, so the form would close on click;
-                // resetting to None keeps the dialog open so the user can correct the input.
+                // The Find button carries no DialogResult (under Mono a modal form closes as soon
+                // as one is set), so None keeps the dialog open for the user to correct the input.
                 DialogResult = DialogResult.None;
                 return;
             }
@@ -472,6 +472,7 @@ namespace ExcelAddIn1
             // Options is assigned only after validation succeeds, so it stays null when the dialog
             // is cancelled or closed any other way.
             Options = options;
+            DialogResult = DialogResult.OK;
         }
 
         private bool TryBuildOptions(out FindSumsOptions options, out string error)

@@ -285,16 +285,19 @@ namespace CysaFen.AddIn.Tests
             string keyBefore = ExcelAddIn1.Properties.Settings.Default.LicenseKeyProtected;
             var errors = new List<string>();
             int shown = 0;
+            bool closedOnRefusal = false;
             _host.DialogHandler = form =>
             {
                 if (!(form is LicensePromptForm prompt)) return null;
                 shown++;
                 var key = Field<TextBox>(prompt, "_keyBox");
-                var ok = Descendants(prompt).OfType<Button>().Single(b => b.DialogResult == DialogResult.OK);
+                var ok = (Button)prompt.AcceptButton;
                 errors.Add(Field<Label>(prompt, "_errorLabel").Text);
                 if (shown == 1)
                 {
                     key.Text = "";
+                    // The refused key leaves the form open (under Mono a DialogResult set on a modal form closes it).
+                    prompt.FormClosing += (s, e) => closedOnRefusal |= key.Text == "";
                     ok.PerformClick();
                     errors.Add(Field<Label>(prompt, "_errorLabel").Text);
                     if (prompt.DialogResult != DialogResult.None) return DialogResult.Abort;
@@ -312,6 +315,7 @@ namespace CysaFen.AddIn.Tests
                 _host.DialogHandler = null;
             }
             Assert.Equal(2, shown);
+            Assert.False(closedOnRefusal);
             Assert.Equal("Enter a license key.", errors[1]);
             Assert.Equal("License validation is not configured. Provide a Firebase project ID.", errors[2]);
             Assert.False(LicenseService.Instance.IsLicensed);
