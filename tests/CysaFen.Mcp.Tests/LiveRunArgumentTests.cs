@@ -23,15 +23,7 @@ public sealed class LiveRunArgumentTests
     [Fact]
     public async Task PassResumeAndCommit_SendTheirArgumentsToTheHostUnderTheNamesItReads()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        var file = Path.Combine(Path.GetTempPath(), $"cysafen-tool-host-{Environment.ProcessId}.json");
-        File.WriteAllText(file, JsonSerializer.Serialize(new { pid = Environment.ProcessId, baseUrl = $"http://127.0.0.1:{port}", token = "tok" }));
+        using var http = StartHost(out var file);
         try
         {
             var target = new WorkbookTargetInput { Kind = "live", ExcelInstanceId = Environment.ProcessId.ToString(), WorkbookId = "Book1" };
@@ -61,15 +53,7 @@ public sealed class LiveRunArgumentTests
     [Fact]
     public async Task Server_HandsAHandlersErrorAndTheLiveHostsErrorToTheClientWithTheirCode()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        var file = Path.Combine(Path.GetTempPath(), $"cysafen-tool-host-{Environment.ProcessId}.json");
-        File.WriteAllText(file, JsonSerializer.Serialize(new { pid = Environment.ProcessId, baseUrl = $"http://127.0.0.1:{port}", token = "tok" }));
+        using var http = StartHost(out var file);
         var toServer = new Pipe();
         var toClient = new Pipe();
         var builder = Host.CreateApplicationBuilder();
@@ -106,5 +90,20 @@ public sealed class LiveRunArgumentTests
             File.Delete(file);
             await host.StopAsync();
         }
+    }
+
+    /// <summary>A tool host on a free loopback port, visible to the handlers through this process's connection file.</summary>
+    private static HttpListener StartHost(out string file)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        file = Path.Combine(Path.GetTempPath(), $"cysafen-tool-host-{Environment.ProcessId}.json");
+        File.WriteAllText(file, JsonSerializer.Serialize(new { pid = Environment.ProcessId, baseUrl = $"http://127.0.0.1:{port}", token = "tok" }));
+        return http;
     }
 }
