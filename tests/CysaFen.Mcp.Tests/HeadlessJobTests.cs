@@ -40,10 +40,16 @@ public sealed class HeadlessJobTests : IDisposable
     public async Task LoadDocuments_CopiesToPackFolderWhenAsked()
     {
         var pack = Path.Combine(_files.Folder, "pack");
-        await McpToolHandlers.LoadDocuments(_files.Target, [_files.Pdf], pack);
+        var other = Path.Combine(Directory.CreateDirectory(Path.Combine(_files.Folder, "other")).FullName, "invoice.pdf");
+        File.WriteAllBytes(other, File.ReadAllBytes(_files.Png));
+        await McpToolHandlers.LoadDocuments(_files.Target, [_files.Pdf, other], pack);
 
-        Assert.True(File.Exists(Path.Combine(pack, "invoice.pdf")));
-        Assert.True(Json(await McpToolHandlers.ListDocuments(_files.Target)).GetProperty("pack_mode").GetBoolean());
+        Assert.Equal(File.ReadAllBytes(_files.Pdf), File.ReadAllBytes(Path.Combine(pack, "invoice.pdf")));
+        var result = Json(await McpToolHandlers.ListDocuments(_files.Target));
+        Assert.True(result.GetProperty("pack_mode").GetBoolean());
+        // A same-named file from another folder gets its own copy, and its record points at it.
+        var second = result.GetProperty("documents")[1].GetProperty("OriginalPath").GetString()!;
+        Assert.Equal(File.ReadAllBytes(other), File.ReadAllBytes(second));
     }
 
     [Fact]

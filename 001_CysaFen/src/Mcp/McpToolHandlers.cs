@@ -168,9 +168,11 @@ public static class McpToolHandlers
                 foreach (var source in normalized)
                 {
                     var packedPath = Path.Combine(folder, Path.GetFileName(source));
-                    // A file already in the pack with the same name is kept and not replaced. Two
-                    // sources with the same file name from different folders both resolve to the
-                    // first copy.
+                    // A file already in the pack with the same name and content is kept and not
+                    // replaced. A same-named source with different content gets a numbered name.
+                    var suffix = 2;
+                    while (File.Exists(packedPath) && !File.ReadAllBytes(packedPath).AsSpan().SequenceEqual(File.ReadAllBytes(source)))
+                        packedPath = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(source)} ({suffix++}){Path.GetExtension(source)}");
                     if (!File.Exists(packedPath)) File.Copy(source, packedPath);
                     CysaFenStateOperations.AddDocument(state, packedPath, null);
                 }
