@@ -619,9 +619,11 @@ namespace ExcelAddIn1
                 haystack = candidate;
             }
 
-            // Cheap rejection: if the raw substring is absent, none of the boundary checks below
-            // can succeed.
-            if (haystack.IndexOf(token, StringComparison.OrdinalIgnoreCase) < 0)
+            // Cheap rejection: if neither the raw nor the punctuation-free substring is present,
+            // none of the checks below can succeed.
+            string compactToken = CompactId(token);
+            if (haystack.IndexOf(token, StringComparison.OrdinalIgnoreCase) < 0
+                && (compactToken.Length == 0 || CompactId(haystack).IndexOf(compactToken, StringComparison.OrdinalIgnoreCase) < 0))
             {
                 return false;
             }
