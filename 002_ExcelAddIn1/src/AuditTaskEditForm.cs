@@ -421,7 +421,7 @@ namespace ExcelAddIn1
                 }
 
                 var selectedType = _typeCombo.SelectedItem as TaskTypeItem;
-                _selectedProcedureKey = selectedType?.Definition.Key;
+                _selectedProcedureKey = selectedType?.Template?.Id ?? selectedType?.Definition.Key;
                 _instructionsBox.Text = GetEditableInstructions(selectedType);
                 // A sheet-scoped procedure always starts with the list editable and its matches
                 // checked. The stored "all documents" flag is ignored for it.
@@ -1272,10 +1272,12 @@ namespace ExcelAddIn1
             }
 
             double parsed;
-            // A text that parses in both cultures takes the current culture's meaning. For example
-            // "1,5" is 1.5 under de-DE but 15 invariant, because AllowThousands lets the comma be
-            // a group separator.
-            if (!double.TryParse(value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out parsed)
+            // Plain numbers are tried before grouped ones, and a plain text that parses in both
+            // cultures takes the current culture's meaning. For example "1,5" is 1.5 under de-DE,
+            // and "0.5" stays 0.5 there instead of reading the dot as a group separator.
+            if (!double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out parsed)
+                && !double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out parsed)
+                && !double.TryParse(value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out parsed)
                 && !double.TryParse(value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out parsed))
             {
                 return false;
