@@ -1250,6 +1250,18 @@ namespace ExcelAddIn1
                     : new List<SnipReviewComment>();
                 restored.TaskId = prior.TaskId;
 
+                var storedHighlight = priorHighlight == null ? FindHighlightBySnipId(runtime.State, restored.SnipId) : null;
+                if (storedHighlight != null)
+                {
+                    storedHighlight.IsReviewed = restored.IsReviewed;
+                    storedHighlight.ReviewedUtc = restored.ReviewedUtc;
+                    storedHighlight.ReviewedBy = restored.ReviewedBy;
+                    storedHighlight.ExtractedBy = restored.ExtractedBy;
+                    storedHighlight.ReviewStatus = restored.ReviewStatus;
+                    storedHighlight.ReviewComments = restored.ReviewComments.ToList();
+                    storedHighlight.TaskId = restored.TaskId;
+                }
+
                 // When the full prior highlight was captured, it replaces the regenerated one,
                 // which brings back display flags that Upsert does not carry. Location fields are
                 // then taken from the restored link.
