@@ -247,6 +247,7 @@ namespace ExcelAddIn1
             // replaced by the saved state.
             PersistDisplayedDocumentGroupSelection();
             _documentGroups.Clear();
+            _documentListDisplayedGroupId = null;
 
             if (state?.Groups != null && state.Groups.Count > 0)
             {
