@@ -687,7 +687,7 @@ namespace ExcelAddIn1
             // the list is empty.
             var selectedColumns = _sampleSelectedColumns.Count > 0
                 ? _sampleSelectedColumns
-                : Enumerable.Range(_sampleFirstColumn, Math.Max(0, _sampleLastColumn - _sampleFirstColumn + 1)).ToList();
+                : Enumerable.Range(_sampleFirstColumn, _sampleFirstColumn > 0 ? Math.Max(0, _sampleLastColumn - _sampleFirstColumn + 1) : 0).ToList();
             if (selectedColumns.Count == 0)
             {
                 return choices;
