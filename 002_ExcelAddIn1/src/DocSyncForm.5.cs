@@ -814,11 +814,11 @@ namespace ExcelAddIn1
                 return null;
             }
 
-            // Parts are re-sorted by top edge only, so the joined text follows vertical order, not
-            // the left-to-right order of the run.
+            // Parts are re-sorted by left edge, so the joined text follows the left-to-right order
+            // of the run on its line.
             var ordered = elements
                 .Where(el => el?.Bbox != null)
-                .OrderBy(el => el.Bbox.GetBounds().minY)
+                .OrderBy(el => el.Bbox.GetBounds().minX)
                 .ToList();
 
             if (ordered.Count < 2)
