@@ -33,6 +33,7 @@ namespace ExcelAddIn1
         // ===== STATE =====
         private bool _suppressDocumentSelection;
         private readonly List<Control> _controlsAfterDocumentPicker = new List<Control>();
+        private readonly List<Control> _controlsAfterPageScroller = new List<Control>();
         private bool _compactDocumentPickerMode;
         private bool _verticalPageNavMode;
         private bool _suppressImageOcrButton;
@@ -844,6 +845,8 @@ namespace ExcelAddIn1
                 _suppressDocumentSelection = false;
             }
 
+            _lastSelectedDocumentIndex = targetIndex;
+
             UpdateDocumentPickerButtonText();
         }
 
@@ -1252,14 +1255,14 @@ namespace ExcelAddIn1
             if (control.Parent != null && !ReferenceEquals(control.Parent, _navigationPanel))
                 control.Parent.Controls.Remove(control);
 
-            _controlsAfterDocumentPicker.Remove(control);
-            _controlsAfterDocumentPicker.Add(control);
+            _controlsAfterPageScroller.Remove(control);
+            _controlsAfterPageScroller.Add(control);
 
-            foreach (var managed in _controlsAfterDocumentPicker.ToList())
+            foreach (var managed in _controlsAfterPageScroller.ToList())
             {
                 if (managed == null || managed.IsDisposed)
                 {
-                    _controlsAfterDocumentPicker.Remove(managed);
+                    _controlsAfterPageScroller.Remove(managed);
                     continue;
                 }
 
@@ -1272,13 +1275,13 @@ namespace ExcelAddIn1
             var anchorIndex = _navigationPanel.Controls.IndexOf(_lblPageStatus);
             if (anchorIndex < 0)
             {
-                foreach (var managed in _controlsAfterDocumentPicker)
+                foreach (var managed in _controlsAfterPageScroller)
                     _navigationPanel.Controls.Add(managed);
                 return;
             }
 
             var insertIndex = anchorIndex + 1;
-            foreach (var managed in _controlsAfterDocumentPicker)
+            foreach (var managed in _controlsAfterPageScroller)
             {
                 _navigationPanel.Controls.Add(managed);
                 _navigationPanel.Controls.SetChildIndex(managed, insertIndex++);
