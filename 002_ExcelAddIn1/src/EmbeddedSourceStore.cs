@@ -1135,7 +1135,7 @@ namespace ExcelAddIn1
                         var chunk = Convert.ToBase64String(buffer, 0, n);
                         SetCellValue(sheet, row, 1, sourceId);
                         SetCellValue(sheet, row, 2, chunkIndex);
-                        SetCellValue(sheet, row, 3, chunk);
+                        SetCellValue(sheet, row, 3, "'" + chunk);
                         row++;
                         chunkIndex++;
                     }

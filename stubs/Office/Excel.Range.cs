@@ -209,6 +209,9 @@ namespace Microsoft.Office.Interop.Excel
 
         private static void Store(Cell cell, object value, bool asFormula)
         {
+            // A leading apostrophe marks text, as when typed in Excel, and is not part of the value.
+            if (value is string quoted && quoted.Length > 0 && quoted[0] == '\'')
+                value = quoted.Substring(1);
             if (value is string s && s.Length > 1 && s[0] == '=')
             {
                 cell.Formula = s;
