@@ -732,6 +732,7 @@ namespace ExcelAddIn1
         private static string EscapeCsv(string value)
         {
             if (string.IsNullOrEmpty(value)) return string.Empty;
+            if ("=+-@\t\r".IndexOf(value[0]) >= 0) value = "'" + value;
             bool needsQuotes = value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 || char.IsWhiteSpace(value[0]) || char.IsWhiteSpace(value[value.Length - 1]);
             string escaped = value.Replace("\"", "\"\"");
             return needsQuotes ? "\"" + escaped + "\"" : escaped;
