@@ -19,10 +19,11 @@ namespace ExcelAddIn1
         public static int SignOffTask(Microsoft.Office.Interop.Excel.Workbook workbook, string taskId)
         {
             if (workbook == null || string.IsNullOrWhiteSpace(taskId)) return 0;
-            // Snips are marked reviewed first, and the task is then signed off unconditionally,
-            // even if no snip changed or some SetReviewed calls failed.
+            // Snips are marked reviewed first, and the task is signed off only when none of its
+            // snips is left unreviewed. A task with no evidence is signed off as well.
             int changed = SetTaskEvidenceReviewed(workbook, taskId, reviewed: true);
-            WorkProgramStore.SetSignedOff(workbook, taskId, true);
+            if (GetTaskEvidence(workbook, taskId).All(i => i.IsReviewed))
+                WorkProgramStore.SetSignedOff(workbook, taskId, true);
             return changed;
         }
 
