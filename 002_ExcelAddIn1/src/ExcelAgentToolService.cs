@@ -1649,9 +1649,9 @@ namespace ExcelAddIn1
                 }
             }
 
-            // A score of 60 or more is needed. Exact name matches score 100, a cell that is part
-            // of the full path scores 90, and a partial name match scores 50 + length, capped at
-            // 89. Example: a 12-character fragment scores 62, but a fragment shorter than 10
+            // A score of 60 or more is needed. Exact name matches score 100, and a cell that is
+            // part of the full path or name scores 50 + length, capped at 89. Example: a
+            // 12-character fragment scores 62, but a fragment shorter than 10
             // characters is ignored.
             return bestScore >= 60 && bestDocument != null ? bestDocument.OriginalPath : null;
         }
@@ -1663,7 +1663,15 @@ namespace ExcelAddIn1
                 return 0;
             }
 
-            string normalizedCell = NormalizeEvidenceText(System.IO.Path.GetFileNameWithoutExtension(cellText));
+            string normalizedCell;
+            try
+            {
+                normalizedCell = NormalizeEvidenceText(System.IO.Path.GetFileNameWithoutExtension(cellText));
+            }
+            catch (ArgumentException)
+            {
+                normalizedCell = NormalizeEvidenceText(cellText);
+            }
             string normalizedDisplay = NormalizeEvidenceText(System.IO.Path.GetFileNameWithoutExtension(document.DisplayName ?? string.Empty));
             string normalizedPath = NormalizeEvidenceText(System.IO.Path.GetFileNameWithoutExtension(document.OriginalPath ?? string.Empty));
             string normalizedFullPath = NormalizeEvidenceText(document.OriginalPath ?? string.Empty);
@@ -1684,7 +1692,7 @@ namespace ExcelAddIn1
 
             if (!string.IsNullOrWhiteSpace(normalizedFullPath) && normalizedFullPath.Contains(normalizedCell))
             {
-                return 90;
+                return Math.Min(89, DefaultCandidateLimit + normalizedCell.Length);
             }
 
             if (!string.IsNullOrWhiteSpace(normalizedDisplay) && normalizedDisplay.Contains(normalizedCell))
@@ -2173,9 +2181,9 @@ namespace ExcelAddIn1
             string worksheetName = ReadRequiredString(arguments, "worksheet_name");
             string cellAddress = ReadRequiredString(arguments, "cell_address");
             string disposition = (ReadOptionalString(arguments, "disposition") ?? string.Empty).Trim().ToLowerInvariant();
-            // Only an unresolved disposition may leave the value empty. Every other disposition
-            // needs a non-blank value.
-            string value = string.Equals(disposition, "unresolved", StringComparison.Ordinal)
+            // An unresolved or absent disposition may leave the value empty. Every other
+            // disposition needs a non-blank value.
+            string value = string.IsNullOrEmpty(disposition) || string.Equals(disposition, "unresolved", StringComparison.Ordinal)
                 ? ReadOptionalString(arguments, "value") ?? string.Empty
                 : ReadRequiredString(arguments, "value");
 
