@@ -744,8 +744,8 @@ namespace ExcelAddIn1
                 // also removes formats, so leftover bold or fills from an earlier table go too.
                 if (TryGetTableWriteDimensions(tableResult, out int clearAfterRows, out int clearAfterCols))
                 {
-                    int clearRows = Math.Max(clearAfterRows, Math.Max(0, extendClearPriorRows));
-                    int clearCols = Math.Max(clearAfterCols, Math.Max(0, extendClearPriorColumns));
+                    int clearRows = Math.Max(Math.Max(clearAfterRows, clearRowCount), Math.Max(0, extendClearPriorRows));
+                    int clearCols = Math.Max(Math.Max(clearAfterCols, clearColumnCount), Math.Max(0, extendClearPriorColumns));
                     clearRows = Math.Max(1, clearRows);
                     clearCols = Math.Max(1, clearCols);
                     ClearTableDestinationBlock(ws, targetCell.Row, targetCell.Column, clearRows, clearCols);

@@ -116,6 +116,7 @@ namespace CysaFen.AddIn.Tests
             float[] drawn = null;
             _host.DialogHandler = form =>
             {
+                if (form.Text == "Overwrite Cells?") return DialogResult.Yes;
                 if (!(form is TableSnipAdjustForm)) return null;
                 var lines = (List<TableColumnSeparator>)typeof(TableSnipAdjustForm).GetField("_columnSeparators", Flags).GetValue(form);
                 foreach (float x in drawn)
@@ -128,13 +129,17 @@ namespace CysaFen.AddIn.Tests
                 SnipInto(book, viewer, "D6", _host.Ribbon.snipTable, RectangleF.FromLTRB(66, 178, 260, 222));
                 drawn = new[] { (112f - 66) / 194, (136f - 66) / 194 };
                 SnipInto(book, viewer, "D2", _host.Ribbon.snipTable, RectangleF.FromLTRB(66, 178, 260, 222));
+                Assert.Equal(new object[] { "Apple", 2.0, 1.5, "Pear", 3.0, 0.75 },
+                    new[] { "D2", "E2", "F2", "D3", "E3", "F3" }.Select(a => Cell(book, a)).ToArray());
+                // Cut again at D2 with no lines, the one-column table clears the wider one's cells.
+                drawn = new float[0];
+                SnipInto(book, viewer, "D2", _host.Ribbon.snipTable, RectangleF.FromLTRB(66, 178, 260, 222));
+                Assert.True(_host.WaitFor(() => Cell(book, "E2") == null && Cell(book, "F3") == null, 30000));
             }
             finally { _host.DialogHandler = null; }
             // With no lines each row is one cell.
             Assert.Null(Cell(book, "E6"));
             Assert.NotNull(Cell(book, "D7"));
-            Assert.Equal(new object[] { "Apple", 2.0, 1.5, "Pear", 3.0, 0.75 },
-                new[] { "D2", "E2", "F2", "D3", "E3", "F3" }.Select(a => Cell(book, a)).ToArray());
         }
 
         [Fact]
