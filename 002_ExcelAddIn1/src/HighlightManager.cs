@@ -75,8 +75,9 @@ namespace ExcelAddIn1
             // Without a given colour, each channel is drawn from 50 to 254 (the upper bound of
             // Next is exclusive), so random colours never include very dark channel values.
             Color bgColor = color ?? Color.FromArgb(_rand.Next(50, 255), _rand.Next(50, 255), _rand.Next(50, 255));
-            _currentDocument.Highlights.Add(new HighlightEntry { Page = page, Rect = rect, Color = bgColor, IsRedaction = isRedaction, ExtractedBy = CysaFenUserIdentity.GetCurrentUserLabel() });
-            InvokeOnUiThread(() => _imageViewer?.Invalidate());
+            var document = _currentDocument;
+            var entry = new HighlightEntry { Page = page, Rect = rect, Color = bgColor, IsRedaction = isRedaction, ExtractedBy = CysaFenUserIdentity.GetCurrentUserLabel() };
+            InvokeOnUiThread(() => { document.Highlights.Add(entry); _imageViewer?.Invalidate(); });
         }
 
         /// <summary>
