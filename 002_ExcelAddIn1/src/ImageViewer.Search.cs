@@ -324,7 +324,7 @@ namespace ExcelAddIn1
             bool endsWithWhitespace =
                 searchText.Length > 0 && char.IsWhiteSpace(searchText[searchText.Length - 1]);
             bool hasInternalWhitespace =
-                searchText.IndexOf(' ') >= 0 || searchText.IndexOf('\t') >= 0;
+                searchText.TrimEnd().IndexOf(' ') >= 0 || searchText.TrimEnd().IndexOf('\t') >= 0;
             // Text with internal whitespace that ends in whitespace is stored without searching,
             // so a phrase still being typed does not start OCR. Results from the earlier text stay
             // in place.
