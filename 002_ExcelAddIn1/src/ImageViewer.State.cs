@@ -162,8 +162,8 @@ namespace ExcelAddIn1
                 }
             }
 
-            // If no named workbook matches, the active workbook is used instead.
-            if (wb == null)
+            // If no workbook is named, the active workbook is used instead.
+            if (wb == null && string.IsNullOrWhiteSpace(hl.WorkbookPath))
             {
                 try { wb = app.ActiveWorkbook; } catch { }
             }
@@ -172,9 +172,9 @@ namespace ExcelAddIn1
                 return null;
 
             Microsoft.Office.Interop.Excel.Worksheet ws = ResolveWorksheet(wb, hl.WorksheetName);
-            // When the sheet is not in the chosen workbook, any open workbook with that sheet name
-            // is used.
-            if (ws == null)
+            // When no workbook is named and the sheet is not in the active workbook, any open
+            // workbook with that sheet name is used.
+            if (ws == null && string.IsNullOrWhiteSpace(hl.WorkbookPath))
             {
                 foreach (Microsoft.Office.Interop.Excel.Workbook w in app.Workbooks)
                 {
@@ -193,9 +193,9 @@ namespace ExcelAddIn1
                 }
             }
 
-            if (ws == null)
+            if (ws == null && string.IsNullOrWhiteSpace(hl.WorksheetName))
             {
-                // Last resort is the active sheet. A missing cell address still yields null.
+                // When no sheet is named, the active sheet is used. A missing cell address still yields null.
                 try { ws = wb.ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet; } catch { }
             }
 
