@@ -369,8 +369,9 @@ namespace ExcelAddIn1
                 // A document with 0 pages is treated as having 1, so the target page is never set
                 // below 1.
                 int clampedPage = Math.Max(1, activeDoc.PageCount);
-                _host.CurrentPage = Math.Min(targetPage, clampedPage);
-                DisplayPage(_host.CurrentPage);
+                int restoredPage = Math.Min(targetPage, clampedPage);
+                DisplayPage(restoredPage);
+                _host.CurrentPage = restoredPage;
             }
             else
             {
@@ -432,14 +433,14 @@ namespace ExcelAddIn1
                 if (page == _host.CurrentPage)
                     return true;
 
-                _host.CurrentPage = page;
                 _host.HighlightManager?.SetDocument(doc, page);
                 DisplayPage(page);
+                _host.CurrentPage = page;
                 return true;
             }
 
-            _host.CurrentDocumentIndex = idx;
             ActivateDocument(idx, pageOverride);
+            _host.CurrentDocumentIndex = idx;
             return true;
         }
 
