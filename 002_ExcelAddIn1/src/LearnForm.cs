@@ -283,6 +283,8 @@ namespace ExcelAddIn1
         private void RenderSection(LearnSection section)
         {
             _contentTable.SuspendLayout();
+            foreach (var oldControl in _contentTable.Controls.Cast<Control>().ToList())
+                DisposeControlTree(oldControl);
             _contentTable.Controls.Clear();
             _contentTable.RowStyles.Clear();
 
@@ -295,6 +297,20 @@ namespace ExcelAddIn1
             // Width is synced after layout resumes, so the AutoSize table does not shrink to its
             // content width.
             SyncTableWidth(_contentHost, _contentTable, 520);
+        }
+
+        /// <summary>
+        /// Disposes a control, its children and any font set on it directly. Fonts shared with
+        /// the parent are left alone.
+        /// </summary>
+        private static void DisposeControlTree(Control control)
+        {
+            foreach (var child in control.Controls.Cast<Control>().ToList())
+                DisposeControlTree(child);
+
+            var ownFont = control.Parent != null && !ReferenceEquals(control.Font, control.Parent.Font) ? control.Font : null;
+            control.Dispose();
+            ownFont?.Dispose();
         }
 
         private Control CreateHeroCard(LearnSection section)
