@@ -196,13 +196,14 @@ namespace ExcelAddIn1
                             continue;
                         }
 
+                        string snipId = string.IsNullOrWhiteSpace(sourceHighlight.SnipId)
+                            ? Guid.NewGuid().ToString("N")
+                            : sourceHighlight.SnipId;
                         MergeHighlight(
                             document,
                             new CysaFenHighlightState
                             {
-                                SnipId = string.IsNullOrWhiteSpace(sourceHighlight.SnipId)
-                                    ? Guid.NewGuid().ToString("N")
-                                    : sourceHighlight.SnipId,
+                                SnipId = snipId,
                                 Page = Math.Max(1, sourceHighlight.Page),
                                 Rect = new CysaFenRectState
                                 {
@@ -218,10 +219,7 @@ namespace ExcelAddIn1
                                 WorksheetName = sourceHighlight.WorksheetName,
                                 CellAddress = sourceHighlight.CellAddress,
                                 AnchorName = !string.IsNullOrWhiteSpace(sourceHighlight.CellAddress)
-                                    ? CysaFenCellLinkService.BuildAnchorName(
-                                        string.IsNullOrWhiteSpace(sourceHighlight.SnipId)
-                                            ? Guid.NewGuid().ToString("N")
-                                            : sourceHighlight.SnipId)
+                                    ? CysaFenCellLinkService.BuildAnchorName(snipId)
                                     : null,
                                 Note = sourceHighlight.Note,
                                 IsRedaction = sourceHighlight.IsRedaction,
