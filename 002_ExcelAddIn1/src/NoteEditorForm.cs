@@ -391,6 +391,13 @@ namespace ExcelAddIn1
             };
             _templateComboBox.SelectedIndexChanged += (s, e) => UpdateTemplateButtonStates();
             _templateComboBox.TextChanged += (s, e) => UpdateTemplateButtonStates();
+            _templateComboBox.PreviewKeyDown += (s, e) =>
+            {
+                if (e.KeyCode == Keys.Return && !_templateComboBox.DroppedDown)
+                {
+                    e.IsInputKey = true;
+                }
+            };
             _templateComboBox.KeyDown += TemplateComboBox_KeyDown;
             _templateComboBox.DrawItem += TemplateComboBox_DrawItem;
             templateComboPanel.Controls.Add(_templateComboBox);
