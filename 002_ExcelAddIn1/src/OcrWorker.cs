@@ -924,7 +924,9 @@ namespace ExcelAddIn1
             };
 
             LogBackend("Starting process OCR worker script=" + _workerScript);
+            _process.ErrorDataReceived += delegate { };
             _process.Start();
+            _process.BeginErrorReadLine();
             _input = _process.StandardInput;
             _output = _process.StandardOutput;
         }
