@@ -750,8 +750,9 @@ namespace ExcelAddIn1
             {
                 if (_multiDocExtractForm != null && !_multiDocExtractForm.IsDisposed)
                 {
-                    _multiDocExtractForm.Close();
-                    _multiDocExtractForm.Dispose();
+                    var previousForm = _multiDocExtractForm;
+                    previousForm.Close();
+                    previousForm.Dispose();
                 }
 
                 _multiDocExtractForm = new MultiDocExtractForm(context.DocumentManager, context);
