@@ -248,7 +248,7 @@ namespace ExcelAddIn1
                         task.TaskId,
                         AuditTaskStatus.Pending,
                         UiLocalization.T("Cancelled before completion.", "Vor Abschluss abgebrochen.", "Geannuleerd voor voltooiing."));
-                }, cancellationToken).ConfigureAwait(true);
+                }, CancellationToken.None).ConfigureAwait(true);
                 // Rethrown rather than recorded as a failure, so the batch in RunProgramAsync
                 // stops and no outcome list is returned.
                 throw;
