@@ -2944,7 +2944,6 @@ namespace ExcelAddIn1
                 Workbook stillOpen = TryFindOpenWorkbookByKey(key);
                 if (stillOpen != null)
                 {
-                    _pendingCloseWorkbookKeys.Remove(key);
                     continue;
                 }
 
