@@ -287,6 +287,7 @@ namespace ExcelAddIn1
             // A hyphen between two digits is turned into a space, so "10-5" gives the two matches
             // 10 and 5 (sum 15) instead of one broken token. A hyphen after a space, as in "10
             // -5", still marks a negative value.
+            text = Regex.Replace(text, @"(?<!\d)\d{1,4}[/\-\.]\d{1,2}[/\-\.]\d{1,4}(?!\d)", " ");
             string formulaSanitizedText = Regex.Replace(text, @"(?<=\d)-(?=\d)", " ");
             var matches = Regex.Matches(formulaSanitizedText, NumberLikeTokenPattern);
             if (matches.Count == 0)
@@ -315,6 +316,7 @@ namespace ExcelAddIn1
 
             text = MergeSplitThousandsFragments(text);
             text = NormalizeNumericSignCharacters(text);
+            text = Regex.Replace(text, @"(?<!\d)\d{1,4}[/\-\.]\d{1,2}[/\-\.]\d{1,4}(?!\d)", " ");
             string formulaSanitizedText = Regex.Replace(text, @"(?<=\d)-(?=\d)", " ");
             var matches = Regex.Matches(formulaSanitizedText, NumberLikeTokenPattern);
             if (matches.Count == 0)

@@ -94,6 +94,10 @@ namespace CysaFen.AddIn.Tests
                 Assert.Equal("= 10 + 20 + 30.5", Range(book, "C2").Formula);
                 Assert.Equal(60.5, Range(book, "C2").Value2);
             });
+            // A date cut with the amounts is not added in.
+            Assert.True(Utils.TryBuildSumFormula("Paid 12/03/2024: 100 and 50", out string formula));
+            Assert.Equal("= 100 + 50", formula);
+            Assert.Equal(150, Utils.SumNumbersFromText("12-03-2024 100 50"));
         }
 
         [Fact]
