@@ -91,8 +91,9 @@ namespace ExcelAddIn1
             {
                 if (_aiExtractionForm != null && !_aiExtractionForm.IsDisposed)
                 {
-                    _aiExtractionForm.Close();
-                    _aiExtractionForm.Dispose();
+                    var previousForm = _aiExtractionForm;
+                    previousForm.Close();
+                    previousForm.Dispose();
                 }
 
                 _aiExtractionForm = new AiExtractionForm(viewer.DocumentManager, viewer);
