@@ -1,6 +1,6 @@
 namespace ExcelAddIn1
 {
-    /// <summary>The ribbon's designer part: the controls that InitializeComponent (Ribbon1.5.cs) creates.</summary>
+    /// <summary>The ribbon's designer part: the controls that InitializeComponent (Ribbon1.InitializeComponent.cs) creates.</summary>
     partial class Ribbon1
     {
         private System.ComponentModel.IContainer components = null;
