@@ -849,7 +849,7 @@ namespace ExcelAddIn1
                 return null;
             }
 
-            var confidence = (float)ordered.Average(el => el.Confidence);
+            var confidence = ordered.Average(el => el.Confidence);
 
             // The combined box is the axis-aligned union of the parts, corners listed clockwise
             // from top-left. Confidence is the parts' average, and the type is taken from the

@@ -147,7 +147,7 @@ namespace ExcelAddIn1
 		private bool ShouldShowDetailedPdfPreparationProgress(DocumentEntry doc)
 		{
 			return doc?.IsPdf == true
-				&& doc.PageCount > 5;
+				&& doc.PageCount > LargePdfImageOcrPageThreshold;
 		}
 
 		private void UpdateLargePdfPreparationProgress(

@@ -3608,7 +3608,7 @@ namespace ExcelAddIn1
             // The median is the upper middle element. For gaps [1, 2, 3, 8], that is 3.
             float median = nonWhitespaceGaps[nonWhitespaceGaps.Count / 2];
             float max = nonWhitespaceGaps[nonWhitespaceGaps.Count - 1];
-            float averageWidth = widths.Count > 0 ? (float)widths.Average() : 0f;
+            float averageWidth = widths.Count > 0 ? widths.Average() : 0f;
             // A word gap is plausible at 1.35 times the average character width, and never below
             // 4. For example, an average width of 5 gives 6.75.
             float plausibleWordGap = averageWidth > 0f

@@ -2467,7 +2467,7 @@ namespace ExcelAddIn1
                 ofd.Filter = "Supported files|*.jpg;*.jpeg;*.png;*.bmp;*.tif;*.tiff;*.pdf;*.doc;*.docx";
                 ofd.Multiselect = true;
                 ofd.Title = "Select Documents";
-                IWin32Window chooserOwner = owner ?? (IWin32Window)this;
+                IWin32Window chooserOwner = owner ?? this;
                 if (ofd.ShowDialog(chooserOwner) != DialogResult.OK || ofd.FileNames.Length == 0)
                     return;
 
@@ -2475,7 +2475,7 @@ namespace ExcelAddIn1
                 // Per-workbook targeting: the host passes its workbook so imports go into
                 // the workbook that owns this viewer's tab; otherwise the active workbook is used.
                 var targetWorkbook = workbookContext
-                                     ?? (Excel.Workbook)(Globals.ThisAddIn?.Application?.ActiveWorkbook);
+                                     ?? Globals.ThisAddIn?.Application?.ActiveWorkbook;
                 var packService = new DocumentPackService();
                 bool packModeActive = targetWorkbook != null && packService.IsPackMode(targetWorkbook);
                 int previousCount = DocumentManager?.Count ?? 0;

@@ -592,7 +592,7 @@ namespace ExcelAddIn1
             {
                 // Falls back to the viewer control when the host provides no dedicated menu
                 // surface.
-                var menuHost = _host.ContextMenuSurface ?? (Control)_host.ImageViewer;
+                var menuHost = _host.ContextMenuSurface ?? _host.ImageViewer;
                 Point menuPoint = _host.MapToContextMenuClient(eventSource, clientPoint);
                 _snipContextMenu.Show(menuHost, menuPoint);
             }

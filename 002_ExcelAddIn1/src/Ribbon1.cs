@@ -115,11 +115,11 @@ namespace ExcelAddIn1
             // The undo and redo icons are drawn at runtime through CreateSnipHistoryIcon instead
             // of being loaded as resources, so they follow the theme through useDark rather than
             // through GetIcon.
-            undoCysaFen.Image = ResizeForRibbon((Image)CreateSnipHistoryIcon(false, useDark), RibbonLargeIconPx);
+            undoCysaFen.Image = ResizeForRibbon(CreateSnipHistoryIcon(false, useDark), RibbonLargeIconPx);
             redoCysaFen.ControlSize = RibbonControlSize.RibbonControlSizeLarge;
             redoCysaFen.ShowImage = true;
             redoCysaFen.ShowLabel = true;
-            redoCysaFen.Image = ResizeForRibbon((Image)CreateSnipHistoryIcon(true, useDark), RibbonLargeIconPx);
+            redoCysaFen.Image = ResizeForRibbon(CreateSnipHistoryIcon(true, useDark), RibbonLargeIconPx);
 
             sumSnip.ControlSize = RibbonControlSize.RibbonControlSizeLarge;
             sumSnip.ShowImage = true;

@@ -33,11 +33,10 @@ namespace CysaFen.Core
                 WorkbookId: (string?)element.Attribute("workbookId"),
                 TaskIds: System.Linq.Enumerable
                     .Where(
-                        System.Linq.Enumerable.Cast<string>(
-                            System.Linq.Enumerable.Select(
-                                element.Elements(ns + "agentTask"),
-                                (System.Func<XElement, string>)(item => (string?)item.Attribute("taskId") ?? string.Empty)))
-                    , (System.Func<string, bool>)(id => !string.IsNullOrWhiteSpace(id)))
+                        System.Linq.Enumerable.Select(
+                            element.Elements(ns + "agentTask"),
+                            item => (string?)item.Attribute("taskId") ?? string.Empty),
+                        id => !string.IsNullOrWhiteSpace(id))
                     .ToArray(),
                 MaxPasses: int.TryParse((string?)element.Attribute("maxPasses"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int maxPasses) ? maxPasses : 3);
         }

@@ -47,11 +47,10 @@ namespace CysaFen.Core
                             ? null
                             : System.Linq.Enumerable
                                 .Where(
-                                    System.Linq.Enumerable.Cast<string>(
-                                        System.Linq.Enumerable.Select(
-                                            docsElement.Elements(ns + "taskDocument"),
-                                            (System.Func<XElement, string>)(item => (string?)item.Attribute("path")!))),
-                                    (System.Func<string, bool>)(path => !string.IsNullOrWhiteSpace(path)))
+                                    System.Linq.Enumerable.Select(
+                                        docsElement.Elements(ns + "taskDocument"),
+                                        item => (string?)item.Attribute("path")!),
+                                    path => !string.IsNullOrWhiteSpace(path))
                                 .ToArray();
 
             // Absent attributes fall back to defaults: an empty TaskId, "general" as the type and
