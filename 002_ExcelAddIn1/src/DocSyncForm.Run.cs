@@ -68,8 +68,7 @@ namespace ExcelAddIn1
 				return;
 			}
 
-			int clamped = Math.Max(_progressBar.Minimum, Math.Min(_progressBar.Maximum, value));
-			_progressBar.Value = clamped;
+			_progressBar.Value = Math.Max(_progressBar.Minimum, Math.Min(_progressBar.Maximum, value));
 		}
 
 		private void HideProgress(string statusText = null)

@@ -432,8 +432,7 @@ namespace ExcelAddIn1
 
             if (_headerRowUpDown != null)
             {
-                var headerRowValue = Math.Max(_headerRowUpDown.Minimum, Math.Min(_headerRowUpDown.Maximum, state.HeaderRow));
-                _headerRowUpDown.Value = headerRowValue;
+                _headerRowUpDown.Value = Math.Max(_headerRowUpDown.Minimum, Math.Min(_headerRowUpDown.Maximum, state.HeaderRow));
             }
 
             if (_fuzzyMatchCheckBox != null)
@@ -450,20 +449,17 @@ namespace ExcelAddIn1
             {
                 // Clamping is done in double and then cast back to decimal, because the stored
                 // tolerance and threshold are doubles.
-                var toleranceValue = (decimal)Math.Max((double)_numericToleranceUpDown.Minimum, Math.Min((double)_numericToleranceUpDown.Maximum, state.NumericTolerance));
-                _numericToleranceUpDown.Value = toleranceValue;
+                _numericToleranceUpDown.Value = (decimal)Math.Max((double)_numericToleranceUpDown.Minimum, Math.Min((double)_numericToleranceUpDown.Maximum, state.NumericTolerance));
             }
 
             if (_confidenceThresholdUpDown != null)
             {
-                var thresholdValue = (decimal)Math.Max((double)_confidenceThresholdUpDown.Minimum, Math.Min((double)_confidenceThresholdUpDown.Maximum, state.ConfidenceThreshold));
-                _confidenceThresholdUpDown.Value = thresholdValue;
+                _confidenceThresholdUpDown.Value = (decimal)Math.Max((double)_confidenceThresholdUpDown.Minimum, Math.Min((double)_confidenceThresholdUpDown.Maximum, state.ConfidenceThreshold));
             }
 
             if (_maxReviewCandidatesUpDown != null)
             {
-                var maxReviewValue = Math.Max(_maxReviewCandidatesUpDown.Minimum, Math.Min(_maxReviewCandidatesUpDown.Maximum, state.MaxReviewCandidates));
-                _maxReviewCandidatesUpDown.Value = maxReviewValue;
+                _maxReviewCandidatesUpDown.Value = Math.Max(_maxReviewCandidatesUpDown.Minimum, Math.Min(_maxReviewCandidatesUpDown.Maximum, state.MaxReviewCandidates));
             }
 
             if (_autoChooseBestCandidateCheckBox != null)

@@ -4887,8 +4887,7 @@ namespace ExcelAddIn1
 
             int rowHeight = Math.Max(22, _regionList.Font.Height + 6);
             int padding = rowHeight;
-            int height = Math.Max(_regionList.MinimumSize.Height, (_regionList.Items.Count * rowHeight) + padding);
-            _regionList.Height = height;
+            _regionList.Height = Math.Max(_regionList.MinimumSize.Height, (_regionList.Items.Count * rowHeight) + padding);
         }
     }
 }

@@ -457,8 +457,7 @@ namespace ExcelAddIn1
 
             s = NormalizeNumericSeparators(s);
             if (string.IsNullOrWhiteSpace(s)) return null;
-            var style = NumberStyles.Number;
-            if (!double.TryParse(s, style, CultureInfo.InvariantCulture, out double val)) return null;
+            if (!double.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out double val)) return null;
             // Parentheses only flip a positive value. "(-5)" stays -5 and "(0)" stays 0.
             return parenthesesNegative && val > 0 ? -val : val;
         }
