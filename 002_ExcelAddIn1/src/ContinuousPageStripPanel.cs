@@ -634,7 +634,7 @@ namespace ExcelAddIn1
                     SystemFonts.DefaultFont.FontFamily,
                     Math.Max(
                         1f,
-                        (_inlineNoteHighlight.NoteFontSize > 0f ? _inlineNoteHighlight.NoteFontSize : 12f) *
+                        (_inlineNoteHighlight.NoteFontSize > 0f ? _inlineNoteHighlight.NoteFontSize : Utils.DefaultNoteFontSize) *
                         (_zoomPercent / 100f) * (96f / logicalDpi)),
                     FontStyle.Regular);
                 _inlineNoteEditor.Font = _inlineNoteEditorFont;

@@ -316,7 +316,7 @@ namespace ExcelAddIn1
                 ShowNoteOnImage = ShowNoteOnImage,
                 NoteTextColor = Utils.TryParseHex(NoteTextColor, out System.Drawing.Color noteTextColor) ? noteTextColor : Utils.DefaultNoteTextColor,
                 NoteBackgroundColor = Utils.TryParseHex(NoteBackgroundColor, out System.Drawing.Color noteBackgroundColor) ? noteBackgroundColor : Utils.DefaultNoteBackgroundColor,
-                NoteFontSize = NoteFontSize > 0f ? NoteFontSize : 12f,
+                NoteFontSize = NoteFontSize > 0f ? NoteFontSize : Utils.DefaultNoteFontSize,
                 IsNoteHighlight = IsNoteHighlight,
                 IsTableCellReferenceOverlay = IsTableCellReferenceOverlay,
                 LinkedTableRowCount = LinkedTableRowCount,

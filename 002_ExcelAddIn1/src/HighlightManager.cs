@@ -404,7 +404,7 @@ namespace ExcelAddIn1
             // The label wraps at half the canvas width, kept between 140 and 320 px. On a 500 px
             // canvas that gives 250; on 1000 px it is capped at 320.
             int maxNoteWidth = Math.Min(320, Math.Max(140, canvasSize.Width / 2));
-            float fontSize = highlight.NoteFontSize > 0 ? highlight.NoteFontSize : 12f;
+            float fontSize = highlight.NoteFontSize > 0 ? highlight.NoteFontSize : Utils.DefaultNoteFontSize;
             using (var noteFont = new Font(SystemFonts.DefaultFont.FontFamily, fontSize, FontStyle.Regular))
             {
                 Size noteTextSize = MeasureNoteText(highlight.Note, noteFont, maxNoteWidth);
@@ -490,7 +490,7 @@ namespace ExcelAddIn1
             if (highlight == null || string.IsNullOrWhiteSpace(highlight.Note))
                 return;
 
-            float fontSize = highlight.NoteFontSize > 0 ? highlight.NoteFontSize : 12f;
+            float fontSize = highlight.NoteFontSize > 0 ? highlight.NoteFontSize : Utils.DefaultNoteFontSize;
             using (var noteFont = new Font(SystemFonts.DefaultFont.FontFamily, fontSize, FontStyle.Regular))
             {
                 Rectangle noteBounds = GetAnchoredNoteBounds(displayRect, highlight, canvasSize);
@@ -541,7 +541,7 @@ namespace ExcelAddIn1
         public static int MeasureInlineNoteHeight(string noteText, float fontSize, int noteWidth)
         {
             int safeWidth = Math.Max(1, noteWidth - 24);
-            using (var noteFont = new Font(SystemFonts.DefaultFont.FontFamily, fontSize > 0 ? fontSize : 12f, FontStyle.Regular))
+            using (var noteFont = new Font(SystemFonts.DefaultFont.FontFamily, fontSize > 0 ? fontSize : Utils.DefaultNoteFontSize, FontStyle.Regular))
             using (var bitmap = new Bitmap(1, 1))
             {
                 // Measuring at a fixed 96 DPI keeps the result in the same units as the unscaled
@@ -619,7 +619,7 @@ namespace ExcelAddIn1
             // relative to the card on high-DPI screens. At 144 DPI and 1:1 zoom, 12 pt becomes 8
             // pt.
             float scaleY = g.DpiY > 0 ? 96f / g.DpiY : 1f;
-            float fontSize = Math.Max(1f, (highlight.NoteFontSize > 0 ? highlight.NoteFontSize : 12f)
+            float fontSize = Math.Max(1f, (highlight.NoteFontSize > 0 ? highlight.NoteFontSize : Utils.DefaultNoteFontSize)
                 * scaleX
                 * scaleY);
             using (var noteFont = new Font(SystemFonts.DefaultFont.FontFamily, fontSize, FontStyle.Regular))

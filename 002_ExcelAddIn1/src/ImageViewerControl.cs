@@ -76,7 +76,7 @@ namespace ExcelAddIn1
         private static Color _lastNoteTextColor = Utils.DefaultNoteTextColor;
         private static Color _lastNoteBgColor = Utils.DefaultNoteBackgroundColor;
         /// <summary>Note font size (default 12pt). Used for new notes and edit/resize re-draws.</summary>
-        private static float _lastNoteFontSize = 12f;
+        private static float _lastNoteFontSize = Utils.DefaultNoteFontSize;
 
         private bool _useDarkDialogs;
         private Color? _dialogBackColor;
@@ -2306,7 +2306,7 @@ namespace ExcelAddIn1
             noteTextColor = _lastNoteTextColor;
             noteBgColor = _lastNoteBgColor;
             // A non-positive stored size yields 12pt.
-            noteFontSize = _lastNoteFontSize > 0f ? _lastNoteFontSize : 12f;
+            noteFontSize = _lastNoteFontSize > 0f ? _lastNoteFontSize : Utils.DefaultNoteFontSize;
         }
 
         /// <summary>Stores the most recently used note colors and font size for later notes and persists them across sessions.</summary>
@@ -2316,7 +2316,7 @@ namespace ExcelAddIn1
             // stored and saved, so settings never hold empty values.
             _lastNoteTextColor = noteTextColor.IsEmpty ? Utils.DefaultNoteTextColor : noteTextColor;
             _lastNoteBgColor = noteBgColor.IsEmpty ? Utils.DefaultNoteBackgroundColor : noteBgColor;
-            _lastNoteFontSize = noteFontSize > 0f ? noteFontSize : 12f;
+            _lastNoteFontSize = noteFontSize > 0f ? noteFontSize : Utils.DefaultNoteFontSize;
             try
             {
                 var settings = ExcelAddIn1.Properties.Settings.Default;
@@ -2344,7 +2344,7 @@ namespace ExcelAddIn1
             showOnImage = currentShowOnImage;
             var defText = Utils.DefaultNoteTextColor;
             var defBg = Utils.DefaultNoteBackgroundColor;
-            var defFont = 12f;
+            var defFont = Utils.DefaultNoteFontSize;
             noteTextColor = currentTextColor.IsEmpty ? defText : currentTextColor;
             noteBgColor = currentBgColor.IsEmpty ? defBg : currentBgColor;
             noteFontSize = currentFontSize > 0 ? currentFontSize : defFont;

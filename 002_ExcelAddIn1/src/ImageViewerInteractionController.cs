@@ -1493,7 +1493,7 @@ namespace ExcelAddIn1
                     highlight.ShowNoteOnImage = false;
                     highlight.NoteTextColor = Utils.DefaultNoteTextColor;
                     highlight.NoteBackgroundColor = Utils.DefaultNoteBackgroundColor;
-                    highlight.NoteFontSize = 12f;
+                    highlight.NoteFontSize = Utils.DefaultNoteFontSize;
                 }
             }
             else
@@ -1535,7 +1535,7 @@ namespace ExcelAddIn1
             highlight.NoteBackgroundColor = Utils.TryParseHex(template.NoteBackgroundColor, out var backgroundColor)
                 ? backgroundColor
                 : Utils.DefaultNoteBackgroundColor;
-            highlight.NoteFontSize = template.NoteFontSize > 0f ? template.NoteFontSize : 12f;
+            highlight.NoteFontSize = template.NoteFontSize > 0f ? template.NoteFontSize : Utils.DefaultNoteFontSize;
 
             _host.SetPreferredNoteStyle(
                 highlight.NoteTextColor,
