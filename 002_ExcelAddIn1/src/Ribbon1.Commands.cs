@@ -135,7 +135,7 @@ namespace ExcelAddIn1
             }
         }
 
-        private void button13_Click(object sender, RibbonControlEventArgs e)
+        private void extViewer_Click(object sender, RibbonControlEventArgs e)
         {
             if (extViewer.Checked)
             {

@@ -287,7 +287,7 @@ namespace ExcelAddIn1
             // extViewer
             this.extViewer.Label = "Ext. Viewer";
             this.extViewer.Name = "extViewer";
-            this.extViewer.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.button13_Click);
+            this.extViewer.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.extViewer_Click);
             // redactSnip
             this.redactSnip.Label = "Redact Doc";
             this.redactSnip.Name = "redactSnip";
