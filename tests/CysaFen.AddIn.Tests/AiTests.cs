@@ -266,7 +266,7 @@ namespace CysaFen.AddIn.Tests
             // Behind the licence check: the server's --connect-chatgpt, found next to the add-in.
             PlaceMcpServer();
             string server = ChatGptConnectionService.ResolveExecutablePath();
-            Assert.True(server != null, "Build 001_CysaFen; its output goes to MCP/ next to the add-in, launcher as CysaFen.Mcp.exe.");
+            Assert.True(server != null, "Build CysaFen.Mcp; its output goes to MCP/ next to the add-in, launcher as CysaFen.Mcp.exe.");
             string codexHome = TestDocuments.NewFolder();
             Environment.SetEnvironmentVariable("CODEX_HOME", codexHome);
             Assert.Equal(ChatGptConnectionStatus.Connected, ChatGptConnectionService.Connect());
@@ -346,7 +346,7 @@ namespace CysaFen.AddIn.Tests
         {
             string addIn = Path.GetDirectoryName(new Uri(typeof(ThisAddIn).Assembly.CodeBase).LocalPath);
             string target = Path.Combine(addIn, "MCP");
-            string build = Path.GetFullPath(Path.Combine(addIn, "../../../../../001_CysaFen/bin/Debug/net10.0"));
+            string build = Path.GetFullPath(Path.Combine(addIn, "../../../../../CysaFen.Mcp/bin/Debug/net10.0"));
             if (File.Exists(Path.Combine(target, "CysaFen.Mcp.exe")) || !File.Exists(Path.Combine(build, "CysaFen.Mcp"))) return;
             foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
             {
