@@ -90,7 +90,7 @@ namespace ExcelAddIn1
     }
 
     /// <summary>
-    /// Computes a removal's consequences as a whole (#196). Everything here is a pure function over plain row
+    /// Computes a removal's consequences as a whole. Everything here is a pure function over plain row
     /// objects, so the transitive reach, the shared-file guard and the sweep list can be unit tested without a
     /// workbook.
     /// </summary>
@@ -107,7 +107,7 @@ namespace ExcelAddIn1
         {
             var embedded = request.EmbeddedSources;
 
-            // Keep-wins (#196-B). Seed with what a kept document "is" — its original and working paths — then
+            // Keep-wins. Seed with what a kept document "is" — its original and working paths — then
             // follow both link edges inward (target ids and table overlays point outward at sources), because
             // keeping a document keeps its embedded source too: the two share one id as their filename, so neither
             // row may outlive the other. Anything still reached from a kept document must not be deleted.
@@ -364,7 +364,7 @@ namespace ExcelAddIn1
             return reach;
         }
 
-        /// <summary>A document's identifying paths, resolved against the folder the workbook travelled from (#174-1).</summary>
+        /// <summary>A document's identifying paths, resolved against the folder the workbook travelled from.</summary>
         private static IEnumerable<string> PathsOf(StoredDocument document, string workbookDirectory)
         {
             // Absolute and relative forms are all normalized. Blanks are dropped and duplicates
