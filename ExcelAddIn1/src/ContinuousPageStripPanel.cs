@@ -875,14 +875,14 @@ namespace ExcelAddIn1
                 }
             }
 
-            int page0 = _pageTops[pageIndex - 1];
+            int pageTop = _pageTops[pageIndex - 1];
             int pageBottom = _pageTops[pageIndex];
-            int viewH2 = scrollParent.ClientSize.Height;
+            int viewportHeight = scrollParent.ClientSize.Height;
             int targetY;
             if (alignBottom)
-                targetY = Math.Max(0, pageBottom - viewH2);
+                targetY = Math.Max(0, pageBottom - viewportHeight);
             else
-                targetY = page0;
+                targetY = pageTop;
 
             SetLogicalScrollPosition(scrollParent, 0, targetY,
                 notifyVisiblePageChanged: notifyVisiblePageChanged,

@@ -776,7 +776,7 @@ namespace ExcelAddIn1
                 }
                 else if (preserveBack)
                 {
-                    if (ctl is GroupBox gb2) gb2.ForeColor = fore;
+                    if (ctl is GroupBox groupBox) groupBox.ForeColor = fore;
                 }
 
                 // Recurses through all nested controls, so containers added later are themed too.

@@ -1983,7 +1983,7 @@ namespace ExcelAddIn1
                     if (status == null)
                     {
                         // If backend doesn't implement status endpoint, fallback to immediate image OCR.
-                        await InitialImagesInPdfAsync(documentPath, processImages: true);
+                        await InitializeImagesInPdfAsync(documentPath, processImages: true);
                         int idx = GetDocumentIndex(documentPath);
                         DocumentEntry fallbackDoc = GetDocument(idx);
                         if (fallbackDoc != null)
@@ -2001,9 +2001,9 @@ namespace ExcelAddIn1
                     if (isDone)
                     {
                         // Fetch full OCR data after backend OCR is complete.
-                        await InitialImagesInPdfAsync(documentPath, processImages: true);
-                        int docIndex2 = GetDocumentIndex(documentPath);
-                        DocumentEntry completedDoc = GetDocument(docIndex2);
+                        await InitializeImagesInPdfAsync(documentPath, processImages: true);
+                        int completedDocIndex = GetDocumentIndex(documentPath);
+                        DocumentEntry completedDoc = GetDocument(completedDocIndex);
                         if (completedDoc != null)
                         {
                             completedDoc.ImagesInitialized = true;
@@ -2030,7 +2030,7 @@ namespace ExcelAddIn1
             }
         }
 
-        public async Task InitialImagesInPdfAsync(string documentPath, bool processImages = true)
+        public async Task InitializeImagesInPdfAsync(string documentPath, bool processImages = true)
         {
             try
             {
@@ -2103,7 +2103,7 @@ namespace ExcelAddIn1
                 {
                     // Images were processed before, so this only refreshes the image OCR results
                     // without starting background polling.
-                    await InitialImagesInPdfAsync(doc.OriginalPath, processImages: true);
+                    await InitializeImagesInPdfAsync(doc.OriginalPath, processImages: true);
                     return;
                 }
 
@@ -3672,13 +3672,13 @@ namespace ExcelAddIn1
             gaps.Sort();
             float median = GetPercentileValue(gaps, 0.5);
             float q3 = GetPercentileValue(gaps, 0.75);
-            float q4 = GetPercentileValue(gaps, 0.85);
-            float max = Math.Max(q4, gaps[gaps.Count - 1]);
+            float percentile85 = GetPercentileValue(gaps, 0.85);
+            float max = Math.Max(percentile85, gaps[gaps.Count - 1]);
 
             // When the largest gap stands well above the median, blend toward it;
             // otherwise scale the median.
             float candidate;
-            // Example: sorted gaps [1, 1, 1, 4] give median 1, q3 1.75 and q85 2.65, so max is 4.
+            // Example: sorted gaps [1, 1, 1, 4] give median 1, q3 1.75 and percentile85 2.65, so max is 4.
             // Since 4 ≥ 1.6, candidate = 1 + 3 * 0.6 = 2.8. With uniform gaps of 2, the result
             // would be 2 * 2.1 = 4.2 instead.
             if (max >= median * 1.6f)

@@ -412,12 +412,12 @@ namespace ExcelAddIn1
                         {
                             continue;
                         }
-                        var outHit = TryWriteMaterializedRow(
+                        var materializedPath = TryWriteMaterializedRow(
                             workbook, destinationDirectory, id, GetCellStringValue(sheet, r, 2),
                             GetCellStringValue(sheet, r, 3));
-                        if (!string.IsNullOrWhiteSpace(outHit))
+                        if (!string.IsNullOrWhiteSpace(materializedPath))
                         {
-                            return outHit;
+                            return materializedPath;
                         }
                     }
                 }
@@ -451,10 +451,10 @@ namespace ExcelAddIn1
                         }
                         if (string.Equals(full, fullHint, StringComparison.OrdinalIgnoreCase))
                         {
-                            var out2 = TryWriteMaterializedRow(workbook, destinationDirectory, sid, embName, embOrig);
-                            if (!string.IsNullOrWhiteSpace(out2))
+                            var materializedPath = TryWriteMaterializedRow(workbook, destinationDirectory, sid, embName, embOrig);
+                            if (!string.IsNullOrWhiteSpace(materializedPath))
                             {
-                                return out2;
+                                return materializedPath;
                             }
                             continue;
                         }

@@ -550,12 +550,12 @@ namespace ExcelAddIn1
 
             float median = GetPercentileValue(gaps, 0.5);
             float upperQuartile = GetPercentileValue(gaps, 0.75);
-            float ninetyPercentile = GetPercentileValue(gaps, 0.85);
+            float percentile85 = GetPercentileValue(gaps, 0.85);
             float maxGap = gaps[gaps.Count - 1];
 
             // The 0.85 percentile can never exceed the maximum, so wordGap is always the largest
             // gap.
-            float wordGap = Math.Max(ninetyPercentile, maxGap);
+            float wordGap = Math.Max(percentile85, maxGap);
 
             float threshold;
             // A clear word gap, at least 1.6 x the median, puts the threshold 60% of the way from

@@ -309,12 +309,12 @@ namespace ExcelAddIn1
                 return "sum";
             }
 
-            string ep = (endpoint ?? string.Empty).Trim().ToLowerInvariant();
-            string tep = (tableSnipEndpoint ?? string.Empty).Trim().ToLowerInvariant();
+            string normalizedEndpoint = (endpoint ?? string.Empty).Trim().ToLowerInvariant();
+            string normalizedTableEndpoint = (tableSnipEndpoint ?? string.Empty).Trim().ToLowerInvariant();
             // An item counts as a table when either endpoint mentions table detection or when any
             // linked table dimensions are present.
-            if (ep.IndexOf("detect_table", StringComparison.Ordinal) >= 0 ||
-                tep.IndexOf("detect_table", StringComparison.Ordinal) >= 0 ||
+            if (normalizedEndpoint.IndexOf("detect_table", StringComparison.Ordinal) >= 0 ||
+                normalizedTableEndpoint.IndexOf("detect_table", StringComparison.Ordinal) >= 0 ||
                 linkedTableRowCount > 0 || linkedTableColumnCount > 0)
             {
                 return "table";

@@ -4832,9 +4832,9 @@ namespace ExcelAddIn1
                     columnCount = headers?.Count ?? 0;
                 }
 
-                if (columnCount <= 0 && data != null && data.Count > 0 && data[0] is JsonObject sample0)
+                if (columnCount <= 0 && data != null && data.Count > 0 && data[0] is JsonObject firstRow)
                 {
-                    columnCount = sample0.Count;
+                    columnCount = firstRow.Count;
                 }
 
                 bool synthetic = table["synthetic_headers"]?.GetValue<bool>() ?? false;

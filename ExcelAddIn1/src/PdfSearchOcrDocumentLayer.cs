@@ -390,13 +390,13 @@ namespace ExcelAddIn1
                 }
 
                 int ie = line.CharElement[p];
-                int w0 = p;
+                int sliceStart = p;
                 while (p < hit + len && line.CharElement[p] == ie)
                 {
                     p++;
                 }
 
-                slices.Add((ie, w0, p));
+                slices.Add((ie, sliceStart, p));
             }
 
             if (slices.Count == 0)
