@@ -424,8 +424,8 @@ namespace CysaFen.AddIn.Tests
 
         private void Click(string tag) => _host.Ui(() =>
         {
-            var popup = _host.App.CommandBars["Cell"].Controls.Cast<CommandBarControl>().OfType<CommandBarPopup>().Single(p => (string)p.Tag == "CysaFen.Review");
-            popup.Controls.Cast<CommandBarControl>().OfType<CommandBarButton>().Single(b => (string)b.Tag == tag).PerformClick();
+            var popup = _host.App.CommandBars["Cell"].Controls.Cast<CommandBarControl>().OfType<CommandBarPopup>().Single(p => p.Tag == "CysaFen.Review");
+            popup.Controls.Cast<CommandBarControl>().OfType<CommandBarButton>().Single(b => b.Tag == tag).PerformClick();
         });
 
         /// <summary>Answers the next dialog with the given title through the step; others close as usual.</summary>
