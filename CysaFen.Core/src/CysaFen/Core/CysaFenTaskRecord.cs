@@ -49,7 +49,7 @@ namespace CysaFen.Core
                                 .Where(
                                     System.Linq.Enumerable.Select(
                                         docsElement.Elements(ns + "taskDocument"),
-                                        item => (string?)item.Attribute("path")!),
+                                        (System.Func<XElement, string>)(item => (string?)item.Attribute("path")!)),
                                     path => !string.IsNullOrWhiteSpace(path))
                                 .ToArray();
 
