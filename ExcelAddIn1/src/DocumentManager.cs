@@ -1664,14 +1664,15 @@ namespace ExcelAddIn1
                     return;
                 }
 
-                // The worker receives the source page of the first display page.
-                // ApplyPdfPageWindowResult then places results by display position.
+                // The worker receives the source pages from the first to the last display page
+                // of the window. ApplyPdfPageWindowResult then places each result on the display
+                // page of its source page.
                 int sourceStartPage = GetSourcePageNumber(doc, startPage);
                 JsonNode pageResult = await _ocrService.InitializePdfPagesAsync(
                     doc.WorkingPath,
                     sourceStartPage,
-                    count).ConfigureAwait(false);
-                ApplyPdfPageWindowResult(doc, pageResult, startPage, doc.OriginalPath, "load PDF page window");
+                    GetSourcePageNumber(doc, startPage + count - 1) - sourceStartPage + 1).ConfigureAwait(false);
+                ApplyPdfPageWindowResult(doc, pageResult, sourceStartPage, doc.OriginalPath, "load PDF page window");
                 CysaFenDebugLog.LogTiming(
                     "DocLoad",
                     "LoadPdfPageWindowAsync",
@@ -3123,7 +3124,7 @@ namespace ExcelAddIn1
         private void ApplyPdfPageWindowResult(
             DocumentEntry doc,
             JsonNode result,
-            int displayStartPage,
+            int sourceStartPage,
             string documentPath,
             string operationLabel)
         {
@@ -3157,10 +3158,11 @@ namespace ExcelAddIn1
             int loadedPages = 0;
             for (int i = 0; i < arr.Count; i++)
             {
-                // Page-window results are positional: element i belongs to display page
-                // displayStartPage + i. Elements past the last page are ignored.
-                int displayPage = displayStartPage + i;
-                if (displayPage < 1 || displayPage > doc.PageCount)
+                // Page-window results are positional: element i belongs to source page
+                // sourceStartPage + i. Removed source pages and elements past the last page are
+                // ignored.
+                int displayPage = GetDisplayPageForSourcePage(doc, sourceStartPage + i);
+                if (displayPage < 1 || displayPage > doc.PageCount || GetSourcePageNumber(doc, displayPage) != sourceStartPage + i)
                 {
                     continue;
                 }

@@ -201,6 +201,23 @@ namespace CysaFen.AddIn.Tests
         }
 
         [Fact]
+        public void A_page_window_loaded_after_a_middle_page_is_removed_reads_the_kept_pages()
+        {
+            ImageViewerControl viewer = ImportIntoNewWorkbook(TestDocuments.Pdf(Path.Combine(TestDocuments.NewFolder(), "three.pdf"),
+                new[] { "First page" }, new[] { "Middle page" }, new[] { "Third page" }));
+            DocumentEntry doc = _host.Ui(() => viewer.DocumentManager.GetDocument(0));
+            _host.Ui(() =>
+            {
+                doc.Highlights.Add(new HighlightEntry { Page = 1, Rect = new Rectangle(10, 10, 50, 20), Color = SnipColors.Text });
+                doc.Highlights.Add(new HighlightEntry { Page = 3, Rect = new Rectangle(10, 10, 50, 20), Color = SnipColors.Text });
+            });
+            _host.RaiseClick(_host.Ribbon.removeNoSnips);
+            _host.Ui(() => { Assert.Equal(new[] { 1, 3 }, doc.PageSourceNumbers); doc.SetOcrData(2, null); });
+            Assert.True(_host.Ui(() => viewer.DocumentManager.EnsurePdfPageWindowLoadedAsync(doc, 1, 2)).Wait(30000));
+            Assert.Equal("Third page", _host.Ui(() => string.Join(" ", doc.GetOcrData(2).TextElements.Select(e => e.Text))));
+        }
+
+        [Fact]
         public void Export_writes_the_chosen_page_to_a_png_that_opens()
         {
             string dir = TestDocuments.NewFolder();
