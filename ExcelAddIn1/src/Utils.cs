@@ -405,8 +405,8 @@ namespace ExcelAddIn1
         {
             if (string.IsNullOrWhiteSpace(text))
                 return text;
-            // "d ," before space+digit (e.g. "1 , 234" → "1,234")
-            string result = Regex.Replace(text, @"(?<=\d)\s+,(?=\s*\d)", ",");
+            // "d ," before space+digit (e.g. "1 , 234" → "1,234", "5 , 15" → "5,15")
+            string result = Regex.Replace(text, @"(?<=\d)\s+,\s*(?=\d)", ",");
             // "d, 234" → "d,234" so we don't treat ", 234" as decimal (space after comma)
             result = Regex.Replace(result, @"(?<=\d),\s+(?=\d{3}\b)", ",");
             // European: "5 .882" or "5" + space + "." + "882" → "5.882"

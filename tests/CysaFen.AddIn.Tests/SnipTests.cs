@@ -98,6 +98,8 @@ namespace CysaFen.AddIn.Tests
             Assert.True(Utils.TryBuildSumFormula("Paid 12/03/2024: 100 and 50", out string formula));
             Assert.Equal("= 100 + 50", formula);
             Assert.Equal(150, Utils.SumNumbersFromText("12-03-2024 100 50"));
+            // A decimal amount that OCR split around its comma is one number.
+            Assert.Equal(5.15, Utils.SumNumbersFromText("5 , 15"));
         }
 
         [Fact]
