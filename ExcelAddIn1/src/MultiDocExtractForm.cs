@@ -1878,9 +1878,9 @@ namespace ExcelAddIn1
         }
 
         /// <summary>
-        /// Rebuilds _regions from the overlay geometry in the viewer, in region-index order. Only
-        /// regions that have an overlay on the selected document are kept, so a region whose
-        /// overlay is missing drops out of _regions here.
+        /// Rebuilds _regions from the overlay geometry in the viewer, in region-index order. A
+        /// region whose overlay is missing drops out of _regions here, unless its page is one the
+        /// selected document does not have.
         /// </summary>
         private void SyncRegionsFromEmbeddedOverlaysForSelectedDocument()
         {
@@ -1927,11 +1927,25 @@ namespace ExcelAddIn1
                 }
             }
 
+            // A region on a page this document does not have gets no overlay here and is kept.
+            for (int i = 0; i < _regions.Count; i++)
+            {
+                if (Math.Max(1, _regions[i].Page) > Math.Max(1, doc.PageCount))
+                {
+                    overlayByRegionIndex.Add((i, null));
+                }
+            }
+
             var updatedRegions = new List<MultiDocExtractRegion>();
             foreach (var mapping in overlayByRegionIndex.OrderBy(x => x.RegionIndex))
             {
                 int regionIndex = mapping.RegionIndex;
                 var overlay = mapping.Overlay;
+                if (overlay == null)
+                {
+                    updatedRegions.Add(_regions[regionIndex]);
+                    continue;
+                }
 
                 // The overlay's pixel rectangle is normalized against the page bitmap it was drawn
                 // on, so it applies the same way to pages of other sizes.
@@ -2842,8 +2856,8 @@ namespace ExcelAddIn1
 
         /// <summary>
         /// Rebuilds the list from _regions and selects the same indexes again. It then resets the
-        /// results columns to the current regions, clears results when no regions remain, and
-        /// redraws overlays.
+        /// results columns to the current regions while no results are held, clears results when
+        /// no regions remain, and redraws overlays.
         /// </summary>
         private void RefreshRegionList()
         {
@@ -2894,9 +2908,12 @@ namespace ExcelAddIn1
             _removeRegionButton.Enabled = _regionList.SelectedItems.Count > 0;
             ResizeRegionListColumn();
 
-            // From here on, the results columns follow the live regions, even though rows already
-            // in _results were built with the earlier template.
-            SetResultsColumnTemplate(_regions);
+            // The results columns follow the live regions only while no rows are held, or once no
+            // region is left; rows already in _results keep the template they were built with.
+            if (_results.Count == 0 || _regions.Count == 0)
+            {
+                SetResultsColumnTemplate(_regions);
+            }
 
             if (_regions.Count == 0)
             {

@@ -94,6 +94,11 @@ namespace CysaFen.AddIn.Tests
                     Field<Button>(form, "_extractButton").PerformClick();
                 });
                 Assert.True(_host.WaitFor(() => Field<Button>(form, "_extractButton").Enabled && Field<System.Collections.IList>(form, "_results").Count > 0, 30000));
+                // A region deleted after the extraction leaves the extracted columns as they were.
+                _host.DialogHandler = f => f.Text == "Delete Extractions" ? DialogResult.Yes : (DialogResult?)null;
+                try { _host.Ui(() => { foreach (ListViewItem item in Field<ListView>(form, "_regionList").Items) item.Selected = item.Index == 0; Field<Button>(form, "_removeRegionButton").PerformClick(); }); }
+                finally { _host.DialogHandler = null; }
+                Assert.Equal(1, _host.Ui(() => Field<System.Collections.IList>(form, "_regions").Count));
                 _host.Ui(() =>
                 {
                     var sheet = (Excel.Worksheet)book.ActiveSheet;
@@ -101,6 +106,38 @@ namespace CysaFen.AddIn.Tests
                     Field<Button>(form, "_exportButton").PerformClick();
                     Assert.Equal("Document|Page|Extraction 1|Extraction 2|a.pdf|1|Invoice 111|= 10 + 20|a.pdf|2|Invoice 222|= 15 + 27|b.pdf|1|Invoice 333|= 1 + 2||||",
                         string.Join("|", Enumerable.Range(2, 5).SelectMany(r => Enumerable.Range(2, 4).Select(c => ((Excel.Range)sheet.Cells[r, c]).Formula))));
+                });
+            }
+            finally { _host.Ui(() => form.Close()); }
+        }
+
+        [Fact]
+        public void Multi_doc_extract_keeps_a_region_on_a_page_the_selected_document_lacks_when_an_overlay_moves()
+        {
+            string dir = TestDocuments.NewFolder();
+            Load(TestDocuments.Pdf(Path.Combine(dir, "a.pdf"), new[] { "Invoice 111" }, new[] { "Total 5" }),
+                TestDocuments.Pdf(Path.Combine(dir, "b.pdf"), new[] { "Invoice 333" }));
+            _host.RaiseClick(_host.Ribbon.multiDocExtract);
+            MultiDocExtractForm form = _host.Ui(() => Application.OpenForms.OfType<MultiDocExtractForm>().Single());
+            try
+            {
+                Assert.True(_host.WaitFor(() => Field<Bitmap>(form, "_currentBitmap") != null, 15000));
+                // One region drawn on each page of a.pdf; b.pdf has no second page.
+                _host.Ui(() =>
+                {
+                    foreach (int page in new[] { 1, 2 })
+                    {
+                        Call(form, "AddRegionFromImageRect", new RectangleF(50, 50, 300, 60));
+                        Field<List<MultiDocExtractRegion>>(form, "_regions").Last().Page = page;
+                    }
+                });
+                _host.Ui(() => Field<ComboBox>(form, "_documentCombo").SelectedIndex = 1);
+                _host.Ui(() =>
+                {
+                    DocumentEntry b = Field<List<DocumentEntry>>(form, "_documents")[1];
+                    b.Highlights.Single(h => h.SnipEndpoint == "multidoc_extract_region_overlay:0").Rect = new Rectangle(60, 60, 300, 60);
+                    Field<ImageViewerControl>(form, "_embeddedViewer").RequestHighlightGeometryRefresh();
+                    Assert.Equal(new[] { 1, 2 }, Field<List<MultiDocExtractRegion>>(form, "_regions").Select(r => r.Page));
                 });
             }
             finally { _host.Ui(() => form.Close()); }
