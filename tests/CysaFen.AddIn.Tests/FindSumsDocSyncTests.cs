@@ -122,7 +122,7 @@ namespace CysaFen.AddIn.Tests
             try
             {
                 Assert.True(_host.WaitFor(() => Field<Bitmap>(form, "_currentBitmap") != null, 15000));
-                // One region drawn on each page of a.pdf; b.pdf has no second page.
+                // Two regions, the first set on page 1 and the second on page 2 of a.pdf; b.pdf has no page 2.
                 _host.Ui(() =>
                 {
                     foreach (int page in new[] { 1, 2 })
